@@ -1,7 +1,7 @@
 using System;
 using MelonLoader;
 using UnityEngine;
-using Yesla.Core;
+using static Yesla.Core;
 
 namespace Yesla.Config;
 

@@ -5,7 +5,6 @@ using Il2CppPathfinding;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
-using Core = Yesla.Utilities.Core;
 
 namespace Yesla.Driving;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Sideload.Api;
-using Core = Yesla.YeslaCore;
 
 namespace Yesla.Phone
 {

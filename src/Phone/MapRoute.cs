@@ -3,7 +3,6 @@ using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.PlayerScripts;
 using System.Collections.Generic;
 using UnityEngine;
-using Core = Yesla.YeslaCore;
 
 namespace Yesla.Phone
 {

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using Core = Yesla.YeslaCore;
 
 namespace Yesla.Phone
 {
