@@ -130,7 +130,7 @@ internal static partial class Autopilot
         PathFollower.Attach(car, "Assisted Driving", DriveProfile.Current, Disengage, false);
         SetState(DriveState.Driving, $"engaged towards {DestinationLabel}");
         Navigate(car);
-        // Navigate can fail at once (a client with no path calls back NoPathFound synchronously),
+        // Navigate can fail at once (a client with no path calls back Failed synchronously),
         // so success is read from State afterwards, not assumed.
         why = State == DriveState.Driving ? string.Empty : LastReason;
         return State == DriveState.Driving;
@@ -157,7 +157,7 @@ internal static partial class Autopilot
         // With a spot the AI aims at its entry point, not the destination, so arrival lands the
         // car where parking begins.
         Vector3 plan = _park != null ? _park.Entry : Destination!.Value;
-        // ensureProximityToGraph is off so a car far from the road fails with NoPathFound instead
+        // ensureProximityToGraph is off so a car far from the road fails with Failed instead
         // of being teleported onto the graph.
         var settings = new NavigationSettings { ensureProximityToGraph = false, endAtRoad = false };
         // The double cast turns the method group into a managed delegate first, which the interop
@@ -178,17 +178,20 @@ internal static partial class Autopilot
         {
             return;
         }
-        if (result == VehicleAgent.ENavigationResult.NoPathFound)
+        if (result == VehicleAgent.ENavigationResult.Failed)
         {
             Release();
             // The prior state is passed explicitly because Release has already set State to Off.
             SetState(DriveState.Aborted, $"no route to {DestinationLabel}", DriveState.Driving);
         }
-        else if (result == VehicleAgent.ENavigationResult.Arrived)
+        else if (result == VehicleAgent.ENavigationResult.Complete)
         {
             StartParking(null);
         }
     }
+
+    private static void StartParking(string? why) =>
+        throw new NotImplementedException("Autopilot.StartParking comes with the issue 'Assisted Driving and Autopark'.");
 
     /// <summary>
     /// Called when parking finishes. If parking offers another spot to try, the car
@@ -472,13 +475,13 @@ internal static class ClientNavigate
             if (settings.ensureProximityToGraph)
             {
                 // Only with ensureProximityToGraph set is the car moved onto the graph; the
-                // autopilot turns this off, so it gets NoPathFound instead.
+                // autopilot turns this off, so it gets Failed instead.
                 agent.Teleporter.MoveToGraph(true);
             }
             else
             {
                 Core.Log.Warning("[ClientNavigate] car is more than 6 m from the road graph and may not teleport - navigation failed.");
-                callback?.Invoke(VehicleAgent.ENavigationResult.NoPathFound);
+                callback?.Invoke(VehicleAgent.ENavigationResult.Failed);
                 return;
             }
         }

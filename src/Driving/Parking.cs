@@ -267,6 +267,21 @@ internal static class Parking
 
 	private static float _heldCheck;
 
+	internal static ParkTarget Find(LandVehicle car, Vector3 near, out string why, float radius, bool inPlace)
+	{
+		throw new NotImplementedException("Parking.Find comes with the issue 'Assisted Driving and Autopark'.");
+	}
+
+	internal static void HostTake(LandVehicle car, string lotGuid, string index)
+	{
+		throw new NotImplementedException("Parking.HostTake comes with the issue 'Assisted Driving and Autopark'.");
+	}
+
+	internal static void Nearby(LandVehicle car, Vector3 centre, float range, List<ParkTarget> into)
+	{
+		throw new NotImplementedException("Parking.Nearby comes with the issue 'Assisted Driving and Autopark'.");
+	}
+
 	private static List<ParkingLot> AllLots()
 	{
 		if (_lotsFound)

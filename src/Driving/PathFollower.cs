@@ -290,6 +290,12 @@ namespace Yesla.Driving
             }
         }
 
+        private static void Drive(Follow f, VehicleAgent agent, LandVehicle car, SmoothedPath path) =>
+            throw new NotImplementedException("PathFollower.Drive comes with the issue 'Assisted Driving and Autopark'.");
+
+        private static void WaitAtCheckpoint(Follow f, RoadCheckpoint cp, float dt) =>
+            throw new NotImplementedException("PathFollower.WaitAtCheckpoint comes with the issue 'Assisted Driving and Autopark'.");
+
         /// <summary>
         /// Sideways offset to take for the next bend within <see cref="SwingFrom"/> metres,
         /// towards its outside, or zero when there is none or it is too close.

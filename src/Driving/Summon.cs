@@ -228,7 +228,7 @@ namespace Yesla.Driving
                     : reason == "checkpoint" ? "A police checkpoint blocks the way."
                     : "Summon stopped.",
                     reason), true);
-            Report(carId, goTo ? SummonState.Heading : SummonState.Coming, goTo ? job.Label : "");
+            Report(carId, goTo ? SummonState.Going : SummonState.Coming, goTo ? job.Label : "");
             Core.Log.Msg($"[Summon] {car.VehicleName} #{carId} drives to {(goTo ? job.Label : requester)} " +
                 $"at {playerAt.ToString("F0", CultureInfo.InvariantCulture)}, {distance:F0} m away.");
             if (!snap)
@@ -475,6 +475,12 @@ namespace Yesla.Driving
             // plus 6 = 22.7 m ahead.
             return Parking.Verge(car, speed * speed / (2f * PullOverBrake) + PullOverLead);
         }
+
+        static void Manoeuvre(Job job, ParkTarget spot) =>
+            throw new NotImplementedException("Summon.Manoeuvre comes with the issue 'Summon and Send-to'.");
+
+        static void OnParkRoute(Job job, VehicleAgent.ENavigationResult result) =>
+            throw new NotImplementedException("Summon.OnParkRoute comes with the issue 'Summon and Send-to'.");
 
         static void OnParked(Job park, bool ok, string why)
         {

@@ -37,6 +37,9 @@ namespace Yesla.Phone
         private static readonly List<Vector3> Points = new List<Vector3>();   // the thinned road, in the world
         private static readonly List<double> Map = new List<double>();        // the same on the map, flattened for the snapshot
 
+        internal static void Update(Il2CppScheduleOne.Vehicles.LandVehicle car) =>
+            throw new System.NotImplementedException("MapRoute.Update comes with the issue 'The Yesla phone app'.");
+
         internal static void Clear(string why)
         {
             // Clearing an empty route does nothing, so Revision changes only when a route actually

@@ -368,7 +368,7 @@ namespace Yesla.Phone
         private static string ToggleSummon()
         {
             LandVehicle car = MyCar();
-            SummonState state = car != null ? Summon.StatusOf(car).Item1 : SummonState.Idle;
+            SummonState state = car != null ? Summon.StatusOf(car).Item1 : SummonState.Off;
             // A summon that is Coming or Going is cancelled, and any other state starts a new
             // request; with no car, Request receives null.
             return Answer(state == SummonState.Coming || state == SummonState.Going ? Summon.Cancel(car) : Summon.Request(car));

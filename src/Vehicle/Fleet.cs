@@ -8,6 +8,7 @@ using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
+using Yesla.Phone;
 
 namespace Yesla.Vehicle;
 

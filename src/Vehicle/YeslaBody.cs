@@ -341,6 +341,9 @@ internal static partial class YeslaBody
         }
     }
 
+    private static void PlaceBeams(GameObject car, List<MeshRenderer> head) =>
+        throw new System.NotImplementedException("YeslaBody.PlaceBeams comes with the issue 'The Yesla car'.");
+
     /// <summary>
     /// The reverse lamps carry no light source of their own, so a spot light
     /// is placed just behind the rearmost reverse-lamp vertex, at the lamps'

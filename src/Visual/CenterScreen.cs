@@ -94,6 +94,9 @@ internal static class CenterScreen
         return go;
     }
 
+    internal static void Show(LandVehicle car) =>
+        throw new System.NotImplementedException("CenterScreen.Show comes with the issue 'The driving visualisation'.");
+
     /// <summary>
     /// Only forgets the shown screen. The shared mesh and material are kept.
     /// </summary>

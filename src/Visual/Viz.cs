@@ -72,7 +72,7 @@ internal static class Viz
     private static bool UiBlocks()
     {
         // InstanceExists is checked first so an absent singleton is never read.
-        if (PlayerSingleton<Phone>.InstanceExists && Phone.Instance.IsOpen) return true;
+        if (PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.InstanceExists && Il2CppScheduleOne.UI.Phone.Phone.Instance.IsOpen) return true;
         if (Singleton<PauseMenu>.InstanceExists && PauseMenu.Instance.IsPaused) return true;
         return false;
     }

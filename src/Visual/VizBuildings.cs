@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;

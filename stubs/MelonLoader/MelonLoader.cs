@@ -213,38 +213,16 @@ namespace MelonLoader
         }
     }
 
-    /// <summary>Runs each routine once a frame: null waits a frame, WaitForSeconds waits its time.</summary>
+    /// <summary>Runs each routine once a frame (the host steps them): null waits a frame, WaitForSeconds its time.</summary>
     public static class MelonCoroutines
     {
-        private sealed class Routine
+        public static object Start(IEnumerator routine) => Coroutine.Start(routine, null);
+
+        public static void Stop(object routine)
         {
-            public IEnumerator Body;
-            public float Until;
+            if (routine is Coroutine c) Coroutine.Stop(c);
+            else if (routine is IEnumerator e) Coroutine.Stop(e);
         }
-
-        private static readonly List<Routine> Running = new();
-
-        public static object Start(IEnumerator routine)
-        {
-            Running.Add(new Routine { Body = routine });
-            return routine;
-        }
-
-        public static void Stop(object routine) => Running.RemoveAll(r => ReferenceEquals(r.Body, routine));
-
-        /// <summary>The host calls this once a frame.</summary>
-        public static void Process()
-        {
-            foreach (var routine in Running.ToArray())
-            {
-                if (Time.time < routine.Until || !Running.Contains(routine)) continue;
-                if (!routine.Body.MoveNext()) Running.Remove(routine);
-                else routine.Until = routine.Body.Current is WaitForSeconds wait ? Time.time + wait.Seconds : 0f;
-            }
-        }
-
-        /// <summary>Drops every routine, as a new run of the game would.</summary>
-        public static void Clear() => Running.Clear();
     }
 }
 

@@ -1,0 +1,12 @@
+using Il2CppScheduleOne.Vehicles;
+
+namespace Yesla.Visual;
+
+internal static class CabinLight
+{
+    internal static void Show(LandVehicle car, bool firstPerson) =>
+        throw new System.NotImplementedException("CabinLight comes with the issue 'The driving visualisation'.");
+
+    internal static void Reset() =>
+        throw new System.NotImplementedException("CabinLight comes with the issue 'The driving visualisation'.");
+}
