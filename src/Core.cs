@@ -1,5 +1,8 @@
 using MelonLoader;
 using Yesla.Config;
+using Yesla.Net;
+using Yesla.Phone;
+using Yesla.Vehicle;
 
 [assembly: MelonInfo(typeof(Yesla.Core), "Yesla", WelteNia.ModVersion.Current, "WelteNia")]
 [assembly: MelonGame("TVGS", "Schedule I")]
@@ -17,9 +20,50 @@ public class Core : MelonMod
     /// </summary>
     internal static readonly MelonLogger.Instance Log = new("Yesla");
 
+    private static bool _chassisRegistered;
+
     public override void OnInitializeMelon()
     {
         Preferences.Initialize();
+        Remote.Init();
+        YeslaNet.Apply(HarmonyInstance);
+        Fleet.Init();
+        YeslaApp.Register();
         Log.Msg($"Yesla {WelteNia.ModVersion.Current} loaded.");
+    }
+
+    public override void OnSceneWasLoaded(int buildIndex, string sceneName)
+    {
+        // The prefab is built by the first VehicleManager that wakes; Chassis gets its profile once.
+        if (_chassisRegistered || YeslaVehicleType.Prefab == null) return;
+        YeslaChassis.Register(YeslaVehicleType.Prefab);
+        _chassisRegistered = true;
+    }
+
+    public override void OnUpdate()
+    {
+        Fleet.Tick();
+        Plate.Tick();
+        Sentry.Tick();
+        AutoLights.Tick();
+        Pws.Tick();
+        Indicators.Tick();
+    }
+
+    public override void OnLateUpdate()
+    {
+        MovingParts.LateTick();
+    }
+
+    /// <summary>Leaving a world: every part forgets the objects that went with it.</summary>
+    public override void OnSceneWasUnloaded(int buildIndex, string sceneName)
+    {
+        Fleet.Reset();
+        Plate.Reset();
+        Sentry.Reset();
+        AutoLights.Reset();
+        Pws.Reset();
+        Indicators.Reset();
+        MovingParts.Reset();
     }
 }

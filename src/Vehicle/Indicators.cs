@@ -158,6 +158,41 @@ internal static class Indicators
     }
 
     /// <summary>
+    /// Once a frame. Every <see cref="CheckEvery"/> seconds the side is worked out for the car Yesla
+    /// drives; a side other than the one shown is taken only once it has held for
+    /// <see cref="FlipAfter"/> seconds, and is then lit and sent once. A car no longer driven has its
+    /// signal put out. The lamps blink every frame.
+    /// </summary>
+    internal static void Tick()
+    {
+        var now = Time.time;
+        if (now >= _nextCheck)
+        {
+            _nextCheck = now + CheckEvery;
+            var car = Driving();
+            if (_sentCar != null && _sentCar != car) Send(_sentCar, 0);
+            if (car != null)
+            {
+                var side = Decide(car, now);
+                var shown = car == _sentCar ? _sent : 0;
+                if (side == shown) _flipSince = -1f;
+                else if (_flipSince < 0f) _flipSince = now;
+                else if (now - _flipSince >= FlipAfter) Send(car, side);
+            }
+        }
+        Flash(now);
+    }
+
+    private static void Send(LandVehicle car, int side)
+    {
+        _flipSince = -1f;
+        Set(car, side);
+        Net.Remote.Blink(car, side);
+        _sentCar = side != 0 ? car : null;
+        _sent = side;
+    }
+
+    /// <summary>
     /// The console's switch. <c>-1</c> left, <c>1</c> right, <c>0</c> off. The lamps are put back to
     /// their own material until the next blink.
     /// </summary>

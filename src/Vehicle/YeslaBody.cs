@@ -341,8 +341,56 @@ internal static partial class YeslaBody
         }
     }
 
-    private static void PlaceBeams(GameObject car, List<MeshRenderer> head) =>
-        throw new System.NotImplementedException("YeslaBody.PlaceBeams comes with the issue 'The Yesla car'.");
+    /// <summary>
+    /// The donor's headlight beams - its spot lights facing ahead - are moved to
+    /// the Yesla's head lamps: each beam to the lamps on its own side, at their
+    /// height, just ahead of their foremost vertex.
+    /// </summary>
+    private static void PlaceBeams(GameObject car, List<MeshRenderer> head)
+    {
+        var t = car.transform;
+        var beams = new List<Light>();
+        foreach (var light in car.GetComponentsInChildren<Light>(true))
+        {
+            if (light.type == LightType.Spot && t.InverseTransformDirection(light.transform.forward).z > 0.5f) beams.Add(light);
+        }
+        if (beams.Count == 0)
+        {
+            Core.Log.Warning("[Body] the donor has no headlight beams - the Yesla lamps light nothing ahead.");
+            return;
+        }
+        /// The lamp vertices in the car's own space, left (x < 0) and right.
+        var found = new bool[2];
+        var sides = new Bounds[2];
+        foreach (var renderer in head)
+        {
+            var mf = renderer != null ? renderer.GetComponent<MeshFilter>() : null;
+            if (mf == null || mf.sharedMesh == null) continue;
+            var toShape = t.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
+            foreach (var v in mf.sharedMesh.vertices)
+            {
+                var p = toShape.MultiplyPoint3x4(v);
+                var side = p.x < 0f ? 0 : 1;
+                if (!found[side]) sides[side] = new Bounds(p, Vector3.zero);
+                else sides[side].Encapsulate(p);
+                found[side] = true;
+            }
+        }
+        if (!found[0] && !found[1])
+        {
+            Core.Log.Warning("[Body] the head lamps have no mesh vertices - the headlight beams stay where the donor had them.");
+            return;
+        }
+        foreach (var beam in beams)
+        {
+            // A beam keeps its side; with lamps on one side only, every beam goes there.
+            var side = t.InverseTransformPoint(beam.transform.position).x < 0f ? 0 : 1;
+            if (!found[side]) side = 1 - side;
+            var lamp = sides[side];
+            beam.transform.position = t.TransformPoint(new Vector3(lamp.center.x, lamp.center.y, lamp.max.z + BeamAhead));
+        }
+        Core.Log.Msg($"[Body] {beams.Count} headlight beam(s) placed {BeamAhead} m ahead of the head lamps.");
+    }
 
     /// <summary>
     /// The reverse lamps carry no light source of their own, so a spot light

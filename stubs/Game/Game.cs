@@ -72,7 +72,7 @@ namespace Il2CppScheduleOne.PlayerScripts
             CurrentVehicle = null;
             CurrentVehicleSeat = null;
             transform.SetParent(null, true);
-            transform.position = car.position - car.right * 2f;
+            transform.position = new Vector3(car.position.x, 0f, car.position.z) - car.right * 2f;
             transform.rotation = Quaternion.identity;
             var vehicle = car.GetComponent<LandVehicle>();
             vehicle.timeOnLastOccupied = Time.time;
@@ -371,7 +371,11 @@ namespace Il2CppScheduleOne.Dialogue
             }
             if (cash) money.cashBalance -= selectedVehicle.price;
             else money.onlineBalance -= selectedVehicle.price;
-            LastBought = NetworkSingleton<VehicleManager>.Instance.SpawnVehicle(selectedVehicle.vehicleCode, SpawnPoint.position, SpawnPoint.rotation, true);
+            // Delivered to the first free place back along the road from the delivery point.
+            var vehicles = NetworkSingleton<VehicleManager>.Instance;
+            var at = SpawnPoint.position;
+            while (vehicles.AllVehicles.Any(v => v != null && Vector3.Distance(v.transform.position, at) < 6f)) at -= SpawnPoint.forward * 7f;
+            LastBought = vehicles.SpawnVehicle(selectedVehicle.vehicleCode, at, SpawnPoint.rotation, true);
             LastOutcome = LastBought == null ? "no such vehicle" : $"bought {LastBought.VehicleName} for {selectedVehicle.price:F0}";
         }
     }

@@ -122,7 +122,20 @@ namespace Il2CppScheduleOne.Vehicles
 
     public class VehicleLights : MonoBehaviour
     {
-        public bool HeadlightsOn { get; set; }
+        private bool _headlightsOn;
+
+        /// <summary>Switching the headlights swaps the head lamps' material and the beams.</summary>
+        public bool HeadlightsOn
+        {
+            get => _headlightsOn;
+            set
+            {
+                _headlightsOn = value;
+                foreach (var lamp in headLightMeshes) if (lamp != null) lamp.sharedMaterial = value ? headlightMat_On : headLightMat_Off;
+                foreach (var beam in GetComponentsInChildren<Light>(true)) if (beam.type == LightType.Spot && beam.name.StartsWith("Headlight")) beam.enabled = value;
+            }
+        }
+
         public MeshRenderer[] headLightMeshes = Array.Empty<MeshRenderer>();
         public Material headLightMat_Off;
         public Material headlightMat_On;

@@ -122,13 +122,19 @@ namespace Il2CppScheduleOne
             var body0 = Shape(bodyGroup.transform, "Body_LOD0", new Vector3(0f, 0.2f, 0f), new Vector3(1.8f, 1.1f, 4.4f), paintMat, VehicleLayer);
             var body1 = Shape(bodyGroup.transform, "Body_LOD1", new Vector3(0f, 0.2f, 0f), new Vector3(1.8f, 1.1f, 4.4f), paintMat, VehicleLayer);
             lod.SetLODs(new[] { new LOD(0.3f, new Renderer[] { body0 }), new LOD(0.05f, new Renderer[] { body1 }) });
-            var lights = root.AddComponent<VehicleLights>();
+            var lights = car.lights = root.AddComponent<VehicleLights>();
             lights.headLightMat_Off = Lit(name + "_Head", Color.grey);
             lights.headlightMat_On = Lit(name + "_HeadOn", Color.white);
             lights.headLightMeshes = new[] { Shape(bodyGroup.transform, "HeadLights", new Vector3(0f, 0.3f, 2.2f), new Vector3(1.4f, 0.15f, 0.05f), lights.headLightMat_Off, VehicleLayer) };
             lights.brakeLightMat_Off = Lit(name + "_Brake", new Color(0.3f, 0f, 0f));
             lights.brakeLightMat_On = Lit(name + "_BrakeOn", Color.red);
             lights.brakeLightMeshes = new[] { Shape(bodyGroup.transform, "BrakeLights", new Vector3(0f, 0.4f, -2.2f), new Vector3(1.4f, 0.1f, 0.05f), lights.brakeLightMat_Off, VehicleLayer) };
+            foreach (var (beamName, x) in new[] { ("HeadlightBeam_L", -0.6f), ("HeadlightBeam_R", 0.6f) })
+            {
+                var beam = Child(t, beamName, new Vector3(x, 0.3f, 2.3f)).AddComponent<Light>();
+                beam.type = LightType.Spot;
+                beam.enabled = false;
+            }
             var color = root.AddComponent<VehicleColor>();
             color.BodyMeshes = new[] { new VehicleColor.BodyMesh { Renderer = body0, MaterialIndex = 0 }, new VehicleColor.BodyMesh { Renderer = body1, MaterialIndex = 0 } };
             car.Color = color;
@@ -381,7 +387,7 @@ namespace Il2CppScheduleOne
             foreach (var p in new[] { "shitbox", "hounddog", "cheetah" })
                 listingsFor.Listings.Add(new Jeremy.DealershipListing { vehicleCode = p, price = Prefabs.First(v => v.vehicleCode == p).vehiclePrice });
             salesman.Salesman = listingsFor;
-            salesman.SpawnPoint = Child(dealer.transform, "DeliveryPoint", new Vector3(50f, 0.5f, 20f)).transform;
+            salesman.SpawnPoint = Child(dealer.transform, "DeliveryPoint", new Vector3(50f, 0.5f, 0f)).transform;
             salesman.SpawnPoint.rotation = Quaternion.LookRotation(Vector3.forward);
             Salesman = salesman;
 
@@ -447,7 +453,7 @@ namespace Il2CppScheduleOne
 
         private static void BuildPlayer(Transform scene)
         {
-            var go = Child(scene, "Player", new Vector3(-140f, 0f, -90f), PlayerLayer);
+            var go = Child(scene, "Player", new Vector3(-104f, 0f, -83f), PlayerLayer);
             var player = go.AddComponent<Player>();
             player.PlayerCode = "76561190000000001";
             player.PlayerName = "Host";
@@ -669,7 +675,9 @@ namespace Il2CppScheduleOne
                 car.Rb.velocity = Vector3.zero;
                 return;
             }
-            var yaw = v / Wheelbase * Mathf.Tan(car.CurrentSteerAngle * Mathf.Deg2Rad) * Mathf.Rad2Deg * dt;
+            // The turn is held to what the tyres grip: at most 8 m/s² sideways.
+            var yawRate = Mathf.Clamp(v / Wheelbase * Mathf.Tan(car.CurrentSteerAngle * Mathf.Deg2Rad), -8f / Mathf.Abs(v), 8f / Mathf.Abs(v));
+            var yaw = yawRate * Mathf.Rad2Deg * dt;
             var rotation = t.rotation * Quaternion.Euler(0f, yaw, 0f);
             var position = t.position + rotation * Vector3.forward * (v * dt);
             var hit = Blocked(car, position, rotation);
