@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using MelonLoader;
 using MelonLoader.Utils;
@@ -22,6 +23,19 @@ internal static class TestHost
     });
 
     internal static Session Session => Lazy.Value;
+
+    /// <summary>A fresh world with a save folder of its own, then the commands.</summary>
+    internal static string NewWorld(params string[] lines)
+    {
+        _ = Session;
+        Run("unload");
+        Il2CppScheduleOne.World.SavesDirectory = Path.Combine(Path.GetTempPath(), "yesla-tests-" + Guid.NewGuid().ToString("N"), "Saves");
+        return Run(new[] { "load" }.Concat(lines).ToArray());
+    }
+
+    /// <summary>The Yesla the player bought last, or null.</summary>
+    internal static Il2CppScheduleOne.Vehicles.LandVehicle Yesla =>
+        Il2CppScheduleOne.World.Salesman.LastBought is { } car && car.vehicleCode == "yesla_model3" ? car : null;
 
     /// <summary>Runs the host's commands; returns the log and the answers, a line each.</summary>
     internal static string Run(params string[] lines)
