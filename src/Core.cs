@@ -1,5 +1,7 @@
 using MelonLoader;
+using UnityEngine;
 using Yesla.Config;
+using Yesla.Driving;
 using Yesla.Net;
 using Yesla.Phone;
 using Yesla.Vehicle;
@@ -48,10 +50,20 @@ public class Core : MelonMod
         AutoLights.Tick();
         Pws.Tick();
         Indicators.Tick();
+        // The engage key works as the phone's button: it stops a drive, or starts one.
+        if (Input.GetKeyDown(Preferences.EngageKey))
+        {
+            if (Autopilot.Active) Autopilot.Disengage("engage key");
+            else Autopilot.Engage(out _);
+        }
+        Parking.HostTick();
     }
 
     public override void OnLateUpdate()
     {
+        Autopilot.LateTick();
+        PathFollower.LateTick();
+        Parking.LateTick();
         MovingParts.LateTick();
     }
 
@@ -65,5 +77,9 @@ public class Core : MelonMod
         Pws.Reset();
         Indicators.Reset();
         MovingParts.Reset();
+        Autopilot.Reset();
+        PathFollower.Reset();
+        Parking.Reset();
+        RoadRouter.Reset();
     }
 }

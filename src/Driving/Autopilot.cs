@@ -190,8 +190,23 @@ internal static partial class Autopilot
         }
     }
 
-    private static void StartParking(string? why) =>
-        throw new NotImplementedException("Autopilot.StartParking comes with the issue 'Assisted Driving and Autopark'.");
+    /// <summary>
+    /// Hand the car from the road AI to Autopark: into the spot planned for the drive, or, with
+    /// none, over to the kerb ahead (half onto the pavement where there is one).
+    /// </summary>
+    private static void StartParking(string? why)
+    {
+        var car = _car;
+        if (car == null)
+        {
+            return;
+        }
+        var from = State;
+        StopAgent(car);
+        _park ??= Parking.Verge(car, 8f);
+        SetState(DriveState.Parking, why ?? $"at {DestinationLabel}, parking at {_park.Label}", from);
+        Parking.Start(car, _park, OnParked);
+    }
 
     /// <summary>
     /// Called when parking finishes. If parking offers another spot to try, the car

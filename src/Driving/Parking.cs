@@ -269,17 +269,83 @@ internal static class Parking
 
 	internal static ParkTarget Find(LandVehicle car, Vector3 near, out string why, float radius, bool inPlace)
 	{
-		throw new NotImplementedException("Parking.Find comes with the issue 'Assisted Driving and Autopark'.");
+		// The spots within the radius nearest the point first, at most MaxCandidates of them; a
+		// spot skipped since the last Forget, taken or unusable is passed over.
+		List<ParkTarget> candidates = new List<ParkTarget>();
+		foreach (ParkingLot lot in AllLots())
+		{
+			for (int i = 0; lot != null && lot.ParkingSpots != null && i < lot.ParkingSpots.Count; i++)
+			{
+				ParkingSpot spot = lot.ParkingSpots[i];
+				if (spot != null && spot.AlignmentPoint != null && spot.IsUsable && spot.OccupantVehicle == null && !Skip.Contains(spot.Pointer)
+					&& Flat(spot.AlignmentPoint.position - near).magnitude <= radius)
+				{
+					candidates.Add(ForSpot(car, lot, i, spot));
+				}
+			}
+		}
+		if (candidates.Count == 0)
+		{
+			why = "no free spot within " + radius.ToString("F0") + " m";
+			return null;
+		}
+		candidates.Sort((a, b) => Flat(a.Centre - near).sqrMagnitude.CompareTo(Flat(b.Centre - near).sqrMagnitude));
+		if (candidates.Count > 40)
+		{
+			candidates.RemoveRange(40, candidates.Count - 40);
+		}
+		// A spot must stand clear, and a spot to be started in place needs a way in from where the
+		// car is now.
+		why = string.Empty;
+		foreach (ParkTarget t in candidates)
+		{
+			if (!Free(car, t, out string what))
+			{
+				why = t.Label + " is taken by " + what;
+				continue;
+			}
+			if (inPlace && !WayIn(car, t, out string way))
+			{
+				why = "no way into " + t.Label + " from here (" + way + ")";
+				continue;
+			}
+			Core.Log.Msg("[Park] found " + t.Label + ", " + Flat(t.Centre - near).magnitude.ToString("F0") + " m from " + near.ToString("F0") + (inPlace ? ", reachable from here" : "") + ".");
+			return t;
+		}
+		why = candidates.Count + " spot(s) within " + radius.ToString("F0") + " m, none usable: " + why;
+		return null;
 	}
 
 	internal static void HostTake(LandVehicle car, string lotGuid, string index)
 	{
-		throw new NotImplementedException("Parking.HostTake comes with the issue 'Assisted Driving and Autopark'.");
+		ParkingLot lot = AllLots().FirstOrDefault((ParkingLot l) => l != null && l.GUID.ToString() == lotGuid);
+		if (lot == null || !int.TryParse(index, out int i) || i < 0 || i >= lot.ParkingSpots.Count || lot.ParkingSpots[i] == null)
+		{
+			Core.Log.Warning("[Park] host: no spot " + index + " in lot " + lotGuid + " - nothing held.");
+			return;
+		}
+		ParkingSpot spot = lot.ParkingSpots[i];
+		string label = lot.gameObject.name + " #" + i;
+		spot.SetOccupant(car);
+		Held[spot.Pointer] = (car, spot, label);
+		Core.Log.Msg("[Park] host: " + label + " held for " + car.VehicleName + ".");
 	}
 
 	internal static void Nearby(LandVehicle car, Vector3 centre, float range, List<ParkTarget> into)
 	{
-		throw new NotImplementedException("Parking.Nearby comes with the issue 'Assisted Driving and Autopark'.");
+		into.Clear();
+		foreach (ParkingLot lot in AllLots())
+		{
+			for (int i = 0; lot != null && lot.ParkingSpots != null && i < lot.ParkingSpots.Count; i++)
+			{
+				ParkingSpot spot = lot.ParkingSpots[i];
+				if (spot != null && spot.AlignmentPoint != null && spot.IsUsable && spot.OccupantVehicle == null
+					&& Flat(spot.AlignmentPoint.position - centre).magnitude <= range)
+				{
+					into.Add(ForSpot(car, lot, i, spot));
+				}
+			}
+		}
 	}
 
 	private static List<ParkingLot> AllLots()

@@ -290,11 +290,165 @@ namespace Yesla.Driving
             }
         }
 
-        private static void Drive(Follow f, VehicleAgent agent, LandVehicle car, SmoothedPath path) =>
-            throw new NotImplementedException("PathFollower.Drive comes with the issue 'Assisted Driving and Autopark'.");
+        /// <summary>
+        /// One tick of the drive: where the car is on the path, the manoeuvre under way, the speed
+        /// planned ahead, the sideways offset, and the pure pursuit steer towards a point ahead.
+        /// </summary>
+        private static void Drive(Follow f, VehicleAgent agent, LandVehicle car, SmoothedPath path)
+        {
+            float now = Time.time;
+            // The first tick of a drive has no time step yet.
+            float dt = f.LastTick > 0f ? Mathf.Min(now - f.LastTick, 0.5f) : 0f;
+            f.LastTick = now;
+            var pts = path.vectorPath;
+            Vector3 pos = car.transform.position;
 
-        private static void WaitAtCheckpoint(Follow f, RoadCheckpoint cp, float dt) =>
-            throw new NotImplementedException("PathFollower.WaitAtCheckpoint comes with the issue 'Assisted Driving and Autopark'.");
+            // A new path is searched from its start; after that only near where the car was.
+            if (!ReferenceEquals(f.Path, path))
+            {
+                f.Path = path;
+                f.Progress = 0;
+                f.OnLine = false;
+            }
+            int seg = Closest(pts, pos, f.Progress - SearchBack, f.Progress + SearchAhead, out float lerp);
+            // Enough good road since the last reverse forgives the reverses before it.
+            if (f.Reverses > 0 && Vector3.Distance(pos, f.LastReverseAt) > ProgressResetsReverses && f.Manoeuvre == Manoeuvre.Follow)
+                f.Reverses = 0;
+            f.Progress = seg;
+            float headingError = HeadingError(path, car, pos, seg, lerp);
+            float kmh = car.Speed_Kmh;
+
+            if (f.Manoeuvre == Manoeuvre.Reverse)
+            {
+                Reverse(f, agent, car, now, headingError);
+                return;
+            }
+            if (f.Manoeuvre == Manoeuvre.Turn)
+            {
+                Turn(f, agent, car, now, dt, headingError, pos);
+                return;
+            }
+            // The path lies behind a car that is barely moving: it turns round in moves.
+            if (Mathf.Abs(headingError) > TurnAbove && Mathf.Abs(kmh) < TurnBelowKmh)
+            {
+                StartTurn(f, car, headingError, $"the path is {Mathf.Abs(headingError):F0} deg off");
+                return;
+            }
+
+            if (now >= f.NextPlan)
+            {
+                f.NextPlan = now + PlanSeconds;
+                SpeedPlanner.Plan plan = SpeedPlanner.Run(car, agent, pts, seg, lerp, f.Profile, f.Offset);
+                f.PlanKmh = plan.Kmh;
+                f.CoastKmh = plan.CoastKmh;
+                f.PlanWhy = plan.Why;
+                // Something standing in the lane ahead is passed on the left, or waited behind.
+                if (f.Manoeuvre == Manoeuvre.Follow) UpdateAvoid(f, car, plan, pos);
+                // Held at the planned stop: a standing blocker closer than the gap kept to it.
+                float gap = plan.BlockerIsStopLine ? 1.5f : f.Profile.StopGap;
+                f.Stopped = plan.Blocker != null && plan.BlockerSpeed < 1f && plan.BlockerAt - gap < 0.5f;
+            }
+
+            // A pass round a parked car runs for its length at a crawl, then the car follows again.
+            float want = f.Manoeuvre == Manoeuvre.Bypass ? BypassOffset : f.Avoid > 0f ? f.Avoid : 0f;
+            if (f.Manoeuvre == Manoeuvre.Bypass && Vector3.Distance(pos, f.ManoeuvreFrom) > BypassLength)
+                SetManoeuvre(f, Manoeuvre.Follow, pos, $"passed after {BypassLength:F0} m");
+            f.Swing = Mathf.MoveTowards(f.Swing, want == 0f ? BendSwing(pts, seg, pos) : 0f, SwingRate * dt);
+            f.Offset = Mathf.MoveTowards(f.Offset, want + f.Swing, OffsetRate * dt);
+
+            // Something at the car's corner, looked for a few times a second: the car keeps off it
+            // and slows so it could stop short of it.
+            if (now >= f.NextCorner)
+            {
+                f.NextCorner = now + CornerSeconds;
+                if (kmh > 0.5f && Footprint.Sweep(car, 1f, CornerReach, out float at, out int side, out Collider hit, out string what))
+                {
+                    f.CornerAt = at;
+                    f.CornerSide = side;
+                    f.CornerWhat = what;
+                    if (f.CornerSeen != hit.Pointer)
+                    {
+                        f.CornerSeen = hit.Pointer;
+                        Core.Log.Msg($"[PathFollower] {f.Who}: {what} {at:F1} m off the car's {(side < 0 ? "left" : side > 0 ? "right" : "front")}.");
+                    }
+                }
+                else if (kmh > 0.5f)
+                {
+                    f.CornerAt = float.MaxValue;
+                    f.CornerSide = 0;
+                    f.CornerWhat = string.Empty;
+                }
+            }
+            bool cornered = f.CornerAt < float.MaxValue;
+            f.Nudge = cornered && f.CornerSide != 0
+                ? Mathf.MoveTowards(f.Nudge, f.CornerSide * NudgeMetres, NudgeRate * dt)
+                : Mathf.MoveTowards(f.Nudge, 0f, NudgeRelax * dt);
+
+            // The lookahead grows with speed, and shrinks into a bend the car is too quick for so
+            // the pursuit does not cut it.
+            float v = Mathf.Abs(kmh) / 3.6f;
+            float look = Mathf.Clamp(MinLookahead + LookaheadPerMs * v, MinLookahead, MaxLookahead);
+            if (BendCap(pts, seg, look + BendLookahead) < v) look = Mathf.Max(BendLookahead, look * (1f - MaxCut));
+            Vector3 target = PathUtility.GetAheadPoint(path, pos, look, seg, lerp);
+            int targetSeg = Closest(pts, target, seg, seg + SearchAhead, out _);
+            Vector3 along = pts[targetSeg + 1] - pts[targetSeg];
+            along.y = 0f;
+            Vector3 left = along.sqrMagnitude > 0.0001f ? new Vector3(-along.z, 0f, along.x).normalized : Vector3.zero;
+            target += left * (f.Offset + f.Nudge);
+
+            // More lock at a crawl, less at speed.
+            car.OverrideMaxSteerAngle(Mathf.Lerp(CrawlLock, SpeedLock, Mathf.InverseLerp(CrawlLockBelowKmh, SpeedLockFromKmh, Mathf.Abs(kmh))));
+            PursuitSteer(agent, car, target, out float steer);
+            agent.targetSteerAngle_Normalized = steer;
+
+            float speed = f.PlanKmh;
+            if (f.Manoeuvre == Manoeuvre.Bypass) speed = Mathf.Min(speed, BypassSpeedKmh);
+            else if (f.Avoid > 0f) speed = Mathf.Min(speed, AvoidKmh);
+            if (cornered) speed = Mathf.Min(speed, Mathf.Sqrt(2f * CornerBrake * Mathf.Max(0f, f.CornerAt - CornerGap)) * 3.6f);
+            // A steep climb is taken slowly, and said once per path.
+            float climb = Mathf.Atan2(pts[seg + 1].y - pts[seg].y, Mathf.Max(0.01f, along.magnitude)) * Mathf.Rad2Deg;
+            if (climb > RampDeg)
+            {
+                speed = Mathf.Min(speed, RampKmh);
+                if (f.RampSeen != path.Pointer)
+                {
+                    f.RampSeen = path.Pointer;
+                    Core.Log.Msg($"[PathFollower] {f.Who}: a {climb:F0} deg ramp ahead - {RampKmh:F0} km/h.");
+                }
+            }
+            if (f.Stopped) speed = 0f;
+            agent.targetSpeed = speed;
+
+            CheckWedged(f, agent, car, dt);
+            CheckHeld(f, car, dt, cornered && f.CornerAt < CornerGap, headingError);
+            if (f.Manoeuvre == Manoeuvre.Follow) CheckWaiting(f, agent, car, dt);
+
+            TrackLine(f, pts, seg, lerp, pos, car, now);
+            f.LastLine = $"{f.Manoeuvre} seg {seg}/{pts.Count - 1}, {kmh:F0} -> {speed:F0} km/h ({f.PlanWhy}), steer {steer:F2}, offset {f.Offset + f.Nudge:F1} m";
+            LogLine(f, now);
+        }
+
+        /// <summary>
+        /// An active police checkpoint ahead: the car waits, and gives the drive up with the
+        /// reason "checkpoint" once it has waited <see cref="CheckpointGiveUpSeconds"/>.
+        /// </summary>
+        private static void WaitAtCheckpoint(Follow f, RoadCheckpoint cp, float dt)
+        {
+            f.WaitFor = 0f;
+            if (cp.ActivationState != RoadCheckpoint.ECheckpointState.Enabled) return;
+            if (f.CheckpointSeen != cp.Pointer)
+            {
+                f.CheckpointSeen = cp.Pointer;
+                f.CheckpointWait = 0f;
+                Core.Log.Msg($"[PathFollower] {f.Who} waits at the police checkpoint {cp.name}.");
+            }
+            f.CheckpointWait += dt;
+            if (f.CheckpointWait < CheckpointGiveUpSeconds) return;
+            Core.Log.Warning($"[PathFollower] {f.Who} held by the police checkpoint for {CheckpointGiveUpSeconds:F0} s - giving up.");
+            Action<string> giveUp = f.GiveUp;
+            f.GiveUp = null;
+            giveUp?.Invoke("checkpoint");
+        }
 
         /// <summary>
         /// Sideways offset to take for the next bend within <see cref="SwingFrom"/> metres,
@@ -1188,6 +1342,7 @@ namespace Yesla.Driving
             internal float RollLogAt = -10f;
             internal string PlanWhy = string.Empty;
             internal float CornerAt = float.MaxValue;
+            internal bool Stopped;
             internal string CornerWhat = string.Empty;
             internal float LastReverseStopLog = -100f;
             internal string LastLine = string.Empty;

@@ -71,12 +71,14 @@ namespace Il2CppScheduleOne.Vehicles
             Color?.ApplyColor(color);
         }
 
-        /// <summary>Where the car stands when it is parked against the point, front or rear to the kerb.</summary>
+        /// <summary>
+        /// Where the car stands when parked against the point, which faces the kerb: half its
+        /// length out from it, facing the kerb or facing away.
+        /// </summary>
         public Il2CppSystem.Tuple<Vector3, Quaternion> GetAlignmentTransform(Transform t, EParkingAlignment type)
         {
-            var forward = type == EParkingAlignment.FrontToKerb ? t.forward : -t.forward;
-            var rotation = Quaternion.LookRotation(forward);
-            var position = t.position - forward * (BoundingBoxDimensions.z * 0.5f);
+            var rotation = Quaternion.LookRotation(type == EParkingAlignment.FrontToKerb ? t.forward : -t.forward);
+            var position = t.position - t.forward * (BoundingBoxDimensions.z * 0.5f);
             return new Il2CppSystem.Tuple<Vector3, Quaternion>(position, rotation);
         }
 

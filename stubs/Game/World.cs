@@ -373,7 +373,7 @@ namespace Il2CppScheduleOne
             for (var k = 0; k < 5; k++)
             {
                 var spot = Child(lot.transform, $"Spot_{k}", new Vector3(-12f + k * 6f, 0f, 0f)).AddComponent<ParkingSpot>();
-                var align = Child(spot.transform, "Alignment", new Vector3(0f, 0f, 3f));
+                var align = Child(spot.transform, "Alignment", new Vector3(0f, 0f, 5.5f));
                 align.transform.rotation = Quaternion.LookRotation(Vector3.forward);
                 spot.AlignmentPoint = align.transform;
                 lot.ParkingSpots.Add(spot);
@@ -550,19 +550,16 @@ namespace Il2CppScheduleOne
             _infrequent += dt;
             var infrequent = _infrequent >= InfrequentSeconds;
             if (infrequent) _infrequent = 0f;
-            foreach (var car in all)
+            // Physics first, with the controls as the last frame left them; then the road AI.
+            foreach (var car in all) Move(car, all, dt);
+            foreach (var agent in all.Select(c => c.Agent).Where(a => a != null && a.AutoDriving))
             {
-                var agent = car.Agent;
-                if (agent != null && agent.AutoDriving)
+                if (infrequent)
                 {
-                    if (infrequent)
-                    {
-                        Sense(agent);
-                        agent.InfrequentUpdate();
-                    }
-                    agent.Apply(dt);
+                    Sense(agent);
+                    agent.InfrequentUpdate();
                 }
-                Move(car, all, dt);
+                agent.Apply(dt);
             }
         }
 
@@ -590,8 +587,8 @@ namespace Il2CppScheduleOne
         private static void CycleLight(float dt)
         {
             if (Light == null) return;
-            // Green 12 s, yellow 3 s, red 10 s.
-            _lightClock = (_lightClock + dt) % 25f;
+            // Green 12 s, yellow 3 s, red 15 s.
+            _lightClock = (_lightClock + dt) % 30f;
             Light.CurrentState = _lightClock < 12f ? TrafficLight.State.Green : _lightClock < 15f ? TrafficLight.State.Yellow : TrafficLight.State.Red;
             var stop = Light.transform.Find("StopLine").gameObject;
             stop.SetActive(Light.CurrentState != TrafficLight.State.Green);
