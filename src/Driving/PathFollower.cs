@@ -344,9 +344,9 @@ namespace Yesla.Driving
                 f.PlanWhy = plan.Why;
                 // Something standing in the lane ahead is passed on the left, or waited behind.
                 if (f.Manoeuvre == Manoeuvre.Follow) UpdateAvoid(f, car, plan, pos);
-                // Held at the planned stop: a standing blocker closer than the gap kept to it.
-                float gap = plan.BlockerIsStopLine ? 1.5f : f.Profile.StopGap;
-                f.Stopped = plan.Blocker != null && plan.BlockerSpeed < 1f && plan.BlockerAt - gap < 0.5f;
+                // The plan never asks for less than its floor; a standing blocker with the plan at
+                // its floor means the car is at the stop the plan made for it.
+                f.Stopped = plan.Blocker != null && plan.BlockerSpeed < 1f && plan.Kmh <= SpeedPlanner.MinKmh;
             }
 
             // A pass round a parked car runs for its length at a crawl, then the car follows again.

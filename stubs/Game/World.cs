@@ -369,7 +369,7 @@ namespace Il2CppScheduleOne
             shop.gameObject.AddComponent<BoxCollider>();
             Poi(places.transform, "Supermarket", new Vector3(50f, 0f, 28f));
             var lot = Child(places.transform, "SupermarketParking", new Vector3(50f, 0f, 20f)).AddComponent<ParkingLot>();
-            lot.EntryPoint = Child(lot.transform, "Entry", new Vector3(0f, 0f, -12f)).transform;
+            lot.EntryPoint = Child(lot.transform, "Entry", new Vector3(-22f, 0f, -7f)).transform;
             for (var k = 0; k < 5; k++)
             {
                 var spot = Child(lot.transform, $"Spot_{k}", new Vector3(-12f + k * 6f, 0f, 0f)).AddComponent<ParkingSpot>();
@@ -485,6 +485,8 @@ namespace Il2CppScheduleOne
             SpeedZone.speedZones = new Il2CppSystem.Collections.Generic.List<SpeedZone>();
             DialogueHandler.ActiveDialogue = null;
             WalkTarget = null;
+            GameInput.MotionAxis = Vector2.zero;
+            GameInput.Handbrake = false;
             Touching.Clear();
             Object.UnloadScene();
         }
@@ -662,7 +664,7 @@ namespace Il2CppScheduleOne
             if (handbrake) a = -Mathf.Sign(v) * Mathf.Min(8f, Mathf.Abs(v) / dt);
             else if (braking) a = -Mathf.Sign(v) * Mathf.Min(7f * Mathf.Abs(throttle), Mathf.Abs(v) / dt);
             else if (Mathf.Abs(throttle) > 0.01f) a = throttle * 4f * Mathf.Max(0.3f, car.motorTorque.Evaluate(Mathf.Abs(v) * 3.6f) / 400f);
-            else a = -Mathf.Sign(v) * Mathf.Min(0.4f, Mathf.Abs(v) / dt);
+            else a = -Mathf.Sign(v) * Mathf.Min(1f, Mathf.Abs(v) / dt);
             v = Mathf.Clamp(v + a * dt, -6f, car.TopSpeed / 3.6f);
             foreach (var wheel in car.GetComponentsInChildren<Wheel>())
                 if (wheel.transform.localPosition.z > 0f) wheel.wheelCollider.steerAngle = car.CurrentSteerAngle;

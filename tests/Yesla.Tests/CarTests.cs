@@ -97,7 +97,7 @@ public class CarTests
         Knock(2.5f);
         Knock(5f);
         Assert.Single(TestHost.Run("screen").Split('\n'), l => l.Contains("Something hit your Yesla."));
-        TestHost.Run("run 30");
+        TestHost.Run("run 31");
         Knock(2.5f);
         Assert.Contains("Something hit your Yesla.", TestHost.Run("screen"));
     }

@@ -33,9 +33,10 @@ internal static class TestHost
         return Run(new[] { "load" }.Concat(lines).ToArray());
     }
 
-    /// <summary>The Yesla the player bought last, or null.</summary>
+    /// <summary>The Yesla bought last, or null.</summary>
     internal static Il2CppScheduleOne.Vehicles.LandVehicle Yesla =>
-        Il2CppScheduleOne.World.Salesman.LastBought is { } car && car.vehicleCode == "yesla_model3" ? car : null;
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Vehicles.VehicleManager>.Instance?.AllVehicles
+            .LastOrDefault(v => v != null && v.vehicleCode == "yesla_model3");
 
     /// <summary>Runs the host's commands; returns the log and the answers, a line each.</summary>
     internal static string Run(params string[] lines)

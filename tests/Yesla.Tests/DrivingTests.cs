@@ -1,0 +1,178 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using Chassis.Api;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Map.Infrastructure;
+using UnityEngine;
+using Xunit;
+using Yesla.Config;
+using Yesla.Driving;
+
+namespace Yesla.Tests;
+
+public class DrivingTests : IDisposable
+{
+    public DrivingTests() => _ = TestHost.Session;
+
+    public void Dispose() => Preferences.ParkDirection = "auto";
+
+    /// <summary>The app's point for a place in the world: map fractions, y downwards.</summary>
+    private static string Point(float x, float z) =>
+        string.Format(CultureInfo.InvariantCulture, "call yesla.send.point {0:F3},{1:F3}", 0.5f + x / 500f, 0.5f - z / 500f);
+
+    /// <summary>A new Yesla, the player at its wheel, a destination, and the engage key.</summary>
+    private static string Drive(float x, float z, params string[] before) =>
+        TestHost.NewWorld(new[] { "buy yesla_model3 online", "run 1" }.Concat(before).Concat(new[] { "enter", Point(x, z), "key Y" }).ToArray());
+
+    private static string RunUntil(Func<bool> done, float seconds)
+    {
+        var log = "";
+        for (var t = 0f; t < seconds && !done(); t += 0.5f) log += TestHost.Run("run 0.5");
+        return log;
+    }
+
+    private static Vector3 Car => TestHost.Yesla.transform.position;
+
+
+    [Fact]
+    public void ADestinationIsSetFromAPointAndCleared()
+    {
+        TestHost.NewWorld(Point(50f, 28f));
+        Assert.Equal(new Vector3(50f, 0f, 28f), Autopilot.Destination!.Value);
+        Assert.Equal(("Dropped pin", DriveState.Ready), (Autopilot.DestinationLabel, Autopilot.State));
+        Assert.Equal("ok", TestHost.Run("call yesla.clear").Trim().Split('\n').Last());
+        Assert.Null(Autopilot.Destination);
+    }
+
+    [Fact]
+    public void TheYeslaDrivesItselfToTheDestinationAndParksInAFreeBay()
+    {
+        var log = Drive(50f, 28f);
+        Assert.Contains("Ready -> Driving (engaged towards Dropped pin)", log);
+        log += RunUntil(() => Autopilot.State == DriveState.Arrived, 80f);
+        Assert.Contains("Parking -> Arrived (parked at a parking spot at Dropped pin)", log);
+        Assert.Contains("[Park] host: SupermarketParking #2 held for Yesla Model 3.", log);
+        Assert.InRange(Car.z, 22f, 24.5f);
+        Assert.InRange(Car.x, 49f, 51f);
+    }
+
+    [Fact]
+    public void EngageRefusesWithoutADestinationInAnotherCarInSomeonesElseAndOffTheRoad()
+    {
+        Assert.Contains("engage refused: no destination", TestHost.NewWorld("buy yesla_model3 online", "run 1", "enter", "key Y"));
+        Assert.Contains("engage refused: not a Yesla", TestHost.NewWorld("buy shitbox cash", "run 1", "enter", Point(50f, 28f), "key Y"));
+        TestHost.NewWorld("buy yesla_model3 online", "run 1", Point(50f, 28f));
+        ChassisApi.SetOwner(TestHost.Yesla, "someone else");
+        Assert.Contains("engage refused: not your Yesla", TestHost.Run("enter", "key Y"));
+        TestHost.NewWorld("buy yesla_model3 online", "run 1", Point(50f, 28f));
+        TestHost.Yesla.transform.position = new Vector3(-90f, 0.5f, -60f);
+        Assert.Contains("engage refused: too far from the road (10 m)", TestHost.Run("walk -92 -60", "enter", "key Y"));
+        Assert.Equal(DriveState.Ready, Autopilot.State);
+    }
+
+    [Fact]
+    public void TheRouteTakesTheFasterAvenueAndGoesRoundAnActiveCheckpoint()
+    {
+        var log = Drive(100f, 195f);
+        var leg = System.Text.RegularExpressions.Regex.Match(log, @"fastest (\d+) m / (\d+) s, shortest (\d+) m / (\d+) s");
+        Assert.Equal(leg.Groups[1].Value, leg.Groups[3].Value);
+        Assert.True(int.Parse(leg.Groups[2].Value) < int.Parse(leg.Groups[4].Value), leg.Value);
+        log = Drive(5f, -195f, "checkpoint on");
+        Assert.Contains("1 active police checkpoints, 4 road connections through them", log);
+        var path = TestHost.Yesla.Agent.path.vectorPath;
+        Assert.DoesNotContain(path, p => Mathf.Abs(p.x) < 3f && Mathf.Abs(p.z + 50f) < 3f);
+    }
+
+    [Fact]
+    public void TheYeslaStopsAtARedLightShortOfTheStopLine()
+    {
+        // The car stands on the avenue 60 m short of the light's stop line at z = 92.
+        OnTheAvenue(30f);
+        RunUntil(() => World.Light.CurrentState == TrafficLight.State.Red, 30f);
+        TestHost.Run("key Y");
+        RunUntil(() => Car.z > 60f && TestHost.Yesla.Speed_Kmh < 0.5f, 14f);
+        Assert.Equal(TrafficLight.State.Red, World.Light.CurrentState);
+        Assert.InRange(Car.z + 2.25f, 85f, 91.75f);
+    }
+
+    [Fact]
+    public void AStopBehindSomeoneJustPastACrosswalkIsMovedBeforeTheCrosswalk()
+    {
+        // Someone stands in the avenue just past the crosswalk at z = 48 to 52; the car stands
+        // on the avenue at z = 40.
+        OnTheAvenue(40f, "npc 0 57");
+        var line = new Il2CppSystem.Collections.Generic.List<Vector3>();
+        for (var z = 40f; z <= 150f; z += 10f) line.Add(new Vector3(0f, 0f, z));
+        var plan = SpeedPlanner.Run(TestHost.Yesla, TestHost.Yesla.Agent, line, 0, 0f, DriveProfile.Standard);
+        Assert.StartsWith("Walker", plan.Blocker.name);
+        Assert.Contains("waiting before the crossing", plan.Why);
+        // Braking to stand 0.6 m before the crosswalk (21.6 km/h from here), not 5 m before the
+        // walker (30.9 km/h).
+        Assert.InRange(plan.Kmh, 19f, 24f);
+    }
+
+    /// <summary>A new Yesla on the avenue at z, facing north, the player at its wheel and a destination up the avenue.</summary>
+    private static void OnTheAvenue(float z, params string[] before)
+    {
+        TestHost.NewWorld(new[] { "buy yesla_model3 online", "run 1" }.Concat(before).ToArray());
+        TestHost.Yesla.transform.SetPositionAndRotation(new Vector3(0f, 0.5f, z), Quaternion.identity);
+        TestHost.Run($"walk -2 {z}", "enter", Point(5f, 195f));
+    }
+
+    [Fact]
+    public void DriverInputTakesTheCarBackAndTheKeyStopsTheDrive()
+    {
+        Drive(50f, 28f);
+        Assert.Contains("Driving -> Aborted (steering input)", TestHost.Run("run 2", "input 1 0", "run 0.1"));
+        Assert.False(TestHost.Yesla.overrideControls);
+        TestHost.Run("input 0 0", "key Y", "run 1");
+        Assert.Contains("Driving -> Aborted (engage key)", TestHost.Run("key Y"));
+    }
+
+    [Fact]
+    public void WithoutABayNearbyTheYeslaPullsOverAtTheKerb()
+    {
+        var log = Drive(5f, 195f);
+        Assert.Contains("no parking spot at Dropped pin (no free spot within 60 m) - will pull over at the kerb", log);
+        log = RunUntil(() => Autopilot.State == DriveState.Arrived, 80f);
+        Assert.Contains("Parking -> Arrived (parked at the kerb at Dropped pin)", log);
+    }
+
+    [Fact]
+    public void ParkingInReverseBacksIntoTheBayAndTheHostFreesItOnceTheCarLeaves()
+    {
+        Preferences.ParkDirection = "reverse";
+        Drive(50f, 28f);
+        var log = RunUntil(() => Autopilot.State == DriveState.Arrived, 90f);
+        System.IO.File.WriteAllText("/tmp/rev.txt", log + Car + TestHost.Yesla.transform.forward);
+        Assert.True(TestHost.Yesla.transform.forward.z < -0.95f, "the car faces out of the bay");
+        log = TestHost.Run("input 0 0.6", "run 3", "input 0 0", "run 2");
+        Assert.Contains("[Park] host: SupermarketParking #2 free again (the car drove off).", log);
+    }
+
+    [Fact]
+    public void AProfileChangeRetunesTheRunningDriveAndAnUnknownOneIsRefused()
+    {
+        Drive(50f, 28f, "call yesla.profile standard");
+        var log = TestHost.Run("run 2", "call yesla.profile madmax", "run 0.5");
+        Assert.Contains("[PathFollower] Assisted Driving switches from Standard to Mad Max.", log);
+        Assert.True(TestHost.Yesla.Agent.Flags.OverrideSpeed && TestHost.Yesla.Agent.Flags.IgnoreTrafficLights);
+        Assert.Contains("error:Unknown drive profile.", TestHost.Run("call yesla.profile turbo"));
+        Assert.Equal("madmax", Preferences.DriveProfileId);
+        TestHost.Run("call yesla.profile standard");
+    }
+
+    [Fact]
+    public void TheIndicatorsSignalTheTurnAheadToChassisAndBlink()
+    {
+        Drive(50f, 28f);
+        var log = RunUntil(() => ChassisApi.Indicators.TryGetValue(TestHost.Yesla.GUID, out var side) && side != 0, 20f);
+        Assert.Contains("[Indicators] Yesla Model 3 signals right.", log);
+        Assert.Equal(1, ChassisApi.Indicators[TestHost.Yesla.GUID]);
+        var lamp = TestHost.Yesla.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "Light_IndicatorR");
+        var seen = Enumerable.Range(0, 40).Select(_ => { TestHost.Run("run 0.05"); return lamp.sharedMaterial.name; }).Distinct().ToList();
+        Assert.Contains("Yesla_Light_IndicatorR_On", seen);
+        Assert.Equal(2, seen.Count);
+    }
+}
