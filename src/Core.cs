@@ -57,6 +57,10 @@ public class Core : MelonMod
             else Autopilot.Engage(out _);
         }
         Parking.HostTick();
+        Summon.Tick();
+        FirstPerson.Tick();
+        KeyHint.Tick();
+        DestinationMarker.Tick();
     }
 
     public override void OnLateUpdate()
@@ -81,5 +85,9 @@ public class Core : MelonMod
         PathFollower.Reset();
         Parking.Reset();
         RoadRouter.Reset();
+        Summon.Reset();
+        FirstPerson.Reset();
+        KeyHint.Reset();
+        DestinationMarker.Reset();
     }
 }

@@ -476,11 +476,52 @@ namespace Yesla.Driving
             return Parking.Verge(car, speed * speed / (2f * PullOverBrake) + PullOverLead);
         }
 
-        static void Manoeuvre(Job job, ParkTarget spot) =>
-            throw new NotImplementedException("Summon.Manoeuvre comes with the issue 'Summon and Send-to'.");
+        // The road AI lets go and the parking manoeuvre drives the car into the spot.
+        static void Manoeuvre(Job job, ParkTarget spot)
+        {
+            LandVehicle car = job.Car;
+            job.Park = spot;
+            // Set before the road AI stops, so the navigation result that the stop raises is
+            // ignored by the callbacks still bound to this job.
+            job.Manoeuvre = true;
+            PathFollower.Detach(car);
+            try
+            {
+                if (car.Agent != null && car.Agent.AutoDriving)
+                {
+                    car.Agent.StopNavigating();
+                    car.Agent.Flags.ResetFlags();
+                }
+            }
+            catch (Exception e)
+            {
+                Core.Log.Error($"[Summon] could not stop the road AI of #{job.CarId} for parking: {e.Message}");
+            }
+            Core.Log.Msg($"[Summon] #{job.CarId} parks at {spot.Label}.");
+            Parking.Start(car, spot, (ok, why) => OnParked(job, ok, why));
+        }
 
-        static void OnParkRoute(Job job, VehicleAgent.ENavigationResult result) =>
-            throw new NotImplementedException("Summon.OnParkRoute comes with the issue 'Summon and Send-to'.");
+        // The road AI's answer on the way to a spot's entry.
+        static void OnParkRoute(Job park, VehicleAgent.ENavigationResult result)
+        {
+            if (!Jobs.TryGetValue(park.CarId, out Job current) || !ReferenceEquals(current, park) ||
+                park.Manoeuvre)
+                return;
+            Core.Log.Msg($"[Summon] road AI reported {result} for #{park.CarId} on the way to {park.Park.Label}.");
+            switch (result)
+            {
+                case VehicleAgent.ENavigationResult.Complete:
+                    Manoeuvre(park, park.Park);
+                    return;
+                case VehicleAgent.ENavigationResult.Failed:
+                    Core.Log.Msg($"[Summon] #{park.CarId}: no route to {park.Park.Label} - pulling over at the roadside.");
+                    Manoeuvre(park, Roadside(park.Car));
+                    return;
+                case VehicleAgent.ENavigationResult.Stopped:
+                    Finish(park, SummonState.Off, "", "the road AI stopped on the way to " + park.Park.Label);
+                    return;
+            }
+        }
 
         static void OnParked(Job park, bool ok, string why)
         {

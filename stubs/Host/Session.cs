@@ -266,8 +266,10 @@ namespace Host
             }
             var player = Player.Local;
             var seat = player.CurrentVehicleSeat;
-            text.Append($"player {player.PlayerName} at {player.transform.position.ToString("F1")}"
+            text.AppendLine($"player {player.PlayerName} at {player.transform.position.ToString("F1")}"
                 + (seat != null ? $" in {player.CurrentVehicle.GetComponent<LandVehicle>().VehicleName} ({(seat.isDriverSeat ? "driver" : "passenger")})" : ""));
+            var camera = PlayerCamera.Instance.Camera.transform;
+            text.Append($"camera at {camera.position.ToString("F2")} looking {camera.forward.ToString("F2")}");
             return text.ToString();
         }
 
