@@ -61,6 +61,7 @@ public class Core : MelonMod
         FirstPerson.Tick();
         KeyHint.Tick();
         DestinationMarker.Tick();
+        YeslaApp.Tick();
     }
 
     public override void OnLateUpdate()
@@ -89,5 +90,6 @@ public class Core : MelonMod
         FirstPerson.Reset();
         KeyHint.Reset();
         DestinationMarker.Reset();
+        YeslaApp.Reset();
     }
 }

@@ -37,8 +37,30 @@ namespace Yesla.Phone
         private static readonly List<Vector3> Points = new List<Vector3>();   // the thinned road, in the world
         private static readonly List<double> Map = new List<double>();        // the same on the map, flattened for the snapshot
 
-        internal static void Update(Il2CppScheduleOne.Vehicles.LandVehicle car) =>
-            throw new System.NotImplementedException("MapRoute.Update comes with the issue 'The Yesla phone app'.");
+        /// <summary>
+        /// Follows the path the car's road AI drives: a path not taken yet (another one, or the
+        /// same one grown, shrunk or with its end moved) is taken again, and on the path taken
+        /// <see cref="At"/> moves on as the car passes its corners. With no path the route goes.
+        /// </summary>
+        internal static void Update(Il2CppScheduleOne.Vehicles.LandVehicle car)
+        {
+            var path = car != null && car.Agent != null && car.Agent.AutoDriving ? car.Agent.path : null;
+            var vp = path != null ? path.vectorPath : null;
+            if (vp == null || vp.Count < 2)
+            {
+                Clear(car == null ? "no car" : "the car has no path");
+                return;
+            }
+            if (path.Pointer != _path || vp.Count != _pathCount || vp[vp.Count - 1] != _pathEnd)
+            {
+                _path = path.Pointer;
+                _pathCount = vp.Count;
+                _pathEnd = vp[vp.Count - 1];
+                Take(vp, car.transform.position);
+                return;
+            }
+            At = Passed(car.transform.position);
+        }
 
         internal static void Clear(string why)
         {

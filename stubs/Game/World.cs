@@ -163,6 +163,8 @@ namespace Il2CppScheduleOne
             car.boundingBox = bounds.AddComponent<BoxCollider>();
             car.HumanoidColliderContainer = Child(t, "HumanoidColliders", Vector3.zero).transform;
             car.intObj = root.AddComponent<InteractableObject>();
+            // The map pin every vehicle has.
+            Child(t, "POI", Vector3.zero).AddComponent<POI>().MainText = name;
 
             var sound = Child(t, "Sound", Vector3.zero).AddComponent<VehicleSound>();
             AudioSourceController Source(string sourceName)
