@@ -5,6 +5,7 @@ using Yesla.Driving;
 using Yesla.Net;
 using Yesla.Phone;
 using Yesla.Vehicle;
+using Yesla.Visual;
 
 [assembly: MelonInfo(typeof(Yesla.Core), "Yesla", WelteNia.ModVersion.Current, "WelteNia")]
 [assembly: MelonGame("TVGS", "Schedule I")]
@@ -62,6 +63,7 @@ public class Core : MelonMod
         KeyHint.Tick();
         DestinationMarker.Tick();
         YeslaApp.Tick();
+        Viz.Tick();
     }
 
     public override void OnLateUpdate()
@@ -70,6 +72,7 @@ public class Core : MelonMod
         PathFollower.LateTick();
         Parking.LateTick();
         MovingParts.LateTick();
+        Viz.LateTick();
     }
 
     /// <summary>Leaving a world: every part forgets the objects that went with it.</summary>
@@ -91,5 +94,6 @@ public class Core : MelonMod
         KeyHint.Reset();
         DestinationMarker.Reset();
         YeslaApp.Reset();
+        Viz.Reset();
     }
 }

@@ -94,8 +94,26 @@ internal static class CenterScreen
         return go;
     }
 
-    internal static void Show(LandVehicle car) =>
-        throw new System.NotImplementedException("CenterScreen.Show comes with the issue 'The driving visualisation'.");
+    /// <summary>
+    /// Puts the visualisation's picture on the car's centre screen; with no car the screen shown
+    /// is switched off.
+    /// </summary>
+    internal static void Show(LandVehicle car)
+    {
+        if (_shown != null && (car == null || !_shown.transform.IsChildOf(car.transform)))
+        {
+            _shown.SetActive(false);
+            _shown = null;
+        }
+        if (car == null) return;
+        if (_shown == null)
+        {
+            _shown = ScreenOf(car);
+            if (_shown == null) return;
+            _shown.SetActive(true);
+        }
+        if (_mat.GetTexture("_BaseMap") != VizScene.Texture) _mat.SetTexture("_BaseMap", VizScene.Texture);
+    }
 
     /// <summary>
     /// Only forgets the shown screen. The shared mesh and material are kept.

@@ -18,7 +18,28 @@ internal static class Viz
     private static bool _failed;
 
     internal static VizMode Mode { get; private set; }
-    
+
+    /// <summary>
+    /// Once a frame: takes the Yesla the player sits in, cycles the view on the visualisation
+    /// key, and leaves once the player is no longer in a Yesla.
+    /// </summary>
+    internal static void Tick()
+    {
+        LandVehicle car = Driving.Autopilot.CurrentCar();
+        if (car == null || !Phone.YeslaApp.IsYesla(car))
+        {
+            if (_car != null) Leave(car == null ? "left the car" : "not a Yesla");
+            return;
+        }
+        if (_car == null || _car.Pointer != car.Pointer)
+        {
+            _car = car;
+            Core.Log.Msg($"[Viz] in {car.VehicleName}, view {Mode}.");
+        }
+        // Typing in a text field must not cycle the view.
+        if (!Il2CppScheduleOne.GameInput.IsTyping && UnityEngine.Input.GetKeyDown(Config.Preferences.VizKey)) Cycle("visualisation key pressed");
+    }
+
     internal static void LateTick()
     {
         // After a failure nothing runs until Reset clears it.

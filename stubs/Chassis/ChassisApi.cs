@@ -90,8 +90,19 @@ namespace Chassis.Api
 
         public static string LocalPlayerCode => Player.Local?.PlayerCode;
 
-        /// <summary>Whether Chassis' own first-person view is on; this stand-in has none.</summary>
-        public static bool FirstPersonActive => false;
+        /// <summary>Whether the view is from inside the car the local player sits in.</summary>
+        public static bool FirstPersonActive
+        {
+            get
+            {
+                var car = Player.Local?.CurrentVehicle?.GetComponent<LandVehicle>();
+                var camera = Camera.main;
+                if (car == null || camera == null || car.boundingBox == null) return false;
+                var box = car.boundingBox.transform;
+                var p = box.InverseTransformPoint(camera.transform.position);
+                return Mathf.Abs(p.x) < 0.5f && Mathf.Abs(p.y) < 0.5f && Mathf.Abs(p.z) < 0.5f;
+            }
+        }
 
         private static OwnerRecord Record(LandVehicle car)
         {

@@ -273,10 +273,14 @@ namespace Host
             return text.ToString();
         }
 
-        /// <summary>What the screen shows, and what the phone received since last asked.</summary>
+        /// <summary>
+        /// What the screen shows, and what the phone received since last asked. A picture a camera
+        /// renders into is listed with what that camera has before it: its objects and texts.
+        /// </summary>
         private static string Screen()
         {
             var text = new StringBuilder();
+            var pictured = new HashSet<TextMeshPro>();
             foreach (var canvas in Object.FindObjectsOfType<Canvas>())
             {
                 text.AppendLine($"canvas {canvas.name} (order {canvas.sortingOrder})");
@@ -285,10 +289,22 @@ namespace Host
                     var rect = graphic.rectTransform.rect;
                     var what = graphic is UnityEngine.UI.RawImage raw ? $"picture {raw.texture?.name} {raw.texture?.width}x{raw.texture?.height}" : "image";
                     text.AppendLine($"  {graphic.name}: {what}, {rect.width:F0}x{rect.height:F0} px");
+                    var camera = (graphic as UnityEngine.UI.RawImage)?.texture is { } texture
+                        ? Object.Live.OfType<Camera>().FirstOrDefault(c => c != null && c.targetTexture == texture) : null;
+                    if (camera == null) continue;
+                    foreach (Transform part in camera.transform.parent ?? camera.transform)
+                        if (part.gameObject.activeSelf && part.GetComponent<MeshFilter>()?.sharedMesh is { vertexCount: > 0 } mesh)
+                            text.AppendLine($"    {part.name}: {mesh.vertexCount} vertices at {part.position.ToString("F1")}");
+                    foreach (var tmp in camera.GetComponentsInChildren<TextMeshPro>().Where(t => !string.IsNullOrWhiteSpace(t.text)))
+                    {
+                        pictured.Add(tmp);
+                        text.AppendLine($"    text {tmp.name}: {tmp.text.Replace("\n", " / ")}");
+                    }
                 }
             }
             foreach (var tmp in Object.FindObjectsOfType<TextMeshPro>())
-                if (!string.IsNullOrWhiteSpace(tmp.text)) text.AppendLine($"text {tmp.name}: {tmp.text.Replace("\n", " / ")}");
+                if (!string.IsNullOrWhiteSpace(tmp.text) && !pictured.Contains(tmp) && tmp.gameObject.layer != 20)
+                    text.AppendLine($"text {tmp.name}: {tmp.text.Replace("\n", " / ")}");
             var prompts = Singleton<InputPromptsManager>.Instance;
             foreach (var module in prompts.Modules)
             foreach (var d in module.Descriptors)
