@@ -357,11 +357,13 @@ namespace Yesla.Driving
             f.Offset = Mathf.MoveTowards(f.Offset, want + f.Swing, OffsetRate * dt);
 
             // Something at the car's corner, looked for a few times a second: the car keeps off it
-            // and slows so it could stop short of it.
+            // and slows so it could stop short of it. Stop lines and checkpoints are the plan's to
+            // wait at.
             if (now >= f.NextCorner)
             {
                 f.NextCorner = now + CornerSeconds;
-                if (kmh > 0.5f && Footprint.Sweep(car, 1f, CornerReach, out float at, out int side, out Collider hit, out string what))
+                if (kmh > 0.5f && Footprint.Sweep(car, 1f, CornerReach, out float at, out int side, out Collider hit, out string what)
+                    && hit.GetComponentInParent<VehicleObstacle>() == null)
                 {
                     f.CornerAt = at;
                     f.CornerSide = side;

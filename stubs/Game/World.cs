@@ -340,15 +340,15 @@ namespace Il2CppScheduleOne
             {
                 var go = Child(cp.transform, name, new Vector3(x, 0.5f, 0f), ObstacleLayer);
                 var box = go.AddComponent<BoxCollider>();
-                box.size = new Vector3(3.5f, 1f, 0.6f);
+                box.size = new Vector3(5f, 1f, 0.6f);
                 var o = go.AddComponent<VehicleObstacle>();
                 o.col = box;
                 o.twoSided = true;
                 go.SetActive(false);
                 return o;
             }
-            Checkpoint.VehicleObstacle1 = Barrier("Barrier_W", -2.6f);
-            Checkpoint.VehicleObstacle2 = Barrier("Barrier_E", 2.6f);
+            Checkpoint.VehicleObstacle1 = Barrier("Barrier_W", -2.5f);
+            Checkpoint.VehicleObstacle2 = Barrier("Barrier_E", 2.5f);
         }
 
         private static void BuildPlaces(Transform scene)

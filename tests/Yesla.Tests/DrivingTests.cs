@@ -112,6 +112,17 @@ public class DrivingTests : IDisposable
         Assert.InRange(plan.Kmh, 19f, 24f);
     }
 
+    [Fact]
+    public void ACarHeldAtACheckpointThatCameUpAheadGivesTheDriveUpAfterTenSeconds()
+    {
+        OnTheAvenue(-100f);
+        TestHost.Run("key Y", "run 1", "checkpoint on");
+        var log = RunUntil(() => Autopilot.State != DriveState.Driving, 40f);
+        Assert.Contains("waits at the police checkpoint RoadCheckpoint", log);
+        Assert.Contains("Driving -> Aborted (checkpoint)", log);
+        Assert.InRange(Car.z + 2.25f, -56f, -50.3f);
+    }
+
     /// <summary>A new Yesla on the avenue at z, facing north, the player at its wheel and a destination up the avenue.</summary>
     private static void OnTheAvenue(float z, params string[] before)
     {
@@ -144,10 +155,9 @@ public class DrivingTests : IDisposable
     {
         Preferences.ParkDirection = "reverse";
         Drive(50f, 28f);
-        var log = RunUntil(() => Autopilot.State == DriveState.Arrived, 90f);
-        System.IO.File.WriteAllText("/tmp/rev.txt", log + Car + TestHost.Yesla.transform.forward);
+        RunUntil(() => Autopilot.State == DriveState.Arrived, 90f);
         Assert.True(TestHost.Yesla.transform.forward.z < -0.95f, "the car faces out of the bay");
-        log = TestHost.Run("input 0 0.6", "run 3", "input 0 0", "run 2");
+        var log = TestHost.Run("input 0 0.6", "run 3", "input 0 0", "run 2");
         Assert.Contains("[Park] host: SupermarketParking #2 free again (the car drove off).", log);
     }
 
