@@ -157,8 +157,8 @@ internal static partial class Autopilot
         // With a spot the AI aims at its entry point, not the destination, so arrival lands the
         // car where parking begins.
         Vector3 plan = _park != null ? _park.Entry : Destination!.Value;
-        // ensureProximityToGraph is off so a car far from the road fails with Failed instead
-        // of being teleported onto the graph.
+        // ensureProximityToGraph is off so a car far from the road fails (Failed) instead of
+        // being teleported onto the graph.
         var settings = new NavigationSettings { ensureProximityToGraph = false, endAtRoad = false };
         // The double cast turns the method group into a managed delegate first, which the interop
         // layer can then wrap as the game's callback type.
@@ -490,7 +490,7 @@ internal static class ClientNavigate
             if (settings.ensureProximityToGraph)
             {
                 // Only with ensureProximityToGraph set is the car moved onto the graph; the
-                // autopilot turns this off, so it gets Failed instead.
+                // autopilot turns this off, so it fails instead.
                 agent.Teleporter.MoveToGraph(true);
             }
             else

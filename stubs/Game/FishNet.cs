@@ -10,7 +10,6 @@ namespace Il2CppFishNet
     {
         public static bool IsServer => true;
         public static bool IsHost => true;
-        public static bool IsClient => true;
         public static Managing.NetworkManager NetworkManager => UnityEngine.Object.Live.OfType<Managing.NetworkManager>().FirstOrDefault(m => m != null);
     }
 }
@@ -55,7 +54,6 @@ namespace Il2CppFishNet.Object
         public int ObjectId { get; internal set; } = -1;
         public ushort PrefabId { get; internal set; }
         public ushort SpawnableCollectionId { get; internal set; }
-        public bool IsSpawned => ObjectId >= 0;
 
         /// <summary>The server spawns the object: it gets an id of its own.</summary>
         internal void Spawned() => ObjectId = _nextId++;
@@ -66,14 +64,10 @@ namespace Il2CppFishNet.Object
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => true;
         public bool IsHost => true;
-        public bool IsOwner => true;
     }
 }
 
 namespace Il2CppFishNet.Connection
 {
-    public class NetworkConnection
-    {
-        public int ClientId { get; init; }
-    }
+    public class NetworkConnection { }
 }

@@ -19,7 +19,7 @@ namespace Sideload.Api
         public static AppHandle Register(string id, string resource, string name, string title, object icon)
         {
             var page = ReadPage(Assembly.GetCallingAssembly(), resource);
-            var app = new AppHandle(id, name, title, page);
+            var app = new AppHandle(id, page);
             Registered.RemoveAll(a => a.Id == id);
             Registered.Add(app);
             return app;
@@ -42,17 +42,13 @@ namespace Sideload.Api
         internal readonly Dictionary<string, byte[]> Images = new();
         internal readonly List<string> Published = new();
 
-        internal AppHandle(string id, string name, string title, string page)
+        internal AppHandle(string id, string page)
         {
             Id = id;
-            Name = name;
-            Title = title;
             Page = page;
         }
 
         internal string Id { get; }
-        internal string Name { get; }
-        internal string Title { get; }
 
         /// <summary>The app's page, or null when its resource is missing (the app cannot open).</summary>
         internal string Page { get; }

@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> Maps = new();
-        public InputActionMap FindActionMap(string name) => Maps.FirstOrDefault(m => m.name == name);
     }
 
     public class InputActionMap
@@ -70,7 +69,6 @@ namespace UnityEngine.InputSystem
         public KeyControl(string name) => this.name = name;
 
         public string name { get; }
-        public string displayName => name.ToUpperInvariant();
     }
 
     public class Keyboard

@@ -61,7 +61,6 @@ namespace UnityEngine
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
         public static Vector3 back => new(0f, 0f, -1f);
 
@@ -155,19 +154,6 @@ namespace UnityEngine
             $"({x.ToString(format, provider)}, {y.ToString(format, provider)}, {z.ToString(format, provider)})";
     }
 
-    public struct Vector4
-    {
-        public float x, y, z, w;
-
-        public Vector4(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
-    }
-
     public struct Quaternion : IEquatable<Quaternion>
     {
         public float x, y, z, w;
@@ -238,22 +224,6 @@ namespace UnityEngine
         {
             var dot = Mathf.Min(Mathf.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
             return dot > 0.999999f ? 0f : Mathf.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            var dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-            if (dot < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                dot = -dot;
-            }
-            if (dot > 0.9995f)
-                return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).Normalized();
-            var theta = Mathf.Acos(dot);
-            float sa = Mathf.Sin((1f - t) * theta) / Mathf.Sin(theta), sb = Mathf.Sin(t * theta) / Mathf.Sin(theta);
-            return new Quaternion(a.x * sa + b.x * sb, a.y * sa + b.y * sb, a.z * sa + b.z * sb, a.w * sa + b.w * sb);
         }
 
         private Quaternion Normalized()
@@ -342,8 +312,6 @@ namespace UnityEngine
             M[4] * p.x + M[5] * p.y + M[6] * p.z + M[7],
             M[8] * p.x + M[9] * p.y + M[10] * p.z + M[11]);
 
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
-
         public Vector3 MultiplyVector(Vector3 v) => new(
             M[0] * v.x + M[1] * v.y + M[2] * v.z,
             M[4] * v.x + M[5] * v.y + M[6] * v.z,
@@ -422,11 +390,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
 
-        public bool Intersects(Bounds b) =>
-            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
         /// <summary>The slab test; distance is negative when the ray starts inside.</summary>
         public bool IntersectRay(Ray ray, out float distance)
         {
@@ -474,7 +437,6 @@ namespace UnityEngine
             set => _direction = value.normalized;
         }
 
-        public Vector3 GetPoint(float distance) => origin + _direction * distance;
     }
 
     public struct Rect
@@ -491,7 +453,6 @@ namespace UnityEngine
 
         public float xMin => x;
         public float yMin => y;
-        public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 center => new(x + width / 2f, y + height / 2f);
         public Vector2 size => new(width, height);
@@ -511,15 +472,12 @@ namespace UnityEngine
 
         public static Color white => new(1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
         public static Color red => new(1f, 0f, 0f);
         public static Color grey => new(0.5f, 0.5f, 0.5f);
 
         public Color linear => new(ToLinear(r), ToLinear(g), ToLinear(b), a);
-        public Color gamma => new(ToGamma(r), ToGamma(g), ToGamma(b), a);
 
         private static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : Mathf.Pow((c + 0.055f) / 1.055f, 2.4f);
-        private static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * Mathf.Pow(c, 1f / 2.4f) - 0.055f;
 
         public static Color Lerp(Color x, Color y, float t)
         {

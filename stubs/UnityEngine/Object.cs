@@ -329,7 +329,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(routine, this);
         public void StopCoroutine(Coroutine routine) => Coroutine.Stop(routine);
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public class ScriptableObject : Object
@@ -373,8 +372,6 @@ namespace UnityEngine
         }
 
         internal static void Stop(IEnumerator body) => Running.Where(c => c._stack.Contains(body)).ToList().ForEach(Stop);
-
-        internal static void StopAll(MonoBehaviour owner) => Running.Where(c => ReferenceEquals(c._owner, owner)).ToList().ForEach(Stop);
 
         internal static void Clear() => Running.ToList().ForEach(Stop);
 

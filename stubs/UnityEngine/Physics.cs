@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public static string LayerToName(int layer) => layer is >= 0 and < 32 ? Names[layer] ?? "" : "";
         public static int NameToLayer(string name) => System.Array.IndexOf(Names, name);
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public struct RaycastHit
@@ -55,9 +54,7 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public Vector3 centerOfMass { get; set; }
 
         public Vector3 position
         {
@@ -71,9 +68,6 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        public void AddForce(Vector3 force) => velocity += force / mass * Time.deltaTime;
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
     }
 
     public class Collider : Component
@@ -178,23 +172,12 @@ namespace UnityEngine
     {
         public float radius { get; set; } = 0.35f;
         public float steerAngle { get; set; }
-        public float motorTorque { get; set; }
-        public float brakeTorque { get; set; }
-        public float suspensionDistance { get; set; } = 0.2f;
-        public float rpm { get; set; }
-        public bool isGrounded => true;
 
         // Wheels are not hit by queries.
         internal override bool Cast(Vector3 origin, Vector3 dir, float radius, float max, out RaycastHit hit)
         {
             hit = default;
             return false;
-        }
-
-        public void GetWorldPose(out Vector3 pos, out Quaternion quat)
-        {
-            pos = transform.position;
-            quat = transform.rotation * Quaternion.Euler(0f, steerAngle, 0f);
         }
     }
 
@@ -238,14 +221,6 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Sweep(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Sweep(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.FirstOrDefault();
-            return hits.Count > 0;
-        }
-
         /// <summary>The colliders whose boxes overlap the box given (separating axes).</summary>
         public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -253,10 +228,6 @@ namespace UnityEngine
             var a = new Box(center, halfExtents, orientation);
             return Colliders(layerMask, queryTriggerInteraction).Where(c => a.Overlaps(Box.Of(c))).ToArray();
         }
-
-        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Colliders(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
         private readonly struct Box
         {

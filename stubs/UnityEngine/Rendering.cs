@@ -68,22 +68,13 @@ namespace UnityEngine
             set => SetColor("_BaseColor", value);
         }
 
-        public Texture mainTexture
-        {
-            get => GetTexture("_BaseMap");
-            set => SetTexture("_BaseMap", value);
-        }
-
         public bool HasProperty(string name) => _values.ContainsKey(name) || (shader?.Properties.Contains(name) ?? false);
         public void SetColor(string name, Color value) => _values[name] = value;
         public Color GetColor(string name) => _values.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => _values[name] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetTexture(string name, Texture value) => _values[name] = value;
         public Texture GetTexture(string name) => _values.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => _values["tag:" + tag] = value;
         public void SetShaderPassEnabled(string pass, bool enabled) => _values["pass:" + pass] = enabled;
     }
@@ -120,8 +111,6 @@ namespace UnityEngine
 
         public Il2CppStructArray<Color32> GetPixels32() => (Color32[])Pixels.Clone();
         public void SetPixels32(Il2CppStructArray<Color32> colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
-        public Color GetPixel(int x, int y) => Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) => Pixels[y * width + x] = color;
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
@@ -403,8 +392,6 @@ namespace UnityEngine
             set => _submeshes = new List<int[]> { (int[])((int[])value).Clone() };
         }
 
-        public Il2CppStructArray<int> GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
-
         public void SetVertices(Il2CppSystem.Collections.Generic.List<Vector3> v) => _vertices = v.ToArray();
         public void SetNormals(Il2CppSystem.Collections.Generic.List<Vector3> n) => _normals = n.ToArray();
         public void SetUVs(int channel, Il2CppSystem.Collections.Generic.List<Vector2> uvs) => _uv = uvs.ToArray();
@@ -584,7 +571,6 @@ namespace UnityEngine
     {
         private LOD[] _lods = Array.Empty<LOD>();
 
-        public int lodCount => _lods.Length;
         public float size { get; set; } = 1f;
         public Il2CppReferenceArray<LOD> GetLODs() => _lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers.Items.Clone())).ToArray();
         public void SetLODs(Il2CppReferenceArray<LOD> lods) => _lods = ((LOD[])lods).ToArray();
@@ -611,10 +597,8 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
 
-        /// <summary>Counts the renders; draws nothing.</summary>
-        public int Renders { get; private set; }
-
-        public void Render() => Renders++;
+        /// <summary>Draws nothing: the target keeps what it was cleared to.</summary>
+        public void Render() { }
     }
 
     public class Light : Behaviour

@@ -6,7 +6,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup => unscaledTime;
         public static float timeSinceLevelLoad => time - LevelLoaded;
         public static int frameCount { get; private set; }

@@ -124,7 +124,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -132,8 +131,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void Rotate(Vector3 euler) => localRotation *= Quaternion.Euler(euler);
 
         public bool IsChildOf(Transform parent) => ReferenceEquals(this, parent) || _parent != null && _parent.IsChildOf(parent);
 
@@ -175,8 +172,6 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new(100f, 100f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
 
         /// <summary>Its own size: sizeDelta, plus the parent's span between the anchors.</summary>
         public Rect rect

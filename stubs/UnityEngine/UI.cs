@@ -36,6 +36,5 @@ namespace UnityEngine.UI
     public class RawImage : Graphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
     }
 }
