@@ -145,10 +145,11 @@ public class CarTests
     }
 
     [Fact]
-    public void TheSteeringWheelFollowsTheFrontWheelsAndTheWipersSweepInTheRain()
+    public void TheSteeringWheelFollowsTheFrontWheelsTheWipersSweepInTheRainAndTheTailLampsGlowAtNight()
     {
-        var log = TestHost.NewWorld(Buy, "run 1", "walk -102 -79", "enter", "rain on", "input 1 0.3", "run 1");
+        var log = TestHost.NewWorld(Buy, "run 1", "walk -102 -79", "enter", "rain on", "time 2000", "input 1 0.3", "run 1.5");
         Assert.Contains("wipers on (rain 1.00)", log);
+        Assert.Same(Yesla.Vehicle.YeslaBody.TailMat, TestHost.Yesla.lights.brakeLightMeshes[0].sharedMaterial);
         var wheel = TestHost.Yesla.transform.Find("Model/Body/YeslaModel/Yesla_Steering");
         var turned = Quaternion.Angle(Quaternion.identity, wheel.localRotation);
         Assert.Equal(170f, turned, 1f);

@@ -123,6 +123,23 @@ public class DrivingTests : IDisposable
         Assert.InRange(Car.z + 2.25f, -56f, -50.3f);
     }
 
+    [Fact]
+    public void ThePlanSlowsForABendAheadAndForTheEndOfThePath()
+    {
+        OnTheAvenue(-150f);
+        var car = TestHost.Yesla;
+        var bend = new Il2CppSystem.Collections.Generic.List<Vector3>();
+        foreach (var p in new[] { (0f, -150f), (0f, -132f), (2f, -130f), (10f, -130f), (150f, -130f) }) bend.Add(new Vector3(p.Item1, 0f, p.Item2));
+        var plan = SpeedPlanner.Run(car, car.Agent, bend, 0, 0f, DriveProfile.Standard);
+        Assert.StartsWith("bend", plan.Why);
+        Assert.True(plan.Kmh < 80f);
+        var end = new Il2CppSystem.Collections.Generic.List<Vector3>();
+        end.Add(new Vector3(0f, 0f, -150f));
+        end.Add(new Vector3(0f, 0f, -140f));
+        plan = SpeedPlanner.Run(car, car.Agent, end, 0, 0f, DriveProfile.Standard);
+        Assert.StartsWith("destination in 10 m", plan.Why);
+    }
+
     /// <summary>A new Yesla on the avenue at z, facing north, the player at its wheel and a destination up the avenue.</summary>
     private static void OnTheAvenue(float z, params string[] before)
     {
