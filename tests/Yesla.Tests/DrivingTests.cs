@@ -50,6 +50,7 @@ public class DrivingTests : IDisposable
     {
         var log = Drive(50f, 28f);
         Assert.Contains("Ready -> Driving (engaged towards Dropped pin)", log);
+        Assert.Matches(@"\[LaneLine\] Assisted Driving route: \d+ route points -> \d+ line points, 2 corners rounded", log);
         log += RunUntil(() => Autopilot.State == DriveState.Arrived, 80f);
         Assert.Contains("Parking -> Arrived (parked at a parking spot at Dropped pin)", log);
         Assert.Contains("[Park] host: SupermarketParking #2 held for Yesla Model 3.", log);
