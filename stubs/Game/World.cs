@@ -555,7 +555,7 @@ namespace Il2CppScheduleOne
             var infrequent = _infrequent >= InfrequentSeconds;
             if (infrequent) _infrequent = 0f;
             // Physics first, with the controls as the last frame left them; then the road AI.
-            foreach (var car in all) Move(car, all, dt);
+            foreach (var car in all) Move(car, dt);
             foreach (var agent in all.Select(c => c.Agent).Where(a => a != null && a.AutoDriving))
             {
                 if (infrequent)
@@ -637,7 +637,7 @@ namespace Il2CppScheduleOne
         }
 
         /// <summary>The bicycle model: throttle, brakes and steering from the overrides or the player.</summary>
-        private static void Move(LandVehicle car, List<LandVehicle> all, float dt)
+        private static void Move(LandVehicle car, float dt)
         {
             float throttle = 0f, steer = 0f;
             var handbrake = false;

@@ -165,7 +165,7 @@ namespace MelonLoader
             string description = null)
         {
             Entries.RemoveAll(e => e.Identifier == identifier);
-            var entry = new MelonPreferences_Entry<T>(identifier, default_value, display_name, description);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             var stored = MelonPreferences.Stored(Identifier, identifier);
             if (stored != null) entry.Text = stored;
             Entries.Add(entry);
@@ -177,8 +177,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; protected set; }
-        public string DisplayName { get; protected set; }
-        public string Description { get; protected set; }
         internal abstract string Text { get; set; }
     }
 
@@ -186,15 +184,11 @@ namespace MelonLoader
     {
         private T _value;
 
-        internal MelonPreferences_Entry(string identifier, T defaultValue, string displayName, string description)
+        internal MelonPreferences_Entry(string identifier, T defaultValue)
         {
             Identifier = identifier;
-            DisplayName = displayName ?? identifier;
-            Description = description;
-            DefaultValue = _value = defaultValue;
+            _value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {
