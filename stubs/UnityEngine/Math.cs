@@ -436,7 +436,6 @@ namespace UnityEngine
             get => _direction;
             set => _direction = value.normalized;
         }
-
     }
 
     public struct Rect
