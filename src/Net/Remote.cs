@@ -70,11 +70,11 @@ internal static class Remote
         ChassisApi.SetStorageEnd(car, front);
     }
 
-    // A parking spot is sent by its lot guid and index.
+    // A parking spot is sent by its lot guid and index, in the name of the car's owner.
     internal static void TakeSpot(LandVehicle car, ParkTarget spot)
     {
         if (car == null || spot == null || spot.Lot == null) return;
-        YeslaNet.ToHost("req.park", Id(car), Fleet.MyCode(), spot.LotGuid,
+        YeslaNet.ToHost("req.park", Id(car), ChassisApi.OwnerOf(car), spot.LotGuid,
             spot.Index.ToString(CultureInfo.InvariantCulture));
     }
 
@@ -95,6 +95,10 @@ internal static class Remote
         {
             case "req.sync":
                 Fleet.Broadcast(true);
+                break;
+
+            // Chassis records the buyer as the owner; the request is only logged.
+            case "req.bought":
                 break;
 
             case "req.summon":

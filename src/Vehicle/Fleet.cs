@@ -46,6 +46,8 @@ internal static class Fleet
     private static float _nextScan;
     private static string _lastBroadcast = string.Empty;
     private static bool _askedForSync;
+    // set when FromChassis finds a new owner or lock, so the next scan saves it
+    private static bool _unsaved;
 
     /// <summary>
     /// The default plate comes from the GUID, so a car gets the same default every time.
@@ -94,8 +96,11 @@ internal static class Fleet
     private static Rec FromChassis(LandVehicle car, Rec r)
     {
         // This changes the stored record in place.
-        r.Owner = ChassisApi.OwnerOf(car);
-        r.Locked = ChassisApi.IsLocked(car);
+        var owner = ChassisApi.OwnerOf(car);
+        var locked = ChassisApi.IsLocked(car);
+        if (r.Owner != owner || r.Locked != locked) _unsaved = true;
+        r.Owner = owner;
+        r.Locked = locked;
         return r;
     }
 
@@ -209,7 +214,7 @@ internal static class Fleet
         }
         // Saved only when a record was added or its owner or lock changed. Broadcast still checks
         // every scan but sends only a changed payload.
-        if (changed) Save();
+        if (changed || _unsaved) Save();
         Broadcast(false);
     }
 
@@ -309,6 +314,7 @@ internal static class Fleet
             // written; it is derived again from the GUID on load.
             foreach (var kv in ByGuid) sb.Append(kv.Key).Append('|').Append(kv.Value.Owner).Append('|').Append(kv.Value.Locked ? 1 : 0).Append('|').Append(kv.Value.Sentry ? 1 : 0).Append('|').Append(kv.Value.Plate).Append('\n');
             File.WriteAllText(path, sb.ToString());
+            _unsaved = false;
             // Marks the file as loaded, so a later EnsureLoaded does not clear and reread what was
             // just written.
             _loadedFrom = path;
@@ -358,6 +364,7 @@ internal static class Fleet
         _loadedFrom = null;
         _lastBroadcast = string.Empty;
         _askedForSync = false;
+        _unsaved = false;
         _nextScan = 0f;
     }
 }

@@ -43,6 +43,7 @@ public class CarTests
         Assert.Null(TestHost.Yesla);
         var bought = TestHost.Run(Buy);
         Assert.Contains("[Purchase] announced a Yesla purchase by " + Me, bought);
+        Assert.DoesNotContain("unknown request", bought);
         Assert.Equal(Me, ChassisApi.OwnerOf(TestHost.Yesla));
     }
 
@@ -57,6 +58,13 @@ public class CarTests
         Assert.Contains("loaded 1 car record(s)", log);
         var car = NetworkSingleton<VehicleManager>.Instance.AllVehicles.First(v => v.GUID.ToString() == guid);
         Assert.True(Yesla.Vehicle.Fleet.For(car).Sentry);
+    }
+
+    [Fact]
+    public void ALockIsSavedEvenWhenTheSentryReadsTheRecordFirst()
+    {
+        TestHost.NewWorld(Buy, "run 2", "call yesla.sentry", "run 0.2", "call yesla.lock", "run 2");
+        Assert.EndsWith("|1|1|", File.ReadAllText(Path.Combine(World.SaveFolder, "Yesla.cars")).Trim());
     }
 
     [Fact]

@@ -70,6 +70,17 @@ public class SummonTests
     }
 
     [Fact]
+    public void TheHostParksAnotherPlayersCarInABayHeldInTheOwnersName()
+    {
+        TestHost.NewWorld("buy yesla_model3 online", "run 1");
+        ChassisApi.SetOwner(TestHost.Yesla, "someone else");
+        Summon.HostStart(Yesla.Vehicle.Fleet.NetId(TestHost.Yesla), "someone else", new Vector3(50f, 0f, 28f), null, true, "Dropped pin");
+        var log = RunUntil(() => Status == SummonState.Off, 150f);
+        Assert.Contains("[Park] host: SupermarketParking #2 held for Yesla Model 3.", log);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Map.ParkingSpot>(), s => s.OccupantVehicle == TestHost.Yesla);
+    }
+
+    [Fact]
     public void TheViewKeyPutsTheCameraAtTheSeatsEyesAndBackAndLeavingEndsIt()
     {
         TestHost.NewWorld("buy yesla_model3 online", "run 1", "enter", "key C", "run 0.1");
