@@ -61,12 +61,14 @@ internal static class Remote
         if (which != "frunk" && which != "trunk") return "Unknown lid.";
         if (!Fleet.IsMine(car)) return "This Yesla is not yours.";
         ChassisApi.SetPart(car, which, !ChassisApi.PartOpen(car, which));
+        MovingParts.SetLid(Fleet.NetId(car), which, ChassisApi.PartOpen(car, which));
         return null;
     }
 
     internal static void StorageSide(LandVehicle car, bool front)
     {
         if (car == null) return;
+        MovingParts.SetStorageSide(Fleet.NetId(car), front);
         ChassisApi.SetStorageEnd(car, front);
     }
 

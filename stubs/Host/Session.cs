@@ -13,6 +13,7 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Compass;
 using Il2CppScheduleOne.UI.Input;
@@ -63,6 +64,8 @@ namespace Host
                     _ when !World.Loaded && Array.IndexOf(WorldCommands, words[0]) >= 0 => "no world loaded - 'load' first",
                     "enter" => Enter(),
                     "exit" => Exit(),
+                    "open" => Open(arg),
+                    "close" => Close(),
                     "input" => Input(args),
                     "buy" => Buy(args),
                     "call" => Call(arg),
@@ -87,7 +90,7 @@ namespace Host
         }
 
         private static readonly string[] WorldCommands =
-            { "enter", "exit", "input", "buy", "phone", "app", "pause", "time", "rain", "walk", "npc", "checkpoint", "where", "screen" };
+            { "enter", "exit", "open", "close", "input", "buy", "phone", "app", "pause", "time", "rain", "walk", "npc", "checkpoint", "where", "screen" };
 
         private static float Number(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -152,6 +155,23 @@ namespace Host
             car.Interacted();
             return PlayerCar == car ? $"in {car.VehicleName}, {(player.CurrentVehicleSeat.isDriverSeat ? "driver" : "passenger")} seat"
                 : $"could not enter {car.VehicleName} (prompt '{prompt}', {car.intObj.State})";
+        }
+
+        // The player uses the nearest vehicle's storage at its nose (the Yesla's frunk) or at its back.
+        private string Open(string end)
+        {
+            var car = World.Nearest(Player.Local.transform.position);
+            var point = car?.GetComponentsInChildren<StorageEntityInteractable>(true).FirstOrDefault(s => (s.name == "YeslaFrunkInteraction") == (end == "frunk"));
+            if (point == null || end is not ("frunk" or "trunk")) return $"no {end} on the nearest vehicle";
+            point.StartInteract();
+            return $"storage open: {car.Storage.StorageEntityName}";
+        }
+
+        private string Close()
+        {
+            var open = UnityEngine.Object.FindObjectsOfType<StorageEntity>().Where(s => s.IsOpened).ToList();
+            open.ForEach(s => s.IsOpened = false);
+            return open.Count > 0 ? "storage closed" : "no storage open";
         }
 
         private string Exit()

@@ -141,6 +141,21 @@ public class CarTests
     }
 
     [Fact]
+    public void TheLidAskedForSwingsAndTheStorageSwingsTheLidAtTheEndItIsOpenedAt()
+    {
+        var log = TestHost.NewWorld(Buy, "run 1", "call yesla.lid trunk", "run 2");
+        Assert.Contains("boot opens", log);
+        Assert.DoesNotContain("bonnet opens", log);
+        log = TestHost.Run("call yesla.lid trunk", "open frunk", "run 2");
+        Assert.Contains("storage open: Frunk", log);
+        Assert.Contains("bonnet opens", log);
+        Assert.Contains("boot closes", log);
+        log = TestHost.Run("close", "run 2", "open trunk", "run 2");
+        Assert.Contains("boot opens", log);
+        Assert.DoesNotContain("bonnet opens", log);
+    }
+
+    [Fact]
     public void HeadlightsComeOnWhenDrivenAtNightAndStayOnAMinuteAfterParking()
     {
         TestHost.NewWorld(Buy, "run 1", "walk -102 -79", "enter", "time 2000", "input 0 0.5", "run 2");
