@@ -14,15 +14,17 @@ internal static class CabinGlass
     private const float Alpha = 0.08f;
 
     private static LandVehicle _car;
+    private static bool _on;
     private static readonly Dictionary<MeshRenderer, Material> Own = new();
     private static readonly Dictionary<Material, Material> Clear = new();
 
     internal static void Show(LandVehicle car, bool firstPerson)
     {
         bool on = car != null && firstPerson;
-        if (car == _car && on == (Own.Count > 0)) return;
+        if (car == _car && on == _on) return;
         Restore();
         _car = car;
+        _on = on;
         if (!on) return;
         foreach (var r in car.GetComponentsInChildren<MeshRenderer>(true))
         {
@@ -54,5 +56,6 @@ internal static class CabinGlass
     {
         Own.Clear();
         _car = null;
+        _on = false;
     }
 }

@@ -13,6 +13,7 @@ internal static class CabinLight
     private const string LightName = "YeslaCabinLight";
     private static readonly Color Warm = new(1f, 0.9f, 0.75f);
 
+    private static LandVehicle _car;
     private static Light _light;
     private static MeshRenderer[] _lamps = new MeshRenderer[0];
     private static Material _off, _on;
@@ -20,7 +21,8 @@ internal static class CabinLight
     /// <summary>On in first person in the car; off otherwise, and off for no car.</summary>
     internal static void Show(LandVehicle car, bool firstPerson)
     {
-        if (car != null && (_light == null || !_light.transform.IsChildOf(car.transform))) Fit(car);
+        // A car is looked at once, when it is first shown.
+        if (car != null && car != _car) { _car = car; Fit(car); }
         bool on = car != null && firstPerson && _light != null;
         if (_light == null || _light.enabled == on) return;
         _light.enabled = on;
@@ -58,6 +60,7 @@ internal static class CabinLight
     /// <summary>Forgets the light; it went with the world.</summary>
     internal static void Reset()
     {
+        _car = null;
         _light = null;
         _lamps = new MeshRenderer[0];
     }

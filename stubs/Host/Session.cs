@@ -313,8 +313,8 @@ namespace Host
                         ? Object.Live.OfType<Camera>().FirstOrDefault(c => c != null && c.targetTexture == texture) : null;
                     if (camera == null) continue;
                     foreach (Transform part in camera.transform.parent ?? camera.transform)
-                        if (part.gameObject.activeSelf && part.GetComponent<MeshFilter>()?.sharedMesh is { vertexCount: > 0 } mesh)
-                            text.AppendLine($"    {part.name}: {mesh.vertexCount} vertices at {part.position.ToString("F1")}");
+                        if (part.gameObject.activeSelf && part.GetComponentInChildren<MeshFilter>()?.sharedMesh is { vertexCount: > 0 } mesh)
+                            text.AppendLine($"    {part.name}: {mesh.vertexCount} vertices at {part.position.ToString("F1")}, colour {part.GetComponentInChildren<MeshRenderer>()?.sharedMaterial?.GetColor("_BaseColor").ToString()}");
                     foreach (var tmp in camera.GetComponentsInChildren<TextMeshPro>().Where(t => !string.IsNullOrWhiteSpace(t.text)))
                     {
                         pictured.Add(tmp);
