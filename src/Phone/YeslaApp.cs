@@ -209,6 +209,10 @@ namespace Yesla.Phone
             j.Open();
             j.Prop("image", MapPicture.Ready);
             j.Prop("imageName", "yesla-map");
+            j.Key("sheets").OpenArray();
+            foreach (MapPicture.Sheet s in MapPicture.Sheets)
+                j.Open().Prop("image", s.Image).Prop("x", s.X).Prop("y", s.Y).Prop("w", s.W).Prop("h", s.H).Prop("rotation", s.Rotation).Close();
+            j.CloseArray();
 
             Player player = Player.Local;
             if (player != null && MapGeo.TryNormalise(player.transform.position, out double px, out double py))
@@ -403,6 +407,7 @@ namespace Yesla.Phone
         {
             int h = 17;
             h = h * 31 + (MapPicture.Ready ? 1 : 0);
+            h = h * 31 + MapPicture.Revision;
             Player player = Player.Local;
             if (player != null)
             {

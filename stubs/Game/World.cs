@@ -404,6 +404,13 @@ namespace Il2CppScheduleOne
             mapApp.MainMapSprite = Sprite.Create(MapTexture(), new Rect(0f, 0f, 512f, 512f), new Vector2(0.5f, 0.5f));
             mapApp.BackgroundImage = Child(mapApp.transform, "Background", Vector3.zero).AddComponent<UnityEngine.UI.Image>();
             mapApp.BackgroundImage.sprite = mapApp.MainMapSprite;
+            mapApp.BackgroundImage.rectTransform.sizeDelta = new Vector2(512f, 512f);
+            // One picture over the background: the water by the docks, over the north-west block.
+            var docks = Child(mapApp.BackgroundImage.transform, "Docks", new Vector3(-153.6f, 153.6f, 0f)).AddComponent<UnityEngine.UI.Image>();
+            docks.rectTransform.sizeDelta = new Vector2(92f, 92f);
+            var water = new Texture2D(256, 256, TextureFormat.RGBA32, false) { name = "Docks" };
+            water.SetPixels32(Enumerable.Repeat(new Color32(60, 110, 170, 255), 256 * 256).ToArray());
+            docks.sprite = Sprite.Create(water, new Rect(0f, 0f, 256f, 256f), new Vector2(0.5f, 0.5f));
         }
 
         private static POI Poi(Transform parent, string text, Vector3 at)

@@ -68,6 +68,13 @@ public class AppTests
     }
 
     [Fact]
+    public void TheMapsSheetsReachTheStateWithWhereThePageLaysThem()
+    {
+        Assert.Contains("[Map] 1 of 1 pictures over the map's background published as sheets.", TestHost.NewWorld("run 1"));
+        Assert.Contains("\"sheets\":[{\"image\":\"yesla-map/sheet-0\",\"x\":0.2,\"y\":0.2,\"w\":0.17969,\"h\":0.17969,\"rotation\":", TestHost.Run("call yesla.state"));
+    }
+
+    [Fact]
     public void WhileDrivingTheStatesRouteFollowsTheCarAndClearsOnArrival()
     {
         TestHost.NewWorld("buy yesla_model3 online", "run 1", "phone open", "app", "enter", "call yesla.send.point 0.600,0.444", "key Y", "run 3");
