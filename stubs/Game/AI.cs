@@ -284,7 +284,7 @@ namespace Il2CppScheduleOne.Vehicles.AI
             reverseCoroutine = null;
         }
 
-        /// <summary>Sweeps a wheel's box forward along the steer angle; true with the first thing in the way.</summary>
+        /// <summary>Sweeps a wheel's box forward along the steer angle; true with the first thing in the way, a stop line's trigger too.</summary>
         public bool GetWheelSweepCollision(ESweepType type, float steerAngle, bool reverse, ref float hitDistance, ref RaycastHit hit)
         {
             var side = type is ESweepType.FL or ESweepType.RL ? -1f : 1f;
@@ -292,7 +292,7 @@ namespace Il2CppScheduleOne.Vehicles.AI
             var dims = vehicle.BoundingBoxDimensions;
             var origin = t.position + t.right * (side * dims.x * 0.5f) + t.forward * ((reverse ? -1f : 1f) * dims.z * 0.5f) + Vector3.up * 0.5f;
             var dir = t.rotation * Quaternion.Euler(0f, steerAngle, 0f) * (reverse ? Vector3.back : Vector3.forward);
-            foreach (var h in (RaycastHit[])Physics.SphereCastAll(origin, 0.3f, dir, 3f, -5, QueryTriggerInteraction.Ignore))
+            foreach (var h in (RaycastHit[])Physics.SphereCastAll(origin, 0.3f, dir, 3f, -5, QueryTriggerInteraction.Collide))
             {
                 if (h.collider.transform.IsChildOf(vehicle.transform)) continue;
                 hitDistance = h.distance;

@@ -616,7 +616,7 @@ namespace Il2CppScheduleOne
             Checkpoint.VehicleObstacle2.gameObject.SetActive(on);
         }
 
-        /// <summary>Each enabled sensor looks ahead (or behind) for the nearest thing in the way.</summary>
+        /// <summary>Each enabled sensor looks ahead (or behind) for the nearest thing in the way, a stop line's trigger too.</summary>
         private static void Sense(VehicleAgent agent)
         {
             var car = agent.vehicle.transform;
@@ -626,7 +626,7 @@ namespace Il2CppScheduleOne
                 sensor.obstructionDistance = float.MaxValue;
                 if (!sensor.Enabled) continue;
                 var dir = sensor.transform.localPosition.z >= 0f ? car.forward : -car.forward;
-                foreach (var hit in (RaycastHit[])Physics.SphereCastAll(sensor.transform.position, 0.4f, dir, sensor.checkDistance, sensor.checkMask, QueryTriggerInteraction.Ignore))
+                foreach (var hit in (RaycastHit[])Physics.SphereCastAll(sensor.transform.position, 0.4f, dir, sensor.checkDistance, sensor.checkMask, QueryTriggerInteraction.Collide))
                 {
                     if (hit.collider.transform.IsChildOf(car)) continue;
                     sensor.obstruction = hit.collider;

@@ -98,6 +98,17 @@ public class DrivingTests : IDisposable
     }
 
     [Fact]
+    public void AYeslaThatMeetsTheRedEarlyWaitsItOutAtTheLineAndDrivesOnAtGreen()
+    {
+        OnTheAvenue(60f);
+        RunUntil(() => World.Light.CurrentState == TrafficLight.State.Red, 30f);
+        var log = TestHost.Run("key Y") + RunUntil(() => World.Light.CurrentState == TrafficLight.State.Green, 16f);
+        Assert.DoesNotContain("-> Reverse", log);
+        RunUntil(() => Car.z > 100f, 6f);
+        Assert.True(Car.z > 100f, $"the car stands at z = {Car.z:F1}");
+    }
+
+    [Fact]
     public void AStopBehindSomeoneJustPastACrosswalkIsMovedBeforeTheCrosswalk()
     {
         // Someone stands in the avenue just past the crosswalk at z = 48 to 52; the car stands
