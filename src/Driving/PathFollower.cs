@@ -345,8 +345,10 @@ namespace Yesla.Driving
                 // Something standing in the lane ahead is passed on the left, or waited behind.
                 if (f.Manoeuvre == Manoeuvre.Follow) UpdateAvoid(f, car, plan, pos);
                 // The plan never asks for less than its floor; a standing blocker with the plan at
-                // its floor means the car is at the stop the plan made for it.
-                f.Stopped = plan.Blocker != null && plan.BlockerSpeed < 1f && plan.Kmh <= SpeedPlanner.MinKmh;
+                // its floor means the car is at the stop the plan made for it. A pass moves round
+                // what stands in the lane; only a stop line or a checkpoint stops it.
+                f.Stopped = plan.Blocker != null && plan.BlockerSpeed < 1f && plan.Kmh <= SpeedPlanner.MinKmh
+                    && (f.Manoeuvre != Manoeuvre.Bypass || plan.BlockerIsStopLine);
             }
 
             // A pass round a parked car runs for its length at a crawl, then the car follows again.
@@ -358,11 +360,11 @@ namespace Yesla.Driving
 
             // Something at the car's corner, looked for a few times a second: the car keeps off it
             // and slows so it could stop short of it. Stop lines and checkpoints are the plan's to
-            // wait at.
+            // wait at. It is looked for standing too, so what the car backed off holds it no more.
             if (now >= f.NextCorner)
             {
                 f.NextCorner = now + CornerSeconds;
-                if (kmh > 0.5f && Footprint.Sweep(car, 1f, CornerReach, out float at, out int side, out Collider hit, out string what)
+                if (kmh > -0.5f && Footprint.Sweep(car, 1f, CornerReach, out float at, out int side, out Collider hit, out string what)
                     && hit.GetComponentInParent<VehicleObstacle>() == null)
                 {
                     f.CornerAt = at;
@@ -374,7 +376,7 @@ namespace Yesla.Driving
                         Core.Log.Msg($"[PathFollower] {f.Who}: {what} {at:F1} m off the car's {(side < 0 ? "left" : side > 0 ? "right" : "front")}.");
                     }
                 }
-                else if (kmh > 0.5f)
+                else if (kmh > -0.5f)
                 {
                     f.CornerAt = float.MaxValue;
                     f.CornerSide = 0;
@@ -423,7 +425,7 @@ namespace Yesla.Driving
 
             CheckWedged(f, agent, car, dt);
             CheckHeld(f, car, dt, cornered && f.CornerAt < CornerGap, headingError);
-            if (f.Manoeuvre == Manoeuvre.Follow) CheckWaiting(f, agent, car, dt);
+            if (f.Manoeuvre == Manoeuvre.Follow || f.Manoeuvre == Manoeuvre.Bypass) CheckWaiting(f, agent, car, dt);
 
             TrackLine(f, pts, seg, lerp, pos, car, now);
             f.LastLine = $"{f.Manoeuvre} seg {seg}/{pts.Count - 1}, {kmh:F0} -> {speed:F0} km/h ({f.PlanWhy}), steer {steer:F2}, offset {f.Offset + f.Nudge:F1} m";

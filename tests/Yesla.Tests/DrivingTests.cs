@@ -109,6 +109,25 @@ public class DrivingTests : IDisposable
     }
 
     [Fact]
+    public void APassThatCannotGetRoundSomeoneStandingInTheLaneGoesOnByTheRules()
+    {
+        OnTheAvenue(20f, "npc 0 55");
+        var log = TestHost.Run("key Y") + RunUntil(() => Autopilot.State != DriveState.Driving, 80f);
+        // After a pass held at his corner the car backs off, waits behind him and tries again.
+        Assert.True(System.Text.RegularExpressions.Regex.Matches(log, @"Follow -> Bypass \(passing Walker").Count > 1);
+        Assert.NotEqual(DriveState.Driving, Autopilot.State);
+    }
+
+    [Fact]
+    public void ADriveToAContactStandingOffTheRoadEndsNearHim()
+    {
+        TestHost.NewWorld("buy yesla_model3 online", "run 1", "enter", "call yesla.send.place npc-kyle", "key Y");
+        RunUntil(() => Autopilot.State is not (DriveState.Driving or DriveState.Parking), 150f);
+        Assert.Equal(DriveState.Arrived, Autopilot.State);
+        Assert.InRange(Vector3.Distance(Car, new Vector3(130f, 0.5f, 120f)), 0f, 6f);
+    }
+
+    [Fact]
     public void AStopBehindSomeoneJustPastACrosswalkIsMovedBeforeTheCrosswalk()
     {
         // Someone stands in the avenue just past the crosswalk at z = 48 to 52; the car stands
