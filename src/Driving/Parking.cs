@@ -272,27 +272,17 @@ internal static class Parking
 		// The spots within the radius nearest the point first, at most MaxCandidates of them; a
 		// spot skipped since the last Forget, taken or unusable is passed over.
 		List<ParkTarget> candidates = new List<ParkTarget>();
-		foreach (ParkingLot lot in AllLots())
-		{
-			for (int i = 0; lot != null && lot.ParkingSpots != null && i < lot.ParkingSpots.Count; i++)
-			{
-				ParkingSpot spot = lot.ParkingSpots[i];
-				if (spot != null && spot.AlignmentPoint != null && spot.IsUsable && spot.OccupantVehicle == null && !Skip.Contains(spot.Pointer)
-					&& Flat(spot.AlignmentPoint.position - near).magnitude <= radius)
-				{
-					candidates.Add(ForSpot(car, lot, i, spot));
-				}
-			}
-		}
+		Nearby(car, near, radius, candidates);
+		candidates.RemoveAll((ParkTarget t) => Skip.Contains(t.Spot.Pointer));
 		if (candidates.Count == 0)
 		{
 			why = "no free spot within " + radius.ToString("F0") + " m";
 			return null;
 		}
 		candidates.Sort((a, b) => Flat(a.Centre - near).sqrMagnitude.CompareTo(Flat(b.Centre - near).sqrMagnitude));
-		if (candidates.Count > 40)
+		if (candidates.Count > MaxCandidates)
 		{
-			candidates.RemoveRange(40, candidates.Count - 40);
+			candidates.RemoveRange(MaxCandidates, candidates.Count - MaxCandidates);
 		}
 		// A spot must stand clear, and a spot to be started in place needs a way in from where the
 		// car is now.
