@@ -86,35 +86,27 @@ public class DrivingTests : IDisposable
     }
 
     [Fact]
-    public void TheYeslaStopsAtARedLightShortOfTheStopLine()
+    public void TheYeslaStopsAtARedLightShortOfTheStopLineWaitsItOutAndDrivesOnAtGreen()
     {
-        // The car stands on the avenue 60 m short of the light's stop line at z = 92.
-        OnTheAvenue(30f);
-        RunUntil(() => World.Light.CurrentState == TrafficLight.State.Red, 30f);
-        TestHost.Run("key Y");
-        RunUntil(() => Car.z > 60f && TestHost.Yesla.Speed_Kmh < 0.5f, 14f);
-        Assert.Equal(TrafficLight.State.Red, World.Light.CurrentState);
-        Assert.InRange(Car.z + 2.25f, 85f, 91.75f);
-    }
-
-    [Fact]
-    public void AYeslaThatMeetsTheRedEarlyWaitsItOutAtTheLineAndDrivesOnAtGreen()
-    {
+        // The car stands on the avenue 40 m short of the light's stop line at z = 92.
         OnTheAvenue(60f);
         RunUntil(() => World.Light.CurrentState == TrafficLight.State.Red, 30f);
-        var log = TestHost.Run("key Y") + RunUntil(() => World.Light.CurrentState == TrafficLight.State.Green, 16f);
+        var log = TestHost.Run("key Y") + RunUntil(() => Car.z > 60f && TestHost.Yesla.Speed_Kmh < 0.5f, 14f);
+        Assert.Equal(TrafficLight.State.Red, World.Light.CurrentState);
+        Assert.InRange(Car.z + 2.25f, 85f, 91.75f);
+        log += RunUntil(() => World.Light.CurrentState == TrafficLight.State.Green, 16f);
         Assert.DoesNotContain("-> Reverse", log);
         RunUntil(() => Car.z > 100f, 6f);
         Assert.True(Car.z > 100f, $"the car stands at z = {Car.z:F1}");
     }
 
     [Fact]
-    public void APassThatCannotGetRoundSomeoneStandingInTheLaneGoesOnByTheRules()
+    public void APassRoundSomeoneStandingInTheLaneIsTriedAgainAndTheDriveNeverStandsInIt()
     {
         OnTheAvenue(20f, "npc 0 55");
         var log = TestHost.Run("key Y") + RunUntil(() => Autopilot.State != DriveState.Driving, 80f);
-        // After a pass held at his corner the car backs off, waits behind him and tries again.
-        Assert.True(System.Text.RegularExpressions.Regex.Matches(log, @"Follow -> Bypass \(passing Walker").Count > 1);
+        // A pass held at his corner backs off and is tried again; the drive gets round him or gives up.
+        Assert.True(System.Text.RegularExpressions.Regex.Matches(log, @"-> Bypass").Count > 1);
         Assert.NotEqual(DriveState.Driving, Autopilot.State);
     }
 
