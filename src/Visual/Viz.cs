@@ -34,8 +34,7 @@ internal static class Viz
         if (_car == null || _car.Pointer != car.Pointer)
         {
             _car = car;
-            // The picture is built anew for this car's body and paint.
-            VizScene.Destroy();
+            VizScene.Repaint(car);
             Core.Log.Msg($"[Viz] in {car.VehicleName}, view {Mode}.");
         }
         // Typing in a text field must not cycle the view.

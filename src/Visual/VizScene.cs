@@ -696,6 +696,15 @@ internal static class VizScene
         return null;
     }
 
+    // A built picture handed another car takes that car's paint, white without one.
+    internal static void Repaint(LandVehicle car)
+    {
+        if (_root == null) return;
+        _paint = PaintRenderer(car);
+        _ownMat.SetColor("_BaseColor", OwnFallback);
+        _nextPaint = 0;
+    }
+
     // The own car in its real paint, a little toward the ambient grey.
     static void UpdatePaint()
     {

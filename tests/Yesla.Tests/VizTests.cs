@@ -40,6 +40,9 @@ public class VizTests : IDisposable
         TestHost.NewWorld("buy yesla_model3 online", "buy yesla_model3 online", "run 1", "call yesla.paint Red", "walk -104 -88", "enter", "run 1.5");
         Assert.Contains("    Own: 56 vertices at (-100.0, -4999.5, -87.0), colour RGBA(0.847, 0.849, 0.855, 1.000)", TestHost.Run("screen"));
         Assert.Contains("    Own: 56 vertices at (-100.0, -4999.5, -80.0), colour RGBA(0.762, 0.126, 0.133, 1.000)", TestHost.Run("exit", "walk -104 -80", "enter", "run 1.5", "screen"));
+        var log = TestHost.Run("exit", "walk -104 -88", "enter", "run 1.5", "screen");
+        Assert.Contains("    Own: 56 vertices at (-100.0, -4999.5, -87.0), colour RGBA(0.847, 0.849, 0.855, 1.000)", log);
+        Assert.DoesNotContain("stand-in world built", log);
     }
 
     [Fact]
