@@ -55,11 +55,12 @@ internal static class Crosswalks
                 }
                 var bounds = renderer.bounds;
                 var transform = renderer.transform;
-                // Scaled local axes flattened to the ground; the shortest is the mesh's height or
-                // thickness.
-                var right = Flat(transform.TransformVector(Vector3.right));
-                var up = Flat(transform.TransformVector(Vector3.up));
-                var forward = Flat(transform.TransformVector(Vector3.forward));
+                // The mesh's sizes along the scaled local axes, flattened to the ground; the
+                // shortest is its height or thickness.
+                var size = renderer.GetComponent<MeshFilter>()?.sharedMesh?.bounds.size ?? Vector3.one;
+                var right = Flat(transform.TransformVector(Vector3.right * size.x));
+                var up = Flat(transform.TransformVector(Vector3.up * size.y));
+                var forward = Flat(transform.TransformVector(Vector3.forward * size.z));
 
                 // Drop the axis that is thinnest on the ground; the other two span the crossing.
                 Vector3 across, along;

@@ -125,7 +125,7 @@ internal sealed class GlbModel
             // Nodes without a mesh are skipped entirely. They get neither parts nor a hinge, even
             // if they carry a translation.
             if (node["mesh"] == null) continue;
-            string name = (string)node["name"];
+            string name = (string)node["name"] ?? "node" + nodes.IndexOf(nodeTok);
             List<Part> parts = new List<Part>();
             JArray primitives = (JArray)gltfMeshes[(int)node["mesh"]]["primitives"];
             for (int p = 0; p < primitives.Count; p++)
@@ -153,13 +153,15 @@ internal sealed class GlbModel
                 if (pos.Length > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                 mesh.SetVertices(ToList(pos));
                 // Normals and UVs are applied only when their count matches the vertices. Unity
-                // rejects mismatched arrays, so normals fall back to being recalculated.
-                if (nor != null && nor.Length == pos.Length) mesh.SetNormals(ToList(nor));
-                else mesh.RecalculateNormals();
+                // rejects mismatched arrays, so normals fall back to being recalculated from the
+                // triangles.
+                bool hasNormals = nor != null && nor.Length == pos.Length;
+                if (hasNormals) mesh.SetNormals(ToList(nor));
                 if (uvs != null && uvs.Length == pos.Length) mesh.SetUVs(0, ToList(uvs));
                 // Triangles are set after the vertices because Unity checks each index against the
                 // current vertex count.
                 mesh.SetTriangles(ToList(idx), 0);
+                if (!hasNormals) mesh.RecalculateNormals();
                 mesh.RecalculateBounds();
                 mesh.hideFlags |= HideFlags.DontUnloadUnusedAsset;
                 triangles += idx.Length / 3;
@@ -363,8 +365,8 @@ internal sealed class GlbModel
             Texture2D t = texIndex >= 0 && texIndex < textures.Count ? textures[texIndex] : null;
             if (t == null)
                 Core.Log.Error("[Model] material '" + name + "' points at texture " + texIndex + ", which did not load - it stays untextured.");
-            else if (!mat.HasProperty("_BaseMap"))
-                Core.Log.Error("[Model] the shader of material '" + name + "' has no _BaseMap - it stays untextured.");
+            else if (!mat.HasProperty("_BaseMap") && !mat.HasProperty("_MainTex"))
+                Core.Log.Error("[Model] the shader of material '" + name + "' has no _BaseMap or _MainTex - it stays untextured.");
             else
             {
                 mat.SetTexture("_BaseMap", t);

@@ -24,7 +24,9 @@ public class CarTests
         var yesla = NetworkSingleton<VehicleManager>.Instance.GetVehiclePrefab("yesla_model3");
         Assert.Equal(("Yesla Model 3", 60000f, 65f), (yesla.VehicleName, yesla.vehiclePrice, yesla.TopSpeed));
         Assert.Equal(0f, yesla.motorTorque.Evaluate(135f));
-        Assert.NotNull(yesla.transform.Find("Model/Body/YeslaModel/Body_LOD0"));
+        var body = yesla.transform.Find("Model/Body/YeslaModel/Body_LOD0");
+        // yesla.glb has no normals: they are worked out from the triangles.
+        Assert.All(body.GetComponentsInChildren<MeshFilter>(true).SelectMany(f => (Vector3[])f.sharedMesh.normals), n => Assert.Equal(1f, n.magnitude, 3));
         Assert.Contains(yesla.NetworkObject, Enumerable.Range(0, 10).Select(i => Il2CppFishNet.InstanceFinder.NetworkManager.SpawnablePrefabs.GetObject(true, i)));
         Assert.Equal(4, ChassisApi.Profiles["yesla_model3"].Parts.Count);
     }

@@ -125,6 +125,12 @@ public class DrivingTests : IDisposable
         // Someone stands in the avenue just past the crosswalk at z = 48 to 52; the car stands
         // on the avenue at z = 40.
         OnTheAvenue(40f, "npc 0 57");
+        // The crossing is modelled at its size, 10 x 4 m, at unit scale.
+        var zebra = GameObject.Find("Zebra").GetComponent<MeshFilter>();
+        var mesh = UnityEngine.Object.Instantiate(zebra.sharedMesh);
+        mesh.vertices = ((Vector3[])mesh.vertices).Select(v => Vector3.Scale(v, zebra.transform.localScale)).ToArray();
+        mesh.RecalculateBounds();
+        (zebra.sharedMesh, zebra.transform.localScale) = (mesh, Vector3.one);
         var line = new Il2CppSystem.Collections.Generic.List<Vector3>();
         for (var z = 40f; z <= 150f; z += 10f) line.Add(new Vector3(0f, 0f, z));
         var plan = SpeedPlanner.Run(TestHost.Yesla, TestHost.Yesla.Agent, line, 0, 0f, DriveProfile.Standard);
