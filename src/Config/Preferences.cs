@@ -79,9 +79,9 @@ internal static class Preferences
 
     private static KeyCode Parse(string value, KeyCode fallback)
     {
-        // The match ignores case and surrounding spaces, so " f2 " reads as F2. A blank value is
-        // rejected before it is parsed.
-        if (!string.IsNullOrWhiteSpace(value) && Enum.TryParse<KeyCode>(value.Trim(), true, out var key)) return key;
+        // The match ignores case and surrounding spaces, so " f2 " reads as F2, and a digit is its
+        // number key, so "5" reads as Alpha5. A blank value is rejected before it is parsed.
+        if (!string.IsNullOrWhiteSpace(value) && Enum.TryParse<KeyCode>((char.IsDigit(value.Trim()[0]) ? "Alpha" : "") + value.Trim(), true, out var key)) return key;
         Log.Warning($"[Preferences] '{value}' is not a key name, using {fallback}");
         return fallback;
     }

@@ -57,6 +57,8 @@ namespace Yesla.Driving
             if (manager == null)
             {
                 Core.Log.Warning("[KeyHint] no InputPromptsManager - the Yesla keys are not shown.");
+                // Not shown, so tried again on the next frame.
+                _shownSig = null;
                 return;
             }
             // Rebuilt rather than left stale.

@@ -1736,12 +1736,12 @@ internal static class Parking
 
 	internal static void LateTick()
 	{
-		if (_car == null)
+		if ((object)_car == null)
 		{
 			return;
 		}
 		LandVehicle car = _car;
-		if (car.gameObject == null || !car.gameObject.activeInHierarchy)
+		if (car == null || car.gameObject == null || !car.gameObject.activeInHierarchy)
 		{
 			Finish(ok: false, "the car is gone");
 			return;

@@ -642,9 +642,10 @@ namespace Yesla.Driving
             RaycastHit rightHit = default;
             agent.GetWheelSweepCollision(VehicleAgent.ESweepType.FR, steer, false, ref rightDist, ref rightHit);
             // The sweep nearer to its hit is used; a sweep that hit nothing leaves its distance at
-            // zero, so it can win the compare.
-            RaycastHit hit = leftDist <= rightDist ? leftHit : rightHit;
-            float dist = Mathf.Min(leftDist, rightDist);
+            // zero, so it is used only when the other hit nothing too.
+            bool left = rightHit.collider == null || (leftHit.collider != null && leftDist <= rightDist);
+            RaycastHit hit = left ? leftHit : rightHit;
+            float dist = left ? leftDist : rightDist;
 
             // A stop line found by the sweep is only logged; the sweep timer has already
             // restarted, so the check comes round again after the next full wait.
@@ -655,7 +656,7 @@ namespace Yesla.Driving
             }
 
             string what = hit.collider != null
-                ? $"{hit.collider.name} (layer {LayerMask.LayerToName(hit.collider.gameObject.layer)}) at {dist:F1} m by the {(leftDist <= rightDist ? "left" : "right")} front wheel"
+                ? $"{hit.collider.name} (layer {LayerMask.LayerToName(hit.collider.gameObject.layer)}) at {dist:F1} m by the {(left ? "left" : "right")} front wheel"
                 : f.CornerAt < float.MaxValue ? f.CornerWhat + " at the car's corner"
                 : "nothing the sweep can see";
             Core.Log.Warning($"[PathFollower] held at 0 km/h for {f.Profile.WaitBeforeBypass} s with no front sensor hit; wheel sweep: {what}, reduction min={agent.speedReductionTracker.GetLowestValue():F2}");

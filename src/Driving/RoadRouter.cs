@@ -151,15 +151,15 @@ internal static class RoadRouter
         {
             var n = nodes[i];
             var targets = new List<int>();
-            // Unwalkable nodes keep an empty connection list, and connections into unwalkable or
-            // unindexed nodes are dropped.
+            // Missing and unwalkable nodes get no connection list, so Nearest skips them, and
+            // connections into unwalkable or unindexed nodes are dropped.
             var conns = n != null && n.Walkable ? n.connections : null;
             for (int c = 0; conns != null && c < conns.Length; c++)
             {
                 var node = conns[c]?.node;
                 if (node != null && node.Walkable && index.TryGetValue(node.Pointer, out int v)) targets.Add(v);
             }
-            g.To[i] = targets.ToArray();
+            g.To[i] = conns != null ? targets.ToArray() : null;
             g.Len[i] = new float[targets.Count];
             g.ZoneKmh[i] = new float[targets.Count];
             for (int k = 0; k < targets.Count; k++)

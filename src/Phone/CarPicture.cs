@@ -98,12 +98,20 @@ namespace Yesla.Phone
             try
             {
                 Texture2D? w = Decode(WhiteResource), b = Decode(BlackResource);
-                if (w == null || b == null) { _failed = true; return false; }
+                if (w == null || b == null)
+                {
+                    if (w != null) Object.Destroy(w);
+                    if (b != null) Object.Destroy(b);
+                    _failed = true;
+                    return false;
+                }
 
                 if (w.width != b.width || w.height != b.height)
                 {
                     Core.Log.Error("[CarPicture] the two renders differ in size (" + w.width + "x" + w.height
                         + " / " + b.width + "x" + b.height + ") - the app shows no car.");
+                    Object.Destroy(w);
+                    Object.Destroy(b);
                     _failed = true;
                     return false;
                 }

@@ -134,8 +134,8 @@ namespace Yesla.Visual
             var end = FrontOffset + ahead;
             // at and laid are both metres from the first point. at advances in StripStep steps
             // across segments, so the samples stay evenly spaced even where a segment boundary
-            // falls between them.
-            for (var j = 0; j + 1 < Pts.Count && at <= end; j++)
+            // falls between them. Every segment is walked, so laid ends as the route's length.
+            for (var j = 0; j + 1 < Pts.Count; j++)
             {
                 var a = Pts[j];
                 var b = Pts[j + 1];

@@ -231,8 +231,11 @@ internal static class VizOverlay
     /// <summary>Forgets the overlay's objects, so a new world builds them again.</summary>
     internal static void Reset()
     {
-        // This only drops the references; the objects and meshes are not destroyed here. The next
-        // Build makes a fresh set.
+        // The objects go with the picture's root; the arrow and pin meshes are kept from unloads,
+        // so they are destroyed here. The next Build makes a fresh set.
+        if (_left != null) Object.Destroy(_left);
+        if (_right != null) Object.Destroy(_right);
+        if (_pin != null) Object.Destroy(_pin);
         _speed = _unit = _limit = _limitTitle = _state = _nextDistance = _nextWhat = _destName = _destDetail = null;
         _nextCard = _destCard = null;
         _arrow = null;

@@ -1077,20 +1077,24 @@ internal static class VizScene
     {
         if (Texture == null) return "no visualisation texture yet";
         var prev = RenderTexture.active;
+        Texture2D tex = null;
         try
         {
             RenderTexture.active = Texture;
             // The pixels are read from whichever texture is active, so it is set first and put
-            // back in the finally.
-            var tex = new Texture2D(Width, Height, TextureFormat.RGB24, false);
+            // back in the finally, where the readback texture also goes.
+            tex = new Texture2D(Width, Height, TextureFormat.RGB24, false);
             tex.ReadPixels(new Rect(0, 0, Width, Height), 0, 0);
             tex.Apply();
             byte[] bytes = ImageConversion.EncodeToPNG(tex);
             System.IO.File.WriteAllBytes(path, bytes);
-            Object.Destroy(tex);
             return $"saved {path}";
         }
-        finally { RenderTexture.active = prev; }
+        finally
+        {
+            RenderTexture.active = prev;
+            if (tex != null) Object.Destroy(tex);
+        }
     }
 
     internal static string Describe()
