@@ -104,26 +104,26 @@ internal static class Remote
                 break;
 
             case "req.summon":
-                if (!int.TryParse(m.Arg(0), out int sid) || !Summon.TryVec(m.Arg(2), out var ehere))
+                if (!int.TryParse(m.Arg(0), out int summonId) || !Summon.TryVec(m.Arg(2), out var playerAt))
                 {
                     Bad(m);
                     break;
                 }
-                Summon.HostStart(sid, m.Arg(1), ehere, m.Arg(3), false, null);
+                Summon.HostStart(summonId, m.Arg(1), playerAt, m.Arg(3), false, null);
                 break;
 
             case "req.goto":
-                if (!int.TryParse(m.Arg(0), out int pid) || !Summon.TryVec(m.Arg(2), out var phere))
+                if (!int.TryParse(m.Arg(0), out int gotoId) || !Summon.TryVec(m.Arg(2), out var target))
                 {
                     Bad(m);
                     break;
                 }
-                Summon.HostStart(pid, m.Arg(1), phere, m.Arg(3), true, m.Arg(4));
+                Summon.HostStart(gotoId, m.Arg(1), target, m.Arg(3), true, m.Arg(4));
                 break;
 
             case "req.unsummon":
-                if (!int.TryParse(m.Arg(0), out int uid)) { Bad(m); break; }
-                Summon.HostCancel(uid, m.Arg(1));
+                if (!int.TryParse(m.Arg(0), out int unsummonId)) { Bad(m); break; }
+                Summon.HostCancel(unsummonId, m.Arg(1));
                 break;
 
             case "req.sentry":
