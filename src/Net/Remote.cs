@@ -4,7 +4,6 @@ using Il2CppScheduleOne.Vehicles;
 using MelonLoader;
 using Yesla.Driving;
 using Yesla.Vehicle;
-using Command = Yesla.Net.YeslaNet.Msg;
 
 namespace Yesla.Net;
 
@@ -90,7 +89,7 @@ internal static class Remote
 
     // ---- the host -------------------------------------------------------
 
-    private static void OnRequest(Command m)
+    private static void OnRequest(YeslaNet.Msg m)
     {
         Core.Log.Msg("[Remote] request " + m + ".");
         switch (m.Op)
@@ -159,7 +158,7 @@ internal static class Remote
     }
 
     // A request names its car by id; it is only honoured if the sender owns that car.
-    private static LandVehicle OwnedCar(Command m, out string why)
+    private static LandVehicle OwnedCar(YeslaNet.Msg m, out string why)
     {
         if (!int.TryParse(m.Arg(0), out int id)) { why = "unreadable car id '" + m.Arg(0) + "'"; return null; }
         var car = Fleet.FindById(id);
@@ -170,11 +169,11 @@ internal static class Remote
         return car;
     }
 
-    private static void Bad(Command m) => Core.Log.Warning("[Remote] unreadable request " + m + ".");
+    private static void Bad(YeslaNet.Msg m) => Core.Log.Warning("[Remote] unreadable request " + m + ".");
 
     // ---- the client -----------------------------------------------------
 
-    private static void OnState(Command m)
+    private static void OnState(YeslaNet.Msg m)
     {
         switch (m.Op)
         {
