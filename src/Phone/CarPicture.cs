@@ -65,7 +65,7 @@ namespace Yesla.Phone
 
             // NoPaint, a missing library or a colour not in the library all paint with white,
             // which gives back the white render's paint pixels.
-            Color paintLinear = Color.white;
+            Color paintColor = Color.white;
             if (paint != Il2CppEVehicleColor.NoPaint && Il2CppScheduleOne.DevUtilities.Singleton<Il2CppVehicleColors>.InstanceExists)
             {
                 Il2CppSystem.Collections.Generic.List<Il2CppVehicleColor>? lib = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppVehicleColors>.Instance.colorLibrary;
@@ -74,14 +74,14 @@ namespace Yesla.Phone
                 {
                     if (lib[i] != null && lib[i].color == paint)
                     {
-                        paintLinear = lib[i].MaterialColor;
+                        paintColor = lib[i].MaterialColor;
                         break;
                     }
                 }
             }
 
             // Mix works in linear light, so the paint is taken there first.
-            byte[]? png = Compose(paintLinear.linear);
+            byte[]? png = Compose(paintColor.linear);
             if (png == null) return null;
 
             app.Image(name, png);

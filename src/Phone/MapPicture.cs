@@ -219,7 +219,7 @@ namespace Yesla.Phone
 
             RenderTexture temp = null;
             var previous = RenderTexture.active;
-            Texture2D png = null;
+            Texture2D copy = null;
             try
             {
                 // ReadPixels reads from the active render texture, so the texture is first copied
@@ -231,13 +231,13 @@ namespace Yesla.Phone
 
                 // Sized to the sprite's rectangle, not the whole texture, so only that region is
                 // copied.
-                png = new Texture2D(pictureW, pictureH, TextureFormat.RGBA32, false);
+                copy = new Texture2D(pictureW, pictureH, TextureFormat.RGBA32, false);
                 // Unity counts the rows from the bottom, like the sprite does; ReadPixels copies
                 // them as they come, so the PNG's top row is the sprite's top row.
-                png.ReadPixels(new Rect(Mathf.Round(rect.x), Mathf.Round(rect.y), pictureW, pictureH), 0, 0);
-                png.Apply(false, false);
+                copy.ReadPixels(new Rect(Mathf.Round(rect.x), Mathf.Round(rect.y), pictureW, pictureH), 0, 0);
+                copy.Apply(false, false);
 
-                return ImageConversion.EncodeToPNG(png);
+                return ImageConversion.EncodeToPNG(copy);
             }
             catch (System.Exception ex)
             {
@@ -253,7 +253,7 @@ namespace Yesla.Phone
                 if (temp != null) RenderTexture.ReleaseTemporary(temp);
                 // Unity objects are not freed by the garbage collector. The bytes from EncodePNG
                 // are a managed array and outlive this texture.
-                if (png != null) Object.Destroy(png);
+                if (copy != null) Object.Destroy(copy);
             }
         }
     }

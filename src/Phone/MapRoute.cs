@@ -229,8 +229,8 @@ namespace Yesla.Phone
             // A segment under 1 cm (squared length below 1e-4) counts as the point a, so nothing
             // divides by almost zero. The clamp keeps the foot on the segment, so past an end the
             // distance is to that end.
-            float len = d.sqrMagnitude < 1e-4f ? 0f : Mathf.Clamp01(Vector3.Dot(p - a, d) / d.sqrMagnitude);
-            return (a + d * len - p).magnitude;
+            float t = d.sqrMagnitude < 1e-4f ? 0f : Mathf.Clamp01(Vector3.Dot(p - a, d) / d.sqrMagnitude);
+            return (a + d * t - p).magnitude;
         }
 
         /// <summary>The world's ground plane (height as 0) - the route and the car share it.</summary>

@@ -197,14 +197,14 @@ namespace Yesla.Phone
         /// </summary>
         private static void Chunk(Stream s, string type, byte[] data)
         {
-            var sum = new byte[8];
-            Put(sum, 0, (uint)data.Length);
-            for (int i = 0; i < 4; i++) sum[4 + i] = (byte)type[i];
-            s.Write(sum, 0, 8);
+            var head = new byte[8];
+            Put(head, 0, (uint)data.Length);
+            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+            s.Write(head, 0, 8);
             s.Write(data, 0, data.Length);
 
             uint crc = 0xFFFFFFFF;  // crc over type and data
-            for (int i = 4; i < 8; i++) crc = Crc[(crc ^ sum[i]) & 0xFF] ^ (crc >> 8);
+            for (int i = 4; i < 8; i++) crc = Crc[(crc ^ head[i]) & 0xFF] ^ (crc >> 8);
             foreach (byte b in data) crc = Crc[(crc ^ b) & 0xFF] ^ (crc >> 8);
             var c = new byte[4];
             // The final XOR completes the standard CRC-32.

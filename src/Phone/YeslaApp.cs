@@ -183,19 +183,19 @@ namespace Yesla.Phone
         {
             // The car he sits in counts only if it is a Yesla. The driven car and owned cars are
             // taken as they come.
-            LandVehicle own = Autopilot.CurrentCar();
-            if (own != null && IsYesla(own)) return own;
+            LandVehicle current = Autopilot.CurrentCar();
+            if (current != null && IsYesla(current)) return current;
             if (Autopilot.DrivenCar != null) return Autopilot.DrivenCar;
             Player me = Player.Local;
             if (me == null) return null;
             LandVehicle best = null;
-            float bestSqm = float.MaxValue;
+            float bestDistance = float.MaxValue;
             foreach (LandVehicle v in Fleet.MyCars())
             {
                 // This is a plain distance, not a squared one; the comparison only needs the
                 // order.
-                float sqm = Vector3.Distance(me.transform.position, v.transform.position);
-                if (sqm < bestSqm) { bestSqm = sqm; best = v; }
+                float distance = Vector3.Distance(me.transform.position, v.transform.position);
+                if (distance < bestDistance) { bestDistance = distance; best = v; }
             }
             return best;
         }
