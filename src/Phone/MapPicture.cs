@@ -101,7 +101,7 @@ namespace Yesla.Phone
 
             // The main picture goes out first and the sheets follow. Revision is raised only once
             // both are published.
-            app.Image("yesla-map", png);
+            app.Image(ImageName, png);
             _done = true;
             _published = current;
             Core.Log.Msg($"[Map] map picture published ({png.Length / 1024} KB).");

@@ -208,7 +208,7 @@ namespace Yesla.Phone
             Json j = new Json();
             j.Open();
             j.Prop("image", MapPicture.Ready);
-            j.Prop("imageName", "yesla-map");
+            j.Prop("imageName", MapPicture.ImageName);
             j.Key("sheets").OpenArray();
             foreach (MapPicture.Sheet s in MapPicture.Sheets)
                 j.Open().Prop("image", s.Image).Prop("x", s.X).Prop("y", s.Y).Prop("w", s.W).Prop("h", s.H).Prop("rotation", s.Rotation).Close();
@@ -229,7 +229,7 @@ namespace Yesla.Phone
                     .Prop("x", cx).Prop("y", cy)
                     .Prop("h", car.transform.eulerAngles.y)
                     .Prop("name", car.VehicleName)
-                    .Prop("speed", Mathf.Abs(car.Speed_Kmh) * 1.4f)
+                    .Prop("speed", Mathf.Abs(car.Speed_Kmh) * Visual.VizOverlay.ShownSpeed)
                     .Prop("inside", Autopilot.CurrentCar() != null && Autopilot.CurrentCar().Pointer == car.Pointer)
                     .Prop("driver", car.LocalPlayerIsDriver)
                     .Prop("frunk", Chassis.Api.ChassisApi.PartOpen(car, "frunk"))
