@@ -313,8 +313,8 @@ internal static class VizBuildings
     {
         if (b.Shown == null)
         {
-            // Layer 20 is what marks these objects for drawing; the number is used as it stands.
-            var go = new GameObject("Building") { layer = 20 };
+            // VizScene.Layer (20) is what marks these objects for drawing.
+            var go = new GameObject("Building") { layer = VizScene.Layer };
             // false keeps local values, so the block's world placement is set as local to the
             // parent.
             go.transform.SetParent(parent, false);

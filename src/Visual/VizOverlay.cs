@@ -42,7 +42,7 @@ internal static class VizOverlay
         // screen edges whatever the field of view. At 60° tan(30°) ≈ 0.577, so the scale is about
         // 1.24.
         float vh = Depth * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
-        var root = new GameObject("YeslaViz_Overlay") { layer = 20 };
+        var root = new GameObject("YeslaViz_Overlay") { layer = VizScene.Layer };
         Transform t = root.transform;
         t.SetParent(cam.transform, false);
         t.localPosition = new Vector3(0f, 0f, Depth);
@@ -78,7 +78,7 @@ internal static class VizOverlay
         _left = Arrow(false);
         _right = Arrow(true);
         _pin = Pin();
-        var arrowObj = new GameObject("Arrow") { layer = 20 };
+        var arrowObj = new GameObject("Arrow") { layer = VizScene.Layer };
         arrowObj.transform.SetParent(nx, false);
         // The arrow is 0.002 nearer the camera than its card, and the texts at -0.01 are nearer
         // still, so both draw over the card.
@@ -244,7 +244,7 @@ internal static class VizOverlay
 
     static TextMeshPro Text(Transform root, string name, Vector2 topLeft, Vector2 size, float fontSize, TextAlignmentOptions align, Color colour, float z = 0f)
     {
-        var go = new GameObject(name) { layer = 20 };
+        var go = new GameObject(name) { layer = VizScene.Layer };
         go.transform.SetParent(root, false);
         var t = go.AddComponent<TextMeshPro>();
         if (_font != null)
@@ -267,7 +267,7 @@ internal static class VizOverlay
 
     static GameObject Quad(Transform root, string name, Vector2 centre, Vector2 size, Color colour, float z)
     {
-        var go = new GameObject(name) { layer = 20 };
+        var go = new GameObject(name) { layer = VizScene.Layer };
         go.transform.SetParent(root, false);
         go.transform.localPosition = new Vector3(centre.x, centre.y, z);
         var mesh = new Mesh { name = "YeslaViz_" + name };

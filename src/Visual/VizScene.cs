@@ -905,10 +905,10 @@ internal static class VizScene
     // picture, fading in the horizon colour towards the top.
     static void Fade(Transform cam)
     {
-        // These must match FieldOfView and Width/Height; at 1.5 m with a 38 degree view the
+        // From FieldOfView and Width/Height: at 1.5 m with a 38 degree view the
         // half-height is about 0.52 m and the half-width about 0.66 m.
-        const float d = 1.5f, vfov = 38f, aspect = 1024f / 800f;
-        float a = d * Mathf.Tan(Mathf.Deg2Rad * vfov * 0.5f);   // vertical half-height
+        const float d = 1.5f, aspect = (float)Width / Height;
+        float a = d * Mathf.Tan(Mathf.Deg2Rad * FieldOfView * 0.5f);   // vertical half-height
         float t = a * aspect;                      // horizontal half-width
 
         var go = new GameObject("YeslaViz_Fade") { layer = Layer };
