@@ -95,7 +95,7 @@ internal static class Route
         Strip.Clear();
         const float lift = Lift;
 
-        float clipped = 0f;                                     // path length already swept
+        float swept = 0f;                                     // path length already swept
         // Carried across segments, so vertices stay 2 m apart across waypoint boundaries. With
         // ahead = 50, vertices sit about 2.3, 4.3 … 52.3 m along, 26 in all.
         float from = FrontOffset;                                     // into the path the band reads from
@@ -105,12 +105,12 @@ internal static class Route
             var a = Pts[i];
             var b = Pts[i + 1];
             float len = VizScene.Flat(b - a).magnitude;
-            for (; from <= clipped + len && from <= end; from += StripStep)
-                Strip.Add(Vector3.Lerp(a, b, len < 0.001f ? 0f : (from - clipped) / len));
-            clipped += len;
+            for (; from <= swept + len && from <= end; from += StripStep)
+                Strip.Add(Vector3.Lerp(a, b, len < 0.001f ? 0f : (from - swept) / len));
+            swept += len;
         }
         // The route ends before the band's reach, so close the band at the path's last point.
-        if (Pts.Count > 1 && clipped > FrontOffset && Strip.Count > 0 && clipped < end)
+        if (Pts.Count > 1 && swept > FrontOffset && Strip.Count > 0 && swept < end)
             Strip.Add(Pts[Pts.Count - 1]);
 
         band.Clear();
@@ -264,10 +264,10 @@ internal static class Route
         {
             // Compares segments a sample apart, so a bend spread over about 15 m still adds up. A
             // positive angle about up is a right turn.
-            float a = Vector3.SignedAngle(VizScene.Flat(Samples[i] - Samples[i - 1]),
-                                          VizScene.Flat(Samples[i + 2] - Samples[i + 1]), Vector3.up);
-            if (Mathf.Abs(a) < TurnAngle) continue;
-            next = a > 0f ? NextStep.Right : NextStep.Left;
+            float angle = Vector3.SignedAngle(VizScene.Flat(Samples[i] - Samples[i - 1]),
+                                              VizScene.Flat(Samples[i + 2] - Samples[i + 1]), Vector3.up);
+            if (Mathf.Abs(angle) < TurnAngle) continue;
+            next = angle > 0f ? NextStep.Right : NextStep.Left;
             at = Vector3.Lerp(Samples[i], Samples[i + 1], 0.5f);
             return;
         }

@@ -214,7 +214,7 @@ internal static class VizBuildings
     /// </summary>
     private static void Read((int, int) cell, float y, Mesh cube)
     {
-        var span = System.Diagnostics.Stopwatch.StartNew();
+        var watch = System.Diagnostics.Stopwatch.StartNew();
         var list = new List<Block>();
         // Stored before the query, so a failed read is not retried every tick.
         Cells[cell] = list;   // marked as read even when the read fails
@@ -270,7 +270,7 @@ internal static class VizBuildings
         }
 
         // Counts only the query and the sorting, not any drawing.
-        double took = span.Elapsed.TotalMilliseconds;
+        double took = watch.Elapsed.TotalMilliseconds;
         if (took > _slowest) _slowest = took;
         if (took > SlowCellMs)
             Core.Log.Warning($"[Viz] buildings: cell {cell} took {took:F1} ms for {all.Length} collider(s).");

@@ -41,14 +41,14 @@ internal static class VizOverlay
         // Half the view height at Depth. Dividing it by H below makes local y = ±H land on the
         // screen edges whatever the field of view. At 60° tan(30°) ≈ 0.577, so the scale is about
         // 1.24.
-        float vh = Depth * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
+        float halfHeight = Depth * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
         var root = new GameObject("YeslaViz_Overlay") { layer = VizScene.Layer };
         Transform t = root.transform;
         t.SetParent(cam.transform, false);
         t.localPosition = new Vector3(0f, 0f, Depth);
         // All positions below are in these scaled units, so they are fractions of the view.
         // Changing H or Depth moves every element.
-        t.localScale = Vector3.one * (vh / H);
+        t.localScale = Vector3.one * (halfHeight / H);
 
         // Speed, top-left.
         _speed = Text(t, "Speed", new Vector2(-0.557f, 0.436f), new Vector2(0.30f, 0.14f), 1.25f, TextAlignmentOptions.TopLeft, Color.white);
@@ -56,46 +56,46 @@ internal static class VizOverlay
         _state = Text(t, "State", new Vector2(-0.552f, 0.241f), new Vector2(0.4f, 0.050f), 0.30f, TextAlignmentOptions.TopLeft, Blue);
 
         // Speed limit, beside the speed, on a black-bordered sign.
-        const float lc = -0.287f;
-        const float lcy = 0.351f;
+        const float limitX = -0.287f;
+        const float limitY = 0.351f;
         // Larger z is further from the camera, so the black border at 0.012 sits behind the white
         // sign at 0.010. The sign is 0.04 taller than wide.
-        Quad(t, "LimitBorder", new Vector2(lc, lcy), new Vector2(0.118f, 0.118f + 0.04f), Color.black, 0.012f);
-        Quad(t, "LimitSign", new Vector2(lc, lcy), new Vector2(0.106f, 0.106f + 0.04f), Color.white, 0.010f);
+        Quad(t, "LimitBorder", new Vector2(limitX, limitY), new Vector2(0.118f, 0.118f + 0.04f), Color.black, 0.012f);
+        Quad(t, "LimitSign", new Vector2(limitX, limitY), new Vector2(0.106f, 0.106f + 0.04f), Color.white, 0.010f);
         // Text takes its top-left corner, so subtracting half the 0.106 width lines the label up
         // with the centred sign.
-        _limitTitle = Text(t, "LimitTitle", new Vector2(lc - 0.053f, lcy + 0.067f), new Vector2(0.106f, 0.050f), 0.15f, TextAlignmentOptions.Top, Color.black);
+        _limitTitle = Text(t, "LimitTitle", new Vector2(limitX - 0.053f, limitY + 0.067f), new Vector2(0.106f, 0.050f), 0.15f, TextAlignmentOptions.Top, Color.black);
         // Negative spacing pulls the two lines of "SPEED\nLIMIT" closer to fit the sign.
         _limitTitle.lineSpacing = -30f;
-        _limit = Text(t, "Limit", new Vector2(lc - 0.053f, lcy + 0.015f), new Vector2(0.106f, 0.080f), 0.58f, TextAlignmentOptions.Top, Color.black);
+        _limit = Text(t, "Limit", new Vector2(limitX - 0.053f, limitY + 0.015f), new Vector2(0.106f, 0.080f), 0.58f, TextAlignmentOptions.Top, Color.black);
 
         // The next manoeuvre, next to the speed limit: an arrow and two lines, on a dark card.
         var nextSize = new Vector2(0.50f, 0.16f);
         // The card starts 0.110 right of the sign's centre, just past its 0.059 half-width, so the
         // two don't overlap.
-        _nextCard = Quad(t, "NextCard", new Vector2(lc + 0.110f + nextSize.x * 0.5f, 0.431f - nextSize.y * 0.5f), nextSize, Card, 0.010f);
-        Transform nx = _nextCard.transform;
+        _nextCard = Quad(t, "NextCard", new Vector2(limitX + 0.110f + nextSize.x * 0.5f, 0.431f - nextSize.y * 0.5f), nextSize, Card, 0.010f);
+        Transform nextCard = _nextCard.transform;
         _left = Arrow(false);
         _right = Arrow(true);
         _pin = Pin();
         var arrowObj = new GameObject("Arrow") { layer = VizScene.Layer };
-        arrowObj.transform.SetParent(nx, false);
+        arrowObj.transform.SetParent(nextCard, false);
         // The arrow is 0.002 nearer the camera than its card, and the texts at -0.01 are nearer
         // still, so both draw over the card.
         arrowObj.transform.localPosition = new Vector3(-nextSize.x * 0.5f + 0.075f, 0f, -0.002f);
         _arrow = arrowObj.AddComponent<MeshFilter>();
-        MeshRenderer am = arrowObj.AddComponent<MeshRenderer>();
-        am.sharedMaterial = VizScene.Flat(Color.white);
-        am.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        _nextDistance = Text(nx, "NextDistance", new Vector2(-nextSize.x * 0.5f + 0.15f, 0.030f + 0.080f * 0.5f), new Vector2(0.34f, 0.080f), 0.56f, TextAlignmentOptions.TopLeft, Color.white, -0.01f);
-        _nextWhat = Text(nx, "NextWhat", new Vector2(-nextSize.x * 0.5f + 0.152f, -0.005f), new Vector2(0.34f, 0.060f), 0.28f, TextAlignmentOptions.TopLeft, Grey, -0.01f);
+        MeshRenderer arrowRenderer = arrowObj.AddComponent<MeshRenderer>();
+        arrowRenderer.sharedMaterial = VizScene.Flat(Color.white);
+        arrowRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        _nextDistance = Text(nextCard, "NextDistance", new Vector2(-nextSize.x * 0.5f + 0.15f, 0.030f + 0.080f * 0.5f), new Vector2(0.34f, 0.080f), 0.56f, TextAlignmentOptions.TopLeft, Color.white, -0.01f);
+        _nextWhat = Text(nextCard, "NextWhat", new Vector2(-nextSize.x * 0.5f + 0.152f, -0.005f), new Vector2(0.34f, 0.060f), 0.28f, TextAlignmentOptions.TopLeft, Grey, -0.01f);
 
         // The destination, bottom-right: its name and what's left of the route.
         var destSize = new Vector2(0.44f, 0.13f);
         _destCard = Quad(t, "DestCard", new Vector2(0.567f - destSize.x * 0.5f, -0.436f + destSize.y * 0.5f), destSize, Card, 0.010f);
-        Transform ds = _destCard.transform;
-        _destName = Text(ds, "DestName", new Vector2(-destSize.x * 0.5f + 0.030f, 0.052f), new Vector2(destSize.x - 0.06f, 0.060f), 0.36f, TextAlignmentOptions.TopLeft, Color.white, -0.01f);
-        _destDetail = Text(ds, "DestDetail", new Vector2(-destSize.x * 0.5f + 0.030f, -0.005f), new Vector2(destSize.x - 0.06f, 0.050f), 0.27f, TextAlignmentOptions.TopLeft, Grey, -0.01f);
+        Transform destCard = _destCard.transform;
+        _destName = Text(destCard, "DestName", new Vector2(-destSize.x * 0.5f + 0.030f, 0.052f), new Vector2(destSize.x - 0.06f, 0.060f), 0.36f, TextAlignmentOptions.TopLeft, Color.white, -0.01f);
+        _destDetail = Text(destCard, "DestDetail", new Vector2(-destSize.x * 0.5f + 0.030f, -0.005f), new Vector2(destSize.x - 0.06f, 0.050f), 0.27f, TextAlignmentOptions.TopLeft, Grey, -0.01f);
 
         Core.Log.Msg($"[Viz] overlay text {(_font != null ? "in " + _font.name : "in TextMeshPro's default font")}.");
     }

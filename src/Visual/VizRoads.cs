@@ -444,7 +444,7 @@ namespace Yesla.Visual
             Vector3 mid = (a.A + a.B) * 0.5f;
             // This is the negated right vector, so positive 'across' means to the left of this
             // link.
-            var right = -Vector3.Cross(Vector3.up, a.Dir);
+            var left = -Vector3.Cross(Vector3.up, a.Dir);
             // This checks every other link for each one, so the cost grows with the square of the
             // number of links within reach.
             for (int j = 0; j < Near.Count; j++)
@@ -455,7 +455,7 @@ namespace Yesla.Visual
                 // that is skipped.
                 if (Vector3.Dot(b.Dir, a.Dir) > -0.8f) continue;    // not opposing
                 Vector3 d = (b.A + b.B) * 0.5f - mid; d.y = 0f;
-                float across = Vector3.Dot(d, right);
+                float across = Vector3.Dot(d, left);
                 if (across < OppositeMin || across > OppositeMax) continue;
                 // The midpoints must be closer along the road than half the two lengths together,
                 // so the links overlap in span.

@@ -321,10 +321,10 @@ internal static class VizScene
         if (choosing || stopped) Parking.Nearby(car, choosing ? target.Centre : pos, SpotRange, Spots);
 
         var free = new List<Vector3>(); var freeTris = new List<int>();
-        var board = car.BoundingBoxDimensions;
+        var box = car.BoundingBoxDimensions;
         // The outline is the car's footprint plus margin: a car 2.0 m wide and 4.6 m long gives
         // halfW 1.35 and halfL 2.6.
-        float halfW = board.x * 0.5f + 0.35f, halfL = board.z * 0.5f + 0.3f;
+        float halfW = box.x * 0.5f + 0.35f, halfL = box.z * 0.5f + 0.3f;
 
         for (int k = 0; k < Spots.Count; k++)
         {
@@ -908,15 +908,15 @@ internal static class VizScene
         // From FieldOfView and Width/Height: at 1.5 m with a 38 degree view the
         // half-height is about 0.52 m and the half-width about 0.66 m.
         const float d = 1.5f, aspect = (float)Width / Height;
-        float a = d * Mathf.Tan(Mathf.Deg2Rad * FieldOfView * 0.5f);   // vertical half-height
-        float t = a * aspect;                      // horizontal half-width
+        float halfHeight = d * Mathf.Tan(Mathf.Deg2Rad * FieldOfView * 0.5f);   // vertical half-height
+        float halfWidth = halfHeight * aspect;                      // horizontal half-width
 
         var go = new GameObject("YeslaViz_Fade") { layer = Layer };
         go.transform.SetParent(cam, false);
         go.transform.localPosition = new Vector3(0, 0, d);
         var mesh = new Mesh { name = "YeslaViz_FadeSheet" };
         // The sheet is made 5% larger than the view so its edges never show.
-        mesh.vertices = new[] { new Vector3(-t * 1.05f, -a * 1.05f, 0), new Vector3(t * 1.05f, -a * 1.05f, 0), new Vector3(-t * 1.05f, a * 1.05f, 0), new Vector3(t * 1.05f, a * 1.05f, 0) };
+        mesh.vertices = new[] { new Vector3(-halfWidth * 1.05f, -halfHeight * 1.05f, 0), new Vector3(halfWidth * 1.05f, -halfHeight * 1.05f, 0), new Vector3(-halfWidth * 1.05f, halfHeight * 1.05f, 0), new Vector3(halfWidth * 1.05f, halfHeight * 1.05f, 0) };
         mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
         mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
         mesh.RecalculateBounds();
