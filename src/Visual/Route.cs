@@ -77,7 +77,7 @@ internal static class Route
         info.RouteMetres = total;
         NextTurn(ref info, total);
 
-        var dest = active ? Autopilot.Destination : (Vector3?)null;
+        var dest = active ? Autopilot.Destination : null;
         // With a route, the pin goes to its last point rather than to the autopilot's destination.
         if (dest.HasValue && Pts.Count > 0) dest = Pts[Pts.Count - 1];
         pin.gameObject.SetActive(dest.HasValue);
@@ -93,7 +93,6 @@ internal static class Route
     private static void BuildBand(Mesh band, float ahead, float width)
     {
         Strip.Clear();
-        const float lift = Lift;
 
         float swept = 0f;                                     // path length already swept
         // Carried across segments, so vertices stay 2 m apart across waypoint boundaries. With
@@ -140,7 +139,7 @@ internal static class Route
             // Fraction of the shown length, not of the whole route.
             float t = shownLen > 0.01f ? done / shownLen : 0f;
 
-            var lifted = Strip[i] + Vector3.up * lift;
+            var lifted = Strip[i] + Vector3.up * Lift;
             v[i * 2] = lifted - side;
             v[i * 2 + 1] = lifted + side;
             uv[i * 2] = new Vector2(0f, t);                     // x across the strip, y 0 at the start to 1 at the end

@@ -86,7 +86,7 @@ internal static class VizBuildings
             var cell = (cellX + x, cellZ + z);
             // 0.71 is about half a cell's diagonal (25 × √2 / 2 ≈ 17.7 m), so a cell counts when
             // any part of it may reach into the radius.
-            if ((Flat(CellCentre(cell, centre.y) - centre).magnitude) > radius + CellSize * 0.71f) continue;   // corner of the square outside the ring
+            if (Flat(CellCentre(cell, centre.y) - centre).magnitude > radius + CellSize * 0.71f) continue;   // corner of the square outside the ring
             if (Cells.ContainsKey(cell)) { inRange++; continue; }
             // Squared cell distance from the car's cell, so (1,1) gives 2 and (2,0) gives 4.
             float d = x * x + z * z;   // only the order matters
@@ -170,7 +170,7 @@ internal static class VizBuildings
         var near = b.Bounds.ClosestPoint(eye);
         // Up to half a metre below the car's ground level (eye minus EyeHeight) still counts as
         // level.
-        if ((Flat(near - eye)).magnitude < SeenUpClose && near.y > eye.y - EyeHeight - 0.5f) return true;   // close and roughly level with the car
+        if (Flat(near - eye).magnitude < SeenUpClose && near.y > eye.y - EyeHeight - 0.5f) return true;   // close and roughly level with the car
 
         var above = b.Bounds.center;
         // Just under the top, so a ray over a lower block in front still ends on this block's roof

@@ -1086,8 +1086,7 @@ internal static class VizScene
             tex = new Texture2D(Width, Height, TextureFormat.RGB24, false);
             tex.ReadPixels(new Rect(0, 0, Width, Height), 0, 0);
             tex.Apply();
-            byte[] bytes = ImageConversion.EncodeToPNG(tex);
-            System.IO.File.WriteAllBytes(path, bytes);
+            System.IO.File.WriteAllBytes(path, ImageConversion.EncodeToPNG(tex));
             return $"saved {path}";
         }
         finally
