@@ -415,18 +415,18 @@ internal static class Parking
 			Reverse = reverse,
 			Label = lot.gameObject.name + " #" + index
 		};
-		parkTarget.Entry = ((lot.EntryPoint != null) ? lot.EntryPoint.position : (parkTarget.Centre - parkTarget.Into * 8f));
+		parkTarget.Entry = ((lot.EntryPoint != null) ? lot.EntryPoint.position : (parkTarget.Centre - parkTarget.Into * FarOut));
 		return parkTarget;
 	}
 
-	internal static ParkTarget Kerb(LandVehicle car, float ahead = 8f)
+	internal static ParkTarget Kerb(LandVehicle car, float ahead = KerbAhead)
 	{
 		Vector3 forward = Flat(car.transform.forward).normalized;
 		Vector3 right = Vector3.Cross(Vector3.up, forward);
 		Vector3 position = car.transform.position;
 		return new ParkTarget
 		{
-			Centre = position + forward * ahead + right * 0.7f,
+			Centre = position + forward * ahead + right * KerbShift,
 			Heading = forward,
 			Entry = position,
 			Label = "the kerb",
@@ -447,8 +447,8 @@ internal static class Parking
 			return Kerb(car, ahead);
 		}
 		float kerbAt = -1f;
-		string why = "no kerb within " + 7f.ToString("F0") + " m to the right";
-		for (float step = 0.25f; step <= 7f; step += 0.25f)
+		string why = "no kerb within " + VergeSearch.ToString("F0") + " m to the right";
+		for (float step = 0.25f; step <= VergeSearch; step += 0.25f)
 		{
 			Vector3 sample = spot + right * step;
 			if (!GroundAt(car, new Vector3(sample.x, top, sample.z), out var height))
@@ -457,7 +457,7 @@ internal static class Parking
 			}
 			// A rise of more than 7 cm is taken as the kerb. A drop of more than 0.3 m ends the
 			// search without a kerb.
-			if (height - road > 0.07f)
+			if (height - road > VergeRise)
 			{
 				kerbAt = step;
 				break;
@@ -475,7 +475,7 @@ internal static class Parking
 		}
 		ParkTarget parkTarget = new ParkTarget
 		{
-			Centre = new Vector3(spot.x, road, spot.z) + right * (kerbAt + 0.1f),
+			Centre = new Vector3(spot.x, road, spot.z) + right * (kerbAt + VergeOnto),
 			Heading = forward,
 			Entry = car.transform.position,
 			Label = "half on the pavement",
@@ -524,7 +524,7 @@ internal static class Parking
 		}
 		Vector3 centre = (from + to) * 0.5f;
 		centre.y = Mathf.Max(Ground(car, from + Vector3.up), Ground(car, to + Vector3.up)) + 0.95f;
-		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(centre, new Vector3(car.BoundingBoxDimensions.x * 0.5f + 0.15f, 0.45f, length * 0.5f), Quaternion.LookRotation(run / length), -5, QueryTriggerInteraction.Ignore);
+		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(centre, new Vector3(car.BoundingBoxDimensions.x * 0.5f + CorridorMargin, 0.45f, length * 0.5f), Quaternion.LookRotation(run / length), -5, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
 			Collider hit = hits[i];
@@ -544,7 +544,7 @@ internal static class Parking
 		Vector3 size = car.BoundingBoxDimensions;
 		float ground = Ground(car, centre + Vector3.up);
 		Vector3 center = new Vector3(centre.x, ground + 0.95f, centre.z);
-		Vector3 half = new Vector3(size.x * 0.5f + 0.25f, 0.45f, size.z * 0.5f + 0.25f);
+		Vector3 half = new Vector3(size.x * 0.5f + OutlineMargin, 0.45f, size.z * 0.5f + OutlineMargin);
 		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(center, half, Quaternion.LookRotation(Flat(facing).normalized), -5, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
@@ -573,7 +573,7 @@ internal static class Parking
 		// under the wheels show up rather than ones beyond the body.
 		Vector3 side = Vector3.Cross(Vector3.up, along) * Mathf.Max(0.3f, car.BoundingBoxDimensions.x * 0.5f - 0.25f);
 		float top = Mathf.Max(Ground(car, from + Vector3.up), Ground(car, to + Vector3.up)) + 1.5f;
-		int samples = Mathf.CeilToInt(length / 0.25f);
+		int samples = Mathf.CeilToInt(length / KerbSample);
 		for (int s = -1; s <= 1; s += 2)
 		{
 			float last = float.NaN;
@@ -588,7 +588,7 @@ internal static class Parking
 				{
 					// A height change of more than 12 cm between samples 0.25 m apart counts as a
 					// kerb. A gap with no ground restarts the comparison.
-					if (!float.IsNaN(last) && Mathf.Abs(h - last) > 0.12f)
+					if (!float.IsNaN(last) && Mathf.Abs(h - last) > KerbStep)
 					{
 						what = "a kerb (" + Mathf.Abs(h - last).ToString("F2") + " m step) at the " + ((s < 0) ? "left" : "right") + " " + (length * (float)j / (float)samples).ToString("F1") + " m";
 						return true;
@@ -619,7 +619,7 @@ internal static class Parking
 	{
 		why = string.Empty;
 		Vector3 position = car.transform.position;
-		if (Flat(t.Centre - position).magnitude > 25f)
+		if (Flat(t.Centre - position).magnitude > HandOver)
 		{
 			return false;
 		}
@@ -627,7 +627,7 @@ internal static class Parking
 		{
 			return false;
 		}
-		Vector3 aisle = t.Centre - t.Into * 4.5f;
+		Vector3 aisle = t.Centre - t.Into * AisleOut;
 		float run = Flat(aisle - position).magnitude;
 		if (run < 1f)
 		{
@@ -667,13 +667,13 @@ internal static class Parking
 			// PlanReverse, measured along its facing. This depends on the PlanReverse call just
 			// before it, which set _stage.
 			float past = Vector3.Dot(Flat(position - _stage), _stageFacing);
-			bool beforeStop = past < -2f && Vector3.Dot(fwd, _stageFacing) > 0.3f;
+			bool beforeStop = past < -StageBefore && Vector3.Dot(fwd, _stageFacing) > 0.3f;
 			float turned = Vector3.SignedAngle(t.Heading, fwd, Vector3.up);
 			if (!beforeStop)
 			{
 				// Once the car is past its stop point, it is only in reach if it is turned less
 				// than 120 degrees from the spot heading and one arc can still take it in.
-				if (Mathf.Abs(turned) > 120f || !ArcFits(t, Flat3(position, t.Centre.y), fwd, out var _))
+				if (Mathf.Abs(turned) > NoseInFrom || !ArcFits(t, Flat3(position, t.Centre.y), fwd, out var _))
 				{
 					string stand = "past its stop point or the wrong way round";
 					if (stand != _reachBlock)
@@ -694,7 +694,7 @@ internal static class Parking
 	{
 		// Planning adds an 8% margin to the measured lock radius, so an arc that the car can only
 		// just turn is rejected. A 5 m lock is planned as 5.4 m.
-		return _lockRadius * 1.08f;
+		return _lockRadius * LockSlack;
 	}
 
 	private static void MeasureLock(LandVehicle car, Vector3 fwd, float v, float dt)
@@ -808,7 +808,7 @@ internal static class Parking
 		_car = car;
 		_target = target;
 		_done = done;
-		car.OverrideMaxSteerAngle(45f);
+		car.OverrideMaxSteerAngle(ParkLock);
 		_tries = 0;
 		_turns = 0;
 		_waited = 0f;
@@ -880,7 +880,7 @@ internal static class Parking
 		{
 			// A forward line-up aims at a point up to 8 m out on the axis, as much as the aisle
 			// allows.
-			Path.Add(target.Centre - target.Heading * AxisRoom(car, target, 8f));
+			Path.Add(target.Centre - target.Heading * AxisRoom(car, target, FarOut));
 		}
 		Path.Add(target.Centre);
 		SetPhase(Phase.Approach, "towards " + label);
@@ -894,7 +894,7 @@ internal static class Parking
 		float aside = Vector3.Dot(Flat(position - t.Centre), Vector3.Cross(Vector3.up, into));
 		float off = Vector3.Angle(into, Flat(car.transform.forward));
 		why = "facing " + t.Label + " " + off.ToString("F0") + " deg off its axis, " + shortBy.ToString("F1") + " m short and " + aside.ToString("F1") + " m aside";
-		if (off < 25f && Mathf.Abs(aside) < 1.2f && shortBy > 2f)
+		if (off < HeadOnAngle && Mathf.Abs(aside) < HeadOnLateral && shortBy > 2f)
 		{
 			return shortBy < 25f;
 		}
@@ -918,7 +918,7 @@ internal static class Parking
 		float rearAxle = 1.45f;
 		float sign = Mathf.Sign(turn);
 		float bend = 1f - Mathf.Cos(turn * (MathF.PI / 180f));
-		for (float straight = 0f; straight <= 6f; straight += 0.5f)
+		for (float straight = 0f; straight <= MaxStraightOn; straight += 0.5f)
 		{
 			Vector3 axle = Flat3(pos - dir * rearAxle + dir * straight, y);
 			float aside = Vector3.Dot(axle - t.Centre, side);
@@ -948,7 +948,7 @@ internal static class Parking
 				// offset exactly: aside = r(1 - cos turn). For example, 2 m aside at 60 degrees
 				// gives r = 4 m.
 				radius = Mathf.Abs(aside) / bend;
-				if (radius < minRadius || radius > 12f)
+				if (radius < minRadius || radius > MaxArc)
 				{
 					continue;
 				}
@@ -957,7 +957,7 @@ internal static class Parking
 			}
 			// At least 1 m must be left to drive straight into the spot after the arc ends.
 			float straightIn = Vector3.Dot(t.Centre - (end + into * rearAxle), into);
-			if (straightIn >= 1f)
+			if (straightIn >= NoseStraight)
 			{
 				List<Vector3> list = path ?? new List<Vector3>();
 				list.Clear();
@@ -1024,7 +1024,7 @@ internal static class Parking
 				}
 				continue;
 			}
-			for (float radius = minRadius + 2f; radius >= minRadius - 0.01f; radius -= 0.5f)
+			for (float radius = minRadius + LaneArcSpare; radius >= minRadius - 0.01f; radius -= 0.5f)
 			{
 				// The lane runs a radius plus the rear axle plus 1 m out from the spot, so a
 				// quarter circle ends square to the spot with some straight left.
@@ -1042,7 +1042,7 @@ internal static class Parking
 				}
 				// The run-in starts from the lot entry, but never later than 3 m before the turn,
 				// so the car is driving straight when it starts to turn.
-				float runIn = Mathf.Min(Vector3.Dot(Flat(entry - t.Centre), along), -radius + rearAxle - 3f);
+				float runIn = Mathf.Min(Vector3.Dot(Flat(entry - t.Centre), along), -radius + rearAxle - LaneRunIn);
 				Vector3 runInPoint = Flat3(laneCentre + along * runIn, y);
 				List<Vector3> list = path ?? new List<Vector3>();
 				list.Clear();
@@ -1071,7 +1071,7 @@ internal static class Parking
 				}
 				// Checks the outline only for the first 60 degrees of the turn, where the car's
 				// corners swing out over the aisle.
-				for (int l = 0; (float)(10 * l) < 60f && clear; l++)
+				for (int l = 0; (float)(10 * l) < OutlineUpTo && clear; l++)
 				{
 					float angle2 = 10f * (float)l * (MathF.PI / 180f);
 					Vector3 axle2 = pivot - into * (radius * Mathf.Cos(angle2)) + along * (radius * Mathf.Sin(angle2));
@@ -1121,9 +1121,9 @@ internal static class Parking
 		float room = AxisRoom(car, target, 7f, quiet: true);
 		// Backing in needs at least 6 m of aisle in front of the spot to swing out. AxisRoom caps
 		// at 7 m.
-		if (room < 6f)
+		if (room < MinReverseRoom)
 		{
-			firstBlock = "an aisle only " + room.ToString("F1") + " m deep in front of it (" + 6f.ToString("F0") + " m needed to swing out)";
+			firstBlock = "an aisle only " + room.ToString("F1") + " m deep in front of it (" + MinReverseRoom.ToString("F0") + " m needed to swing out)";
 			if (!quiet)
 			{
 				Core.Log.Msg("[Park] backing into " + target.Label + ": " + firstBlock + ".");
@@ -1181,7 +1181,7 @@ internal static class Parking
 					continue;
 				}
 				StagePath.Clear();
-				Vector3 leadIn = lineStart - aisle * 5f;
+				Vector3 leadIn = lineStart - aisle * StageLeadIn;
 				// The 5 m lead-in is only used when it lies more than 1 m ahead of the car along
 				// the aisle. This stops the path from doubling back.
 				if (Vector3.Dot(Flat(leadIn - pos), aisle) > 1f)
@@ -1198,7 +1198,7 @@ internal static class Parking
 				}
 				// Adds a point 2 m past the stop along its facing so that pursuit still has
 				// something to aim at when the car reaches the stop.
-				StagePath.Add(stop + stopFacing * 2f);
+				StagePath.Add(stop + stopFacing * StageRunOut);
 				bool clear = Corridor(car, pos, StagePath[0], out var what2) && !KerbOnRun(car, pos, StagePath[0], out what2);
 				for (int l = 1; l < StagePath.Count && clear; l++)
 				{
@@ -1214,7 +1214,7 @@ internal static class Parking
 				// Checks the car's outline along the rest of the reverse arc up to 60 degrees. The
 				// leg from the stop point back into the aisle has to be clear as well as the
 				// forward swing.
-				for (float deg = swing * 57.29578f; deg < 60f && clear; deg += 10f)
+				for (float deg = swing * 57.29578f; deg < OutlineUpTo && clear; deg += 10f)
 				{
 					float a3 = deg * (MathF.PI / 180f);
 					Vector3 axle3 = pivot + (heading * Mathf.Cos(a3) - aisle * Mathf.Sin(a3)) * radius;
@@ -1273,7 +1273,7 @@ internal static class Parking
 	{
 		// If the car faces into the spot by more than 120 degrees, it cannot back in, so the
 		// target is flipped and the car lines up nose first.
-		if (Mathf.Abs(Vector3.SignedAngle(_target.Heading, Flat(_car.transform.forward), Vector3.up)) > 120f)
+		if (Mathf.Abs(Vector3.SignedAngle(_target.Heading, Flat(_car.transform.forward), Vector3.up)) > NoseInFrom)
 		{
 			Core.Log.Warning("[Park] " + why + ", facing into " + _target.Label + " (" + Pose() + ") - parking nose first.");
 			_target.Heading = -_target.Heading;
@@ -1320,7 +1320,7 @@ internal static class Parking
 		string firstHit = null;
 		// Tries up to 4 m of straight backing in 0.25 m steps before the arc. The first distance
 		// that gives a radius between the lock radius and 12 m wins.
-		for (float back = 0f; back <= 4f; back += 0.25f)
+		for (float back = 0f; back <= MaxStraightBack; back += 0.25f)
 		{
 			Vector3 axle = Flat3(pos - dir * (1.45f + back), y);
 			float aside = Vector3.Dot(axle - t.Centre, side);
@@ -1344,11 +1344,11 @@ internal static class Parking
 				}
 				continue;
 			}
-			if (radius > 12f)
+			if (radius > MaxArc)
 			{
 				if (firstHit == null)
 				{
-					firstHit = "arc wider than " + 12f + " m";
+					firstHit = "arc wider than " + MaxArc + " m";
 				}
 				continue;
 			}
@@ -1386,17 +1386,17 @@ internal static class Parking
 
 	private static bool TryShuffle(Vector3 pos, float lastDir, string why, string tight)
 	{
-		if (_shuffles >= 3)
+		if (_shuffles >= MaxShuffles)
 		{
-			Core.Log.Msg("[Park] " + _target.Label + ": " + 3 + " plans of short moves already, no more.");
+			Core.Log.Msg("[Park] " + _target.Label + ": " + MaxShuffles + " plans of short moves already, no more.");
 			return false;
 		}
 		LandVehicle car = _car;
 		Vector3 fwd = Flat(car.transform.forward).normalized;
 		// Each probe reaches 3 m, the reach Blocked gives at 3 km/h. Only directions that are free
 		// then are allowed as first moves.
-		bool blockedAhead = Blocked(car, fwd, 3f, out var ahead, out var _, out var _);
-		bool blockedBehind = Blocked(car, -fwd, 3f, out var behind, out var _, out var _);
+		bool blockedAhead = Blocked(car, fwd, CreepKmh, out var ahead, out var _, out var _);
+		bool blockedBehind = Blocked(car, -fwd, CreepKmh, out var behind, out var _, out var _);
 		float started = Time.realtimeSinceStartup;
 		bool planned = PlanShuffle(car, _target, Flat3(pos, _target.Centre.y), fwd, lastDir, !blockedAhead, !blockedBehind, out var how);
 		how = how + " [planned in " + ((Time.realtimeSinceStartup - started) * 1000f).ToString("F0") + " ms]";
@@ -1647,7 +1647,7 @@ internal static class Parking
 			Vector3 point = ArcProbe[i];
 			// Stops at the first point closer than 4.5 m in front of the spot. From there the
 			// bay's own neighbours are expected near the outline.
-			if (Vector3.Dot(Flat(point - t.Centre), t.Heading) < 4.5f)
+			if (Vector3.Dot(Flat(point - t.Centre), t.Heading) < ShuffleMouth)
 			{
 				break;
 			}
@@ -1778,14 +1778,14 @@ internal static class Parking
 			{
 				float backed = Flat(position - _backFrom).magnitude;
 				bool stopped = Blocked(car, -fwd, Mathf.Max(0f, -v), out var stoppedBy, out var _, out var _);
-				if (backed < 2f && _blockedFor < 4f && !stopped)
+				if (backed < StageBackOff && _blockedFor < 4f && !stopped)
 				{
 					// While backing off in Stage, the phase clock is rolled back so the time spent
 					// does not count against the stage budget. _blockedFor times the back-off and
 					// is capped at 4 s.
 					_phaseTime -= dt;
 					_blockedFor += dt;
-					Drive(car, v, -4f, dt);
+					Drive(car, v, -ReverseKmh, dt);
 					Steer(car, -Pursuit(position, fwd, 1f), dt);
 					break;
 				}
@@ -1796,7 +1796,7 @@ internal static class Parking
 			float remaining = Remaining(position);
 			float along = Vector3.Dot(Flat(position - _stage), _stageFacing);
 			float off = Vector3.Dot(Flat(position - _stage), Vector3.Cross(Vector3.up, _stageFacing));
-			bool square = along > -0.4f && Vector3.Dot(fwd, _stageFacing) > 0.96f && Mathf.Abs(off) < 0.8f;
+			bool square = along > -0.4f && Vector3.Dot(fwd, _stageFacing) > StageSquare && Mathf.Abs(off) < StageOffLine;
 			bool past = along > 1.5f;
 			if (!square && !past && remaining >= 1f && _phaseTime > _stageBudget)
 			{
@@ -1817,15 +1817,15 @@ internal static class Parking
 				bool clearAhead = !Blocked(car, fwd, Mathf.Max(0f, v), out var ahead, out var _, out var _);
 				// Driving on only helps when the arc was too tight, because going further along
 				// gives the turn more room.
-				if (!arcFits && arcWhy.StartsWith("arc tighter") && drove < 3.5f && clearAhead)
+				if (!arcFits && arcWhy.StartsWith("arc tighter") && drove < StageDriveOn && clearAhead)
 				{
 					if (!_drivingOn)
 					{
 						_drivingOn = true;
 						_driveOnFrom = position;
-						Core.Log.Msg("[Park] Stage: at the stop point, " + Pose() + ", " + arcWhy + " - driving on up to " + 3.5f.ToString("F1") + " m until one arc fits.");
+						Core.Log.Msg("[Park] Stage: at the stop point, " + Pose() + ", " + arcWhy + " - driving on up to " + StageDriveOn.ToString("F1") + " m until one arc fits.");
 					}
-					Drive(car, v, 3f, dt);
+					Drive(car, v, CreepKmh, dt);
 					Steer(car, Pursuit(position, fwd, 1f), dt);
 					break;
 				}
@@ -1846,7 +1846,7 @@ internal static class Parking
 				float toStop = Flat(_stage - position).magnitude;
 				// A stationary blocker within 4 m of the stop point means the car is close enough,
 				// so it starts the arc from where it is.
-				if (!moving && toStop <= 4f)
+				if (!moving && toStop <= StageSteerAround)
 				{
 					StartIn(position, blocker + " ahead");
 					break;
@@ -1857,7 +1857,7 @@ internal static class Parking
 					{
 						// Steers past the blocker by offsetting the aim 1.2 m to the side that
 						// Blocked reports.
-						_nudge = (float)side * 1.2f;
+						_nudge = (float)side * StageNudge;
 					}
 					_phaseTime -= dt;
 					Hold(car, v, dt, blocker);
@@ -1866,7 +1866,7 @@ internal static class Parking
 					{
 						break;
 					}
-					if (_stageBackOffs >= 3)
+					if (_stageBackOffs >= StageBackOffs)
 					{
 						Retarget(car, blocker);
 						break;
@@ -1875,11 +1875,11 @@ internal static class Parking
 					_stageBacking = true;
 					_backFrom = position;
 					_blockedFor = 0f;
-					Core.Log.Msg("[Park] Stage: " + blocker + ", " + toStop.ToString("F1") + " m before the stop point - backing " + 2f.ToString("F0") + " m to get round it (" + _stageBackOffs + " of " + 3 + ").");
+					Core.Log.Msg("[Park] Stage: " + blocker + ", " + toStop.ToString("F1") + " m before the stop point - backing " + StageBackOff.ToString("F0") + " m to get round it (" + _stageBackOffs + " of " + StageBackOffs + ").");
 					break;
 				}
 				Hold(car, v, dt, blocker);
-				if (_blockedFor > 6f)
+				if (_blockedFor > BlockedGiveUp)
 				{
 					Finish(ok: false, "blocked by " + blocker);
 				}
@@ -1894,7 +1894,7 @@ internal static class Parking
 					StartIn(position, "not moving with the throttle on");
 					break;
 				}
-				Drive(car, v, (remaining < 3f) ? 3f : 6f, dt);
+				Drive(car, v, (remaining < 3f) ? CreepKmh : ApproachKmh, dt);
 				Steer(car, Pursuit(position, fwd, 1f), dt);
 			}
 			break;
@@ -1911,7 +1911,7 @@ internal static class Parking
 			if (blocked && moving && !done)
 			{
 				Hold(car, v, dt, blocker);
-				if (_blockedFor > 6f)
+				if (_blockedFor > BlockedGiveUp)
 				{
 					Finish(ok: false, "blocked by " + blocker);
 				}
@@ -1931,8 +1931,8 @@ internal static class Parking
 			else
 			{
 				_blockedFor = 0f;
-				Drive(car, v, move.Dir * 3f, dt);
-				Steer(car, move.Steer * 45f, dt);
+				Drive(car, v, move.Dir * CreepKmh, dt);
+				Steer(car, move.Steer * ParkLock, dt);
 			}
 			break;
 		}
@@ -1944,14 +1944,14 @@ internal static class Parking
 			// Kerb targets only need to be close.
 			if (last && shortBy < 0.25f)
 			{
-				bool close = shortBy > -1.5f && Mathf.Abs(aside) < 1.5f;
+				bool close = shortBy > -MissedBy && Mathf.Abs(aside) < MissedBy;
 				bool fair = Mathf.Abs(aside) <= 1f && Mathf.Abs(turned) <= 24f;
-				if (close && (_target.Kerb || (Mathf.Abs(aside) <= 0.5f && Mathf.Abs(turned) <= 12f) || (_tries >= 3 && fair)))
+				if (close && (_target.Kerb || (Mathf.Abs(aside) <= GoodLateral && Mathf.Abs(turned) <= GoodHeading) || (_tries >= MaxTries && fair)))
 				{
 					SetPhase(Phase.Settle, "in place, " + Pose());
 					break;
 				}
-				if (_tries >= 3)
+				if (_tries >= MaxTries)
 				{
 					if (!_target.Kerb)
 					{
@@ -1965,14 +1965,14 @@ internal static class Parking
 				else
 				{
 					_tries++;
-					StartBack(position, Mathf.Abs(turned) > 25f, (close ? "crooked" : "missed the spot") + " (" + Pose() + "), backing out for try " + (_tries + 1));
+					StartBack(position, Mathf.Abs(turned) > SwingHeading, (close ? "crooked" : "missed the spot") + " (" + Pose() + "), backing out for try " + (_tries + 1));
 				}
 				break;
 			}
-			if (!_target.Kerb && last && shortBy < 2.5f && Mathf.Abs(aside) > 0.9f && _tries < 3)
+			if (!_target.Kerb && last && shortBy < 2.5f && Mathf.Abs(aside) > 0.9f && _tries < MaxTries)
 			{
 				_tries++;
-				StartBack(position, Mathf.Abs(turned) > 25f, "too far off the spot's axis (" + Pose() + "), backing out for try " + (_tries + 1));
+				StartBack(position, Mathf.Abs(turned) > SwingHeading, "too far off the spot's axis (" + Pose() + "), backing out for try " + (_tries + 1));
 				break;
 			}
 			if (Blocked(car, travel, Mathf.Max(0f, vDir), out var blocker, out var moving, out var _))
@@ -1984,19 +1984,19 @@ internal static class Parking
 				}
 				// The same stationary blocker twice in a row means this spot gets given up, unless
 				// it is a kerb target, which has no other spot to try.
-				if (!moving && !_target.Kerb && Hit(blocker) >= 2)
+				if (!moving && !_target.Kerb && Hit(blocker) >= SameHitsGiveUp)
 				{
 					Retarget(car, blocker);
 					break;
 				}
-				if (!moving && _turns < 6)
+				if (!moving && _turns < MaxTurns)
 				{
 					_turns++;
 					StartBack(position, turning: true, blocker + " ahead, backing up for turn " + _turns + " (" + Pose() + ")");
 					break;
 				}
 				Hold(car, v, dt, blocker);
-				if (_blockedFor > 6f)
+				if (_blockedFor > BlockedGiveUp)
 				{
 					Finish(ok: false, "blocked by " + blocker);
 				}
@@ -2006,30 +2006,30 @@ internal static class Parking
 			// The throttle is multiplied by _dir so that a car stuck while reversing is also
 			// detected.
 			_stuckFor = ((Mathf.Abs(v) < 0.5f && car.throttleOverride * _dir > 0.25f) ? (_stuckFor + dt) : 0f);
-			if (_stuckFor > 2.5f && _turns < 6)
+			if (_stuckFor > 2.5f && _turns < MaxTurns)
 			{
 				_turns++;
 				StartBack(position, turning: true, "not moving with the throttle on, backing up for turn " + _turns + " (" + Pose() + ")");
 				break;
 			}
 			float remaining = Remaining(position);
-			Drive(car, v, _dir * ((remaining < 3f || (last && shortBy < 3f)) ? 3f : 6f), dt);
+			Drive(car, v, _dir * ((remaining < 3f || (last && shortBy < 3f)) ? CreepKmh : ApproachKmh), dt);
 			Steer(car, Pursuit(position, fwd, _dir), dt);
 			break;
 		}
 		case Phase.Back:
 		{
-			bool onAxis = Mathf.Abs(aside) < 0.35f && Mathf.Abs(turned) < 6f;
+			bool onAxis = Mathf.Abs(aside) < OnAxisLateral && Mathf.Abs(turned) < OnAxisHeading;
 			bool backedOut;
 			if (!_turning)
 			{
 				// A straight back-out continues until the car is 5 m out on the axis, or 8 m out
 				// if it is off the axis.
-				backedOut = shortBy >= 5f && (onAxis || shortBy >= 8f);
+				backedOut = shortBy >= BackTo && (onAxis || shortBy >= FarOut);
 			}
 			else
 			{
-				backedOut = Flat(position - _backFrom).magnitude >= 3f;
+				backedOut = Flat(position - _backFrom).magnitude >= TurnBack;
 			}
 			if (backedOut || _phaseTime > 9f || Blocked(car, -travel, Mathf.Max(0f, -vDir), out var _, out var _, out var _))
 			{
@@ -2048,7 +2048,7 @@ internal static class Parking
 					{
 						how = "; " + how + ", lining up on the axis";
 					}
-					Path.Add(_target.Centre - into * (_target.Reverse ? 5.5f : AxisRoom(car, _target, 8f)));
+					Path.Add(_target.Centre - into * (_target.Reverse ? ReverseLineUp : AxisRoom(car, _target, FarOut)));
 					Path.Add(_target.Centre);
 				}
 				else
@@ -2060,7 +2060,7 @@ internal static class Parking
 			}
 			else
 			{
-				Drive(car, v, -_dir * 4f, dt);
+				Drive(car, v, -_dir * ReverseKmh, dt);
 				Steer(car, _turning ? (-Pursuit(position, fwd, _dir)) : Pursuit(position, fwd, -_dir), dt);
 			}
 			break;
@@ -2114,19 +2114,19 @@ internal static class Parking
 		}
 		// The failed spot is added first, so the car gives up once more than 3 different spots
 		// have been skipped since the last Forget.
-		if (Skip.Count > 3)
+		if (Skip.Count > MaxSpots)
 		{
-			Finish(ok: false, Key(what) + " keeps the car out, and " + 3 + " spots were tried");
+			Finish(ok: false, Key(what) + " keeps the car out, and " + MaxSpots + " spots were tried");
 			return;
 		}
 		string why;
 		// The first search passes true and the second false. Only a result from the first search
 		// can be started in place, and only when it is in the same lot and within 14 m.
-		ParkTarget next = Find(car, target.Centre, out why, 60f, true);
+		ParkTarget next = Find(car, target.Centre, out why, SearchRadius, true);
 		bool firstFound = next != null;
 		if (next == null)
 		{
-			next = Find(car, target.Centre, out why, 60f, false);
+			next = Find(car, target.Centre, out why, SearchRadius, false);
 		}
 		if (next == null)
 		{
@@ -2134,7 +2134,7 @@ internal static class Parking
 			return;
 		}
 		car.throttleOverride = 0f;
-		if (firstFound && next.Lot == target.Lot && Flat(next.Centre - car.transform.position).magnitude <= 14f)
+		if (firstFound && next.Lot == target.Lot && Flat(next.Centre - car.transform.position).magnitude <= RetargetInPlace)
 		{
 			Core.Log.Msg("[Park] giving up " + target.Label + ": " + Key(what) + " keeps the car out; trying " + next.Label + " from here.");
 			Begin(car, next, _done);
@@ -2186,9 +2186,9 @@ internal static class Parking
 		}
 		Vector3 velocity = rb.velocity;
 		Vector3 flat = Flat(velocity);
-		flat = Vector3.MoveTowards(flat, Vector3.zero, 6f * dt);
+		flat = Vector3.MoveTowards(flat, Vector3.zero, SettleBrake * dt);
 		rb.velocity = new Vector3(flat.x, velocity.y, flat.z);
-		rb.angularVelocity = Vector3.MoveTowards(rb.angularVelocity, Vector3.zero, 6f * dt);
+		rb.angularVelocity = Vector3.MoveTowards(rb.angularVelocity, Vector3.zero, SettleBrake * dt);
 	}
 
 	private static void Hold(LandVehicle car, float v, float dt, string what)
@@ -2205,7 +2205,7 @@ internal static class Parking
 		Brake(car, dt);
 		// If the total wait goes over 15 s, _blockedFor is pushed past the 6 s limit, and the
 		// caller's next check then fails the manoeuvre.
-		if (_waited > 15f && _blockedFor <= 6f)
+		if (_waited > WaitedGiveUp && _blockedFor <= BlockedGiveUp)
 		{
 			Core.Log.Warning("[Park] waited " + _waited.ToString("F0") + " s for " + key + " at " + _target?.Label + " - giving up.");
 			_blockedFor = 7f;
@@ -2254,13 +2254,13 @@ internal static class Parking
 		// instead of using pursuit.
 		if (ahead < 0f)
 		{
-			return dir * ((!(across < 0f)) ? 1f : (-1f)) * 45f;
+			return dir * ((!(across < 0f)) ? 1f : (-1f)) * ParkLock;
 		}
 		float distSq = Mathf.Max(0.5f, across * across + ahead * ahead);
 		float curvature = 2f * across / distSq;
 		// Pure pursuit: curvature = 2·across/d², which becomes a wheel angle through the 2.9 m
 		// wheelbase.
-		return dir * Mathf.Atan(curvature * 2.9f) * 57.29578f;
+		return dir * Mathf.Atan(curvature * Wheelbase) * 57.29578f;
 	}
 
 	private static Vector3 AimPoint(Vector3 pos)
@@ -2285,12 +2285,12 @@ internal static class Parking
 			}
 		}
 		_seg = seg;
-		float lookahead = 3.2f;
+		float lookahead = Lookahead;
 		if (_phase == Phase.Approach && _target.Reverse && _seg >= Path.Count - 2)
 		{
 			// On the last reverse segment, the lookahead shrinks with the distance left, to
 			// between 2.2 and 3.2 m, so the car tracks the axis closely at the end.
-			lookahead = Mathf.Clamp(Vector3.Dot(Flat(_target.Centre - pos), _target.Into) * 0.45f, 2.2f, 3.2f);
+			lookahead = Mathf.Clamp(Vector3.Dot(Flat(_target.Centre - pos), _target.Into) * 0.45f, FinalLookahead, Lookahead);
 		}
 		Vector3 point = Vector3.Lerp(Path[_seg], Path[_seg + 1], bestT);
 		for (int j = _seg; j + 1 < Path.Count; j++)
@@ -2401,7 +2401,7 @@ internal static class Parking
 				float distance = Flat(car.transform.position - spot.AlignmentPoint.position).magnitude;
 				// A spot is freed once the car is more than 5 m plus half its length from the
 				// alignment point, or is gone.
-				if (distance <= 5f + car.BoundingBoxDimensions.z * 0.5f)
+				if (distance <= LeaveDistance + car.BoundingBoxDimensions.z * 0.5f)
 				{
 					continue;
 				}
