@@ -499,7 +499,7 @@ internal static class Parking
 		// Half extents are 0.3 m shorter than the car at each end, so bumpers touching the bay's
 		// edges do not count as blocked.
 		Vector3 half = new Vector3(size.x * 0.5f, 0.5f, size.z * 0.5f - 0.3f);
-		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(center, half, Quaternion.LookRotation(t.Heading), -5, QueryTriggerInteraction.Ignore);
+		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(center, half, Quaternion.LookRotation(t.Heading), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
 			Collider hit = hits[i];
@@ -524,7 +524,7 @@ internal static class Parking
 		}
 		Vector3 centre = (from + to) * 0.5f;
 		centre.y = Mathf.Max(Ground(car, from + Vector3.up), Ground(car, to + Vector3.up)) + 0.95f;
-		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(centre, new Vector3(car.BoundingBoxDimensions.x * 0.5f + CorridorMargin, 0.45f, length * 0.5f), Quaternion.LookRotation(run / length), -5, QueryTriggerInteraction.Ignore);
+		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(centre, new Vector3(car.BoundingBoxDimensions.x * 0.5f + CorridorMargin, 0.45f, length * 0.5f), Quaternion.LookRotation(run / length), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
 			Collider hit = hits[i];
@@ -545,7 +545,7 @@ internal static class Parking
 		float ground = Ground(car, centre + Vector3.up);
 		Vector3 center = new Vector3(centre.x, ground + 0.95f, centre.z);
 		Vector3 half = new Vector3(size.x * 0.5f + OutlineMargin, 0.45f, size.z * 0.5f + OutlineMargin);
-		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(center, half, Quaternion.LookRotation(Flat(facing).normalized), -5, QueryTriggerInteraction.Ignore);
+		Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(center, half, Quaternion.LookRotation(Flat(facing).normalized), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
 			Collider hit = hits[i];
@@ -603,7 +603,7 @@ internal static class Parking
 	private static bool GroundAt(LandVehicle car, Vector3 top, out float h)
 	{
 		h = float.MinValue;
-		Il2CppStructArray<RaycastHit> hits = Physics.RaycastAll(top, Vector3.down, 4f, -5, QueryTriggerInteraction.Ignore);
+		Il2CppStructArray<RaycastHit> hits = Physics.RaycastAll(top, Vector3.down, 4f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
 			Collider collider = hits[i].collider;
@@ -705,7 +705,7 @@ internal static class Parking
 			_lockDist += Mathf.Abs(v) / 3.6f * dt;
 			// Yaw builds up in radians from frame to frame, so the estimate only runs after more
 			// than 0.5 rad (about 29 degrees) of turn at full lock.
-			_lockYaw += Vector3.Angle(_lockFwd, fwd) * (MathF.PI / 180f);
+			_lockYaw += Vector3.Angle(_lockFwd, fwd) * Mathf.Deg2Rad;
 			if (_lockYaw > 0.5f)
 			{
 				float circle = _lockDist / _lockYaw;
@@ -917,7 +917,7 @@ internal static class Parking
 		float minRadius = LockRadius();
 		float rearAxle = 1.45f;
 		float sign = Mathf.Sign(turn);
-		float bend = 1f - Mathf.Cos(turn * (MathF.PI / 180f));
+		float bend = 1f - Mathf.Cos(turn * Mathf.Deg2Rad);
 		for (float straight = 0f; straight <= MaxStraightOn; straight += 0.5f)
 		{
 			Vector3 axle = Flat3(pos - dir * rearAxle + dir * straight, y);
@@ -1054,7 +1054,7 @@ internal static class Parking
 				list.Add(turnStart);
 				for (int j = 1; j <= 9; j++)
 				{
-					float angle = 10f * (float)j * (MathF.PI / 180f);
+					float angle = 10f * (float)j * Mathf.Deg2Rad;
 					Vector3 axle = pivot - into * (radius * Mathf.Cos(angle)) + along * (radius * Mathf.Sin(angle));
 					Vector3 heading = along * Mathf.Cos(angle) + into * Mathf.Sin(angle);
 					list.Add(Flat3(axle + heading * rearAxle, y));
@@ -1073,7 +1073,7 @@ internal static class Parking
 				// corners swing out over the aisle.
 				for (int l = 0; (float)(10 * l) < OutlineUpTo && clear; l++)
 				{
-					float angle2 = 10f * (float)l * (MathF.PI / 180f);
+					float angle2 = 10f * (float)l * Mathf.Deg2Rad;
 					Vector3 axle2 = pivot - into * (radius * Mathf.Cos(angle2)) + along * (radius * Mathf.Sin(angle2));
 					Vector3 heading2 = along * Mathf.Cos(angle2) + into * Mathf.Sin(angle2);
 					clear = Outline(car, Flat3(axle2 + heading2 * rearAxle, y), heading2, out what);
@@ -1216,7 +1216,7 @@ internal static class Parking
 				// forward swing.
 				for (float deg = swing * 57.29578f; deg < OutlineUpTo && clear; deg += 10f)
 				{
-					float a3 = deg * (MathF.PI / 180f);
+					float a3 = deg * Mathf.Deg2Rad;
 					Vector3 axle3 = pivot + (heading * Mathf.Cos(a3) - aisle * Mathf.Sin(a3)) * radius;
 					Vector3 facing3 = heading * Mathf.Sin(a3) + aisle * Mathf.Cos(a3);
 					clear = Outline(car, Flat3(axle3 + facing3 * 1.45f, y), facing3, out what2);
@@ -1236,7 +1236,7 @@ internal static class Parking
 				// spot centre.
 				while (true)
 				{
-					float a4 = back * (MathF.PI / 180f);
+					float a4 = back * Mathf.Deg2Rad;
 					Vector3 axle4 = pivot + (heading * Mathf.Cos(a4) - aisle * Mathf.Sin(a4)) * radius;
 					ReversePath.Add(Flat3(axle4 + (heading * Mathf.Sin(a4) + aisle * Mathf.Cos(a4)) * 1.45f, y));
 					if (back >= 90f)
@@ -1315,7 +1315,7 @@ internal static class Parking
 			return false;
 		}
 		float minRadius = LockRadius();
-		float bend = 1f - Mathf.Cos(turn * (MathF.PI / 180f));
+		float bend = 1f - Mathf.Cos(turn * Mathf.Deg2Rad);
 		float y = t.Centre.y;
 		string firstHit = null;
 		// Tries up to 4 m of straight backing in 0.25 m steps before the arc. The first distance
@@ -2351,7 +2351,7 @@ internal static class Parking
 	{
 		float ground = pos.y - 0.5f;
 		float nearest = float.MaxValue;
-		Il2CppStructArray<RaycastHit> hits = Physics.RaycastAll(pos + Vector3.up, Vector3.down, 4f, -5, QueryTriggerInteraction.Ignore);
+		Il2CppStructArray<RaycastHit> hits = Physics.RaycastAll(pos + Vector3.up, Vector3.down, 4f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < hits.Length; i++)
 		{
 			Collider collider = hits[i].collider;
