@@ -67,9 +67,9 @@ internal static class Parking
 
 	private const float PassLine = 3.9f;
 
-	private static readonly float[] PassLines = new float[2] { 3.9f, 4.4f };
+	private static readonly float[] PassLines = { 3.9f, 4.4f };
 
-	private static readonly float[] SwingRadii = new float[3] { 6f, 5f, 4.2f };
+	private static readonly float[] SwingRadii = { 6f, 5f, 4.2f };
 
 	private const float StageRunOut = 2f;
 
@@ -95,7 +95,7 @@ internal static class Parking
 
 	private const int MaxShuffles = 3;
 
-	private static readonly float[] ShuffleLengths = new float[5] { 0.75f, 1.5f, 2.5f, 3.5f, 5f };
+	private static readonly float[] ShuffleLengths = { 0.75f, 1.5f, 2.5f, 3.5f, 5f };
 
 	private const float ShuffleMouth = 4.5f;
 
@@ -151,11 +151,11 @@ internal static class Parking
 
 	private const float KerbSample = 0.25f;
 
-	private static Il2CppScheduleOne.Vehicles.LandVehicle _car;
+	private static LandVehicle _car;
 
 	private static ParkTarget _target;
 
-	private static global::System.Action<bool, string> _done;
+	private static Action<bool, string> _done;
 
 	private static Phase _phase;
 
@@ -357,7 +357,7 @@ internal static class Parking
 			_lotsFound = true;
 			Core.Log.Msg("[Park] " + Lots.Count + " parking lot(s) in the world.");
 		}
-		catch (global::System.Exception ex)
+		catch (Exception ex)
 		{
 			Core.Log.Error("[Park] could not list the parking lots: " + ex.Message);
 		}
@@ -579,7 +579,7 @@ internal static class Parking
 			float last = float.NaN;
 			for (int j = 0; j <= samples; j++)
 			{
-				Vector3 point = from + along * (length * (float)j / (float)samples) + side * (float)s;
+				Vector3 point = from + along * (length * j / samples) + side * s;
 				if (!GroundAt(car, new Vector3(point.x, top, point.z), out var h))
 				{
 					last = float.NaN;
@@ -590,7 +590,7 @@ internal static class Parking
 					// kerb. A gap with no ground restarts the comparison.
 					if (!float.IsNaN(last) && Mathf.Abs(h - last) > KerbStep)
 					{
-						what = "a kerb (" + Mathf.Abs(h - last).ToString("F2") + " m step) at the " + ((s < 0) ? "left" : "right") + " " + (length * (float)j / (float)samples).ToString("F1") + " m";
+						what = "a kerb (" + Mathf.Abs(h - last).ToString("F2") + " m step) at the " + ((s < 0) ? "left" : "right") + " " + (length * j / samples).ToString("F1") + " m";
 						return true;
 					}
 					last = h;
@@ -748,7 +748,7 @@ internal static class Parking
 		return "parking: idle";
 	}
 
-	internal static void Start(LandVehicle car, ParkTarget target, global::System.Action<bool, string> done)
+	internal static void Start(LandVehicle car, ParkTarget target, Action<bool, string> done)
 	{
 		if (_car != null)
 		{
@@ -771,7 +771,7 @@ internal static class Parking
 		return next;
 	}
 
-	private static void Begin(LandVehicle car, ParkTarget target, global::System.Action<bool, string> done)
+	private static void Begin(LandVehicle car, ParkTarget target, Action<bool, string> done)
 	{
 		_wokeUp = false;
 		string parkDirection = Preferences.ParkDirection;
@@ -971,7 +971,7 @@ internal static class Parking
 					int steps = Mathf.Max(3, Mathf.CeilToInt(Mathf.Abs(turn) / 10f));
 					for (int i = 1; i <= steps; i++)
 					{
-						Vector3 heading = Quaternion.AngleAxis(turn * (float)i / (float)steps, Vector3.up) * dir;
+						Vector3 heading = Quaternion.AngleAxis(turn * i / steps, Vector3.up) * dir;
 						Vector3 rear = pivot - Vector3.Cross(Vector3.up, heading) * (sign * radius);
 						list.Add(Flat3(rear + heading * rearAxle, y));
 					}
@@ -1054,7 +1054,7 @@ internal static class Parking
 				list.Add(turnStart);
 				for (int j = 1; j <= 9; j++)
 				{
-					float angle = 10f * (float)j * Mathf.Deg2Rad;
+					float angle = 10f * j * Mathf.Deg2Rad;
 					Vector3 axle = pivot - into * (radius * Mathf.Cos(angle)) + along * (radius * Mathf.Sin(angle));
 					Vector3 heading = along * Mathf.Cos(angle) + into * Mathf.Sin(angle);
 					list.Add(Flat3(axle + heading * rearAxle, y));
@@ -1071,9 +1071,9 @@ internal static class Parking
 				}
 				// Checks the outline only for the first 60 degrees of the turn, where the car's
 				// corners swing out over the aisle.
-				for (int l = 0; (float)(10 * l) < OutlineUpTo && clear; l++)
+				for (int l = 0; 10 * l < OutlineUpTo && clear; l++)
 				{
-					float angle2 = 10f * (float)l * Mathf.Deg2Rad;
+					float angle2 = 10f * l * Mathf.Deg2Rad;
 					Vector3 axle2 = pivot - into * (radius * Mathf.Cos(angle2)) + along * (radius * Mathf.Sin(angle2));
 					Vector3 heading2 = along * Mathf.Cos(angle2) + into * Mathf.Sin(angle2);
 					clear = Outline(car, Flat3(axle2 + heading2 * rearAxle, y), heading2, out what);
@@ -1192,7 +1192,7 @@ internal static class Parking
 				int steps = Mathf.CeilToInt(swing * 57.29578f / 10f);
 				for (int k = 1; k <= steps; k++)
 				{
-					float a = swing * (float)k / (float)steps;
+					float a = swing * k / steps;
 					Vector3 axle = turnStart + aisle * (radius * Mathf.Sin(a)) + heading * (radius * (1f - Mathf.Cos(a)));
 					StagePath.Add(Flat3(axle + (aisle * Mathf.Cos(a) + heading * Mathf.Sin(a)) * 1.45f, y));
 				}
@@ -1206,7 +1206,7 @@ internal static class Parking
 				}
 				for (int m = 0; m <= steps && clear; m++)
 				{
-					float a2 = swing * (float)m / (float)steps;
+					float a2 = swing * m / steps;
 					Vector3 axle2 = turnStart + aisle * (radius * Mathf.Sin(a2)) + heading * (radius * (1f - Mathf.Cos(a2)));
 					Vector3 facing2 = aisle * Mathf.Cos(a2) + heading * Mathf.Sin(a2);
 					clear = Outline(car, Flat3(axle2 + facing2 * 1.45f, y), facing2, out what2);
@@ -1372,7 +1372,7 @@ internal static class Parking
 			int steps = Mathf.Max(3, Mathf.CeilToInt(Mathf.Abs(turn) / 10f));
 			for (int i = 1; i <= steps; i++)
 			{
-				Vector3 facing = Quaternion.AngleAxis(turn * (float)i / (float)steps, Vector3.up) * dir;
+				Vector3 facing = Quaternion.AngleAxis(turn * i / steps, Vector3.up) * dir;
 				Vector3 rear = pivot - Vector3.Cross(Vector3.up, facing) * (sign * radius);
 				Path.Add(Flat3(rear + facing * 1.45f, y));
 			}
@@ -1416,9 +1416,9 @@ internal static class Parking
 	private static bool PlanShuffle(LandVehicle car, ParkTarget t, Vector3 pos, Vector3 fwd, float lastDir, bool canForward, bool canBack, out string how)
 	{
 		Primitives.Clear();
-		foreach (float dir in new float[2] { 1f, -1f })
+		foreach (float dir in new[] { 1f, -1f })
 		{
-			foreach (float steer in new float[3] { 0f, 1f, -1f })
+			foreach (float steer in new[] { 0f, 1f, -1f })
 			{
 				foreach (float len in ShuffleLengths)
 				{
@@ -1584,7 +1584,7 @@ internal static class Parking
 		float previous = lastDir;
 		// The final -1 stands for the reverse arc in, so a plan that ends going forward costs one
 		// more change. A 0 entry means an unused slot and is skipped.
-		foreach (float d in new float[4] { d1, d2, d3, -1f })
+		foreach (float d in new[] { d1, d2, d3, -1f })
 		{
 			if (d != 0f)
 			{
@@ -1595,7 +1595,7 @@ internal static class Parking
 				previous = d;
 			}
 		}
-		return (float)changes * 10f + metres;
+		return changes * 10f + metres;
 	}
 
 	private static bool Simulate(LandVehicle car, ref Vector3 pos, ref Vector3 fwd, Move m, float y, bool collide, out string what)
@@ -1604,7 +1604,7 @@ internal static class Parking
 		float radius = _lockRadius;
 		Vector3 rear = pos - fwd * 1.45f;
 		int steps = Mathf.CeilToInt(m.Len / 0.25f);
-		float step = m.Len / (float)steps;
+		float step = m.Len / steps;
 		for (int i = 1; i <= steps; i++)
 		{
 			// Uses midpoint integration: the car moves along the heading halfway through each
@@ -1691,7 +1691,7 @@ internal static class Parking
 	{
 		LandVehicle car = _car;
 		ParkTarget target = _target;
-		global::System.Action<bool, string> done = _done;
+		Action<bool, string> done = _done;
 		// The fields are cleared before the callback runs, so the callback can start a new
 		// manoeuvre without it being undone here.
 		_car = null;
@@ -1857,7 +1857,7 @@ internal static class Parking
 					{
 						// Steers past the blocker by offsetting the aim 1.2 m to the side that
 						// Blocked reports.
-						_nudge = (float)side * StageNudge;
+						_nudge = side * StageNudge;
 					}
 					_phaseTime -= dt;
 					Hold(car, v, dt, blocker);
@@ -1919,7 +1919,7 @@ internal static class Parking
 			else if (done || blocked || _phaseTime > 4f + move.Len / 0.8333334f * 2f)
 			{
 				Core.Log.Msg("[Park] Shuffle: move " + (_move + 1) + " of " + Moves.Count + " (" + move.ToString() + ") " + (done ? "done" : (blocked ? ("stopped by " + blocker) : "took too long")) + " after " + moved.ToString("F1") + " m, " + turnedBy.ToString("F0") + " deg.");
-				if ((_move = _move + 1) < Moves.Count)
+				if (++_move < Moves.Count)
 				{
 					_moveFrom = position;
 					_moveFwd = fwd;
