@@ -239,7 +239,7 @@ internal static class Parking
 
 	private static readonly List<Vector3> ArcProbe = new List<Vector3>();
 
-	private static readonly List<Vector3> Probe = new List<Vector3>();
+	private static readonly List<Vector3> SavedPath = new List<Vector3>();
 
 	private static Vector3 _moveFrom;
 
@@ -405,7 +405,7 @@ internal static class Parking
 		Il2CppSystem.Tuple<Vector3, Quaternion> pose = car.GetAlignmentTransform(spot.AlignmentPoint, reverse ? EParkingAlignment.RearToKerb : EParkingAlignment.FrontToKerb);
 		Vector3 centre = pose.Item1;
 		Quaternion rotation = pose.Item2;
-		ParkTarget parkTarget = new ParkTarget
+		ParkTarget target = new ParkTarget
 		{
 			Lot = lot,
 			Index = index,
@@ -415,8 +415,8 @@ internal static class Parking
 			Reverse = reverse,
 			Label = lot.gameObject.name + " #" + index
 		};
-		parkTarget.Entry = ((lot.EntryPoint != null) ? lot.EntryPoint.position : (parkTarget.Centre - parkTarget.Into * FarOut));
-		return parkTarget;
+		target.Entry = ((lot.EntryPoint != null) ? lot.EntryPoint.position : (target.Centre - target.Into * FarOut));
+		return target;
 	}
 
 	internal static ParkTarget Kerb(LandVehicle car, float ahead = KerbAhead)
@@ -473,7 +473,7 @@ internal static class Parking
 			Core.Log.Msg("[Park] verge: " + why + " - the plain kerb pull-over.");
 			return Kerb(car, ahead);
 		}
-		ParkTarget parkTarget = new ParkTarget
+		ParkTarget target = new ParkTarget
 		{
 			Centre = new Vector3(spot.x, road, spot.z) + right * (kerbAt + VergeOnto),
 			Heading = forward,
@@ -481,13 +481,13 @@ internal static class Parking
 			Label = "half on the pavement",
 			Kerb = true
 		};
-		if (!Free(car, parkTarget, out var what))
+		if (!Free(car, target, out var what))
 		{
 			Core.Log.Msg("[Park] verge: the pavement " + kerbAt.ToString("F1") + " m to the right is blocked by " + what + " - the plain kerb pull-over.");
 			return Kerb(car, ahead);
 		}
 		Core.Log.Msg("[Park] verge: kerb " + kerbAt.ToString("F1") + " m to the right, " + ahead.ToString("F0") + " m ahead - pulling over half onto the pavement.");
-		return parkTarget;
+		return target;
 	}
 
 	internal static bool Free(LandVehicle car, ParkTarget t, out string what)
@@ -1073,10 +1073,10 @@ internal static class Parking
 				// corners swing out over the aisle.
 				for (int l = 0; 10 * l < OutlineUpTo && clear; l++)
 				{
-					float angle2 = 10f * l * Mathf.Deg2Rad;
-					Vector3 axle2 = pivot - into * (radius * Mathf.Cos(angle2)) + along * (radius * Mathf.Sin(angle2));
-					Vector3 heading2 = along * Mathf.Cos(angle2) + into * Mathf.Sin(angle2);
-					clear = Outline(car, Flat3(axle2 + heading2 * rearAxle, y), heading2, out what);
+					float angle = 10f * l * Mathf.Deg2Rad;
+					Vector3 axle = pivot - into * (radius * Mathf.Cos(angle)) + along * (radius * Mathf.Sin(angle));
+					Vector3 heading = along * Mathf.Cos(angle) + into * Mathf.Sin(angle);
+					clear = Outline(car, Flat3(axle + heading * rearAxle, y), heading, out what);
 				}
 				if (!clear)
 				{
@@ -1199,33 +1199,33 @@ internal static class Parking
 				// Adds a point 2 m past the stop along its facing so that pursuit still has
 				// something to aim at when the car reaches the stop.
 				StagePath.Add(stop + stopFacing * StageRunOut);
-				bool clear = Corridor(car, pos, StagePath[0], out var what2) && !KerbOnRun(car, pos, StagePath[0], out what2);
+				bool clear = Corridor(car, pos, StagePath[0], out var inTheWay) && !KerbOnRun(car, pos, StagePath[0], out inTheWay);
 				for (int l = 1; l < StagePath.Count && clear; l++)
 				{
-					clear = Corridor(car, StagePath[l - 1], StagePath[l], out what2) && !KerbOnRun(car, StagePath[l - 1], StagePath[l], out what2);
+					clear = Corridor(car, StagePath[l - 1], StagePath[l], out inTheWay) && !KerbOnRun(car, StagePath[l - 1], StagePath[l], out inTheWay);
 				}
 				for (int m = 0; m <= steps && clear; m++)
 				{
-					float a2 = swing * m / steps;
-					Vector3 axle2 = turnStart + aisle * (radius * Mathf.Sin(a2)) + heading * (radius * (1f - Mathf.Cos(a2)));
-					Vector3 facing2 = aisle * Mathf.Cos(a2) + heading * Mathf.Sin(a2);
-					clear = Outline(car, Flat3(axle2 + facing2 * 1.45f, y), facing2, out what2);
+					float a = swing * m / steps;
+					Vector3 axle = turnStart + aisle * (radius * Mathf.Sin(a)) + heading * (radius * (1f - Mathf.Cos(a)));
+					Vector3 facing = aisle * Mathf.Cos(a) + heading * Mathf.Sin(a);
+					clear = Outline(car, Flat3(axle + facing * 1.45f, y), facing, out inTheWay);
 				}
 				// Checks the car's outline along the rest of the reverse arc up to 60 degrees. The
 				// leg from the stop point back into the aisle has to be clear as well as the
 				// forward swing.
 				for (float deg = swing * 57.29578f; deg < OutlineUpTo && clear; deg += 10f)
 				{
-					float a3 = deg * Mathf.Deg2Rad;
-					Vector3 axle3 = pivot + (heading * Mathf.Cos(a3) - aisle * Mathf.Sin(a3)) * radius;
-					Vector3 facing3 = heading * Mathf.Sin(a3) + aisle * Mathf.Cos(a3);
-					clear = Outline(car, Flat3(axle3 + facing3 * 1.45f, y), facing3, out what2);
+					float a = deg * Mathf.Deg2Rad;
+					Vector3 axle = pivot + (heading * Mathf.Cos(a) - aisle * Mathf.Sin(a)) * radius;
+					Vector3 facing = heading * Mathf.Sin(a) + aisle * Mathf.Cos(a);
+					clear = Outline(car, Flat3(axle + facing * 1.45f, y), facing, out inTheWay);
 				}
 				if (!clear)
 				{
 					if (firstHit == null)
 					{
-						firstHit = what2;
+						firstHit = inTheWay;
 					}
 					continue;
 				}
@@ -1236,9 +1236,9 @@ internal static class Parking
 				// spot centre.
 				while (true)
 				{
-					float a4 = back * Mathf.Deg2Rad;
-					Vector3 axle4 = pivot + (heading * Mathf.Cos(a4) - aisle * Mathf.Sin(a4)) * radius;
-					ReversePath.Add(Flat3(axle4 + (heading * Mathf.Sin(a4) + aisle * Mathf.Cos(a4)) * 1.45f, y));
+					float a = back * Mathf.Deg2Rad;
+					Vector3 axle = pivot + (heading * Mathf.Cos(a) - aisle * Mathf.Sin(a)) * radius;
+					ReversePath.Add(Flat3(axle + (heading * Mathf.Sin(a) + aisle * Mathf.Cos(a)) * 1.45f, y));
 					if (back >= 90f)
 					{
 						break;
@@ -1628,15 +1628,15 @@ internal static class Parking
 	{
 		// ArcFrom writes into the shared Path, so the live path and _seg are saved and restored
 		// around the probe.
-		Probe.Clear();
-		Probe.AddRange(Path);
+		SavedPath.Clear();
+		SavedPath.AddRange(Path);
 		int seg = _seg;
 		Path.Clear();
 		bool result = ArcFrom(t, pos, forward, out how);
 		ArcProbe.Clear();
 		ArcProbe.AddRange(Path);
 		Path.Clear();
-		Path.AddRange(Probe);
+		Path.AddRange(SavedPath);
 		_seg = seg;
 		if (!result)
 		{
@@ -1663,13 +1663,13 @@ internal static class Parking
 
 	private static bool ArcFits(ParkTarget t, Vector3 pos, Vector3 forward, out string how)
 	{
-		Probe.Clear();
-		Probe.AddRange(Path);
+		SavedPath.Clear();
+		SavedPath.AddRange(Path);
 		int seg = _seg;
 		Path.Clear();
 		bool result = ArcFrom(t, pos, forward, out how);
 		Path.Clear();
-		Path.AddRange(Probe);
+		Path.AddRange(SavedPath);
 		_seg = seg;
 		return result;
 	}
@@ -2327,11 +2327,11 @@ internal static class Parking
 		float sign = ((Vector3.Dot(dir, car.transform.forward) >= 0f) ? 1f : (-1f));
 		// The sweep reaches 0.6 m plus 0.6 s of travel. At 6 km/h that is 0.6 + 1.0 = 1.6 m.
 		float reach = 0.6f + kmh / 3.6f * 0.6f;
-		if (!Footprint.Sweep(car, sign, reach, out var front, out side, out Collider hit, out var foot))
+		if (!Footprint.Sweep(car, sign, reach, out var gap, out side, out Collider hit, out var hitName))
 		{
 			return false;
 		}
-		what = foot + ((side < 0) ? " at the left" : ((side > 0) ? " at the right" : "")) + " " + front.ToString("F1") + " m";
+		what = hitName + ((side < 0) ? " at the left" : ((side > 0) ? " at the right" : "")) + " " + gap.ToString("F1") + " m";
 		LandVehicle other = hit.GetComponentInParent<LandVehicle>();
 		if (other != null)
 		{
