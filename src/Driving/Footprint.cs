@@ -114,13 +114,13 @@ namespace Yesla.Driving
                         QueryTriggerInteraction.Ignore);
                     for (int h = 0; h < hits.Length; h++)
                     {
-                        var hit2 = hits[h];
-                        Collider c2 = hit2.collider;
-                        if (c2 == null)
+                        var cast = hits[h];
+                        Collider other = cast.collider;
+                        if (other == null)
                         {
                             continue;
                         }
-                        Transform owner = c2.transform;
+                        Transform owner = other.transform;
 
                         // The car itself, including its own body as the game defines it.
                         if (owner.IsChildOf(t) || (body != null && owner.IsChildOf(body)))
@@ -128,28 +128,28 @@ namespace Yesla.Driving
                             continue;
                         }
                         // A rider of this car is not something to route around.
-                        if (Aboard(c2, car))
+                        if (Aboard(other, car))
                         {
                             continue;
                         }
                         // Overlapping at the start is not a distance: only the leading spots
                         // on the first step count it.
-                        bool passengers = hit2.distance <= 0f && hit2.point == Vector3.zero;
-                        if (passengers && (s > 0 || spots[k].z < 0.5f))
+                        bool overlapping = cast.distance <= 0f && cast.point == Vector3.zero;
+                        if (overlapping && (s > 0 || spots[k].z < 0.5f))
                         {
                             continue;
                         }
                         // Shallow surfaces without a rigidbody count as ground. Moving bodies are
                         // always kept, however flat.
-                        if (!passengers && c2.attachedRigidbody == null && hit2.normal.y > 0.7f)
+                        if (!overlapping && other.attachedRigidbody == null && cast.normal.y > 0.7f)
                         {
                             // Ground the route drives over, not something in the way.
                             continue;
                         }
                         // Path distance is the distance travelled before this step plus the hit's
                         // share of the step's swept length.
-                        float dist = Mathf.Abs(start) + (passengers ? 0f
-                            : hit2.distance * Mathf.Abs(end - start) / length);
+                        float dist = Mathf.Abs(start) + (overlapping ? 0f
+                            : cast.distance * Mathf.Abs(end - start) / length);
                         // Nearest wins.
                         if (dist >= at)
                         {
@@ -157,9 +157,9 @@ namespace Yesla.Driving
                         }
                         at = dist;
                         side = spots[k].y < -0.01f ? -1 : (spots[k].y > 0.01f ? 1 : 0);
-                        hit = c2;
+                        hit = other;
                         Transform p = owner.parent;
-                        what = (p != null ? p.name + "/" : "") + c2.name;
+                        what = (p != null ? p.name + "/" : "") + other.name;
                     }
                 }
                 // Stops at the first step with any hit, so a nearer hit at a later step is never
