@@ -110,7 +110,7 @@ namespace Yesla.Driving
                     }
                     // Layer 2 is left out of the cast.
                     var hits = Physics.SphereCastAll(
-                        from, Radius, delta / length, length, ~(1 << 2),
+                        from, Radius, delta / length, length, ~Physics.IgnoreRaycastLayer,
                         QueryTriggerInteraction.Ignore);
                     for (int h = 0; h < hits.Length; h++)
                     {
@@ -207,7 +207,7 @@ namespace Yesla.Driving
             // road are never hit. It reaches 3 m below the last road.
             var hits = Physics.RaycastAll(new Vector3(at.x, ceiling + 0.01f, at.z),
                 Vector3.down, MaxRise + 3.0f,
-                ~(1 << 2),
+                ~Physics.IgnoreRaycastLayer,
                 QueryTriggerInteraction.Ignore);
             float high = float.MinValue;
             for (int i = 0; i < hits.Length; i++)
