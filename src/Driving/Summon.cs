@@ -6,7 +6,6 @@ using MelonLoader;
 using Yesla.Net;
 using Yesla.Vehicle;
 using UnityEngine;
-using AgentNav = Il2CppScheduleOne.Vehicles.AI.NavigationSettings;
 using Il2CppPathfinding;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
@@ -280,7 +279,7 @@ namespace Yesla.Driving
         {
             // endAtRoad lets the drive end on the road nearest the target instead of needing a
             // route to the exact point.
-            var settings = new AgentNav { ensureProximityToGraph = false, endAtRoad = true };
+            var settings = new NavigationSettings { ensureProximityToGraph = false, endAtRoad = true };
             Action<VehicleAgent.ENavigationResult> done = r => OnResult(job, r);
             job.Car.Agent.Navigate(target, settings, done);
         }
@@ -454,7 +453,7 @@ namespace Yesla.Driving
                 Manoeuvre(park, Roadside(car));
             }, true);
             // endAtRoad is off here because the spot's entry lies off the road graph.
-            var settings = new AgentNav { ensureProximityToGraph = false, endAtRoad = false };
+            var settings = new NavigationSettings { ensureProximityToGraph = false, endAtRoad = false };
             Action<VehicleAgent.ENavigationResult> done = r => OnParkRoute(park, r);
             try
             {
@@ -590,7 +589,7 @@ namespace Yesla.Driving
                     "pulling over where it is.");
                 Manoeuvre(park, Roadside(car));
             }, true);
-            var settings = new AgentNav { ensureProximityToGraph = false, endAtRoad = true };
+            var settings = new NavigationSettings { ensureProximityToGraph = false, endAtRoad = true };
             Action<VehicleAgent.ENavigationResult> done = r =>
             {
                 if (!Jobs.TryGetValue(park.CarId, out Job current) || !ReferenceEquals(current, park) ||
