@@ -196,7 +196,7 @@ namespace Yesla.Driving
             flags.OverrideSpeed = p.NoLimit;
             // With no limit the overridden speed is never below 8 km/h, so a plan near zero cannot
             // leave the car with no speed to aim at.
-            if (p.NoLimit) flags.OverriddenSpeed = Mathf.Max(8f, plannedKmh);
+            if (p.NoLimit) flags.OverriddenSpeed = Mathf.Max(SpeedPlanner.MinKmh, plannedKmh);
         }
 
         /// <summary>
@@ -951,7 +951,7 @@ namespace Yesla.Driving
             if (ahead.Count < 3) return;
             // The ahead points are taken as 2 m apart, so an obstacle 9 m ahead maps to point 5
             // (rounding of 4.5), kept within the list.
-            int k = Mathf.Clamp(Mathf.RoundToInt(plan.BlockerAt / 2f), 0, ahead.Count - 2);
+            int k = Mathf.Clamp(Mathf.RoundToInt(plan.BlockerAt / SpeedPlanner.SampleStep), 0, ahead.Count - 2);
             Vector3 left = SpeedPlanner.Left(k);
             if (left == Vector3.zero) return;
             // The left vector turned by 90 degrees gives the direction along the road.
@@ -1061,7 +1061,7 @@ namespace Yesla.Driving
 
             // The shifted path is checked up to 8 m beyond the obstacle's far end, at 2 m per
             // point.
-            int last = Mathf.Min(ahead.Count - 1, k + Mathf.CeilToInt((pastAlong + 8f) / 2f));
+            int last = Mathf.Min(ahead.Count - 1, k + Mathf.CeilToInt((pastAlong + 8f) / SpeedPlanner.SampleStep));
             for (int i = 1; i + 1 <= last; i++)
             {
                 Vector3 from = ahead[i] + SpeedPlanner.Left(i) * shift + Vector3.up * 1f;
@@ -1081,7 +1081,7 @@ namespace Yesla.Driving
                     // Static ground under the sphere.
                     if (c.attachedRigidbody == null && hits[h].normal.y > 0.7f) continue;
                     if (c.GetComponentInParent<VehicleObstacle>() != null) continue;
-                    busy = $"{(t.parent != null ? t.parent.name + "/" : "")}{c.name} in the other lane {i * 2f:F0} m ahead";
+                    busy = $"{(t.parent != null ? t.parent.name + "/" : "")}{c.name} in the other lane {i * SpeedPlanner.SampleStep:F0} m ahead";
                     return false;
                 }
             }

@@ -333,13 +333,13 @@ namespace Yesla.Driving
             // A floor of 3 m/s keeps arrival times finite and short when she is standing or
             // crawling.
             float headway = Mathf.Max(v, 3f);
-            float half2 = 2.4f * 2.4f;
+            float half2 = CrossGap * CrossGap;
             for (int j = 0; j < all.Count; j++)
             {
                 LandVehicle them = all[j];
                 if (them == null || them.Pointer == car.Pointer || them.Rb == null) continue;
                 Vector3 theirPos = them.transform.position;
-                if ((theirPos - here).sqrMagnitude > 50f * 50f) continue; // past CrossRange
+                if ((theirPos - here).sqrMagnitude > CrossRange * CrossRange) continue; // past CrossRange
                 Vector3 velocity = them.Rb.velocity; velocity.y = 0f;
                 float sp = velocity.magnitude;
                 // Vehicles slower than 2 m/s, and those heading within about 45° of her way, are

@@ -177,7 +177,7 @@ namespace Yesla.Driving
             bool snap = false;
             // Beyond 6 m off the road graph the car is teleported onto it first, since Go is
             // called with ensureProximityToGraph off.
-            if (offRoad > 6f)
+            if (offRoad > Autopilot.MaxDistanceFromRoad)
             {
                 // Putting a car onto the road teleports it; never while someone can see it.
                 string near = PlayerNear(car.transform.position, UnseenRadius);
