@@ -155,8 +155,8 @@ namespace Yesla.Driving
                 }
 
                 Transform playerCam = PlayerSingleton<PlayerCamera>.Instance.transform;
-                Transform parked = seat.transform;
-                playerCam.position = parked.TransformPoint(EyeOffset);
+                Transform seatTransform = seat.transform;
+                playerCam.position = seatTransform.TransformPoint(EyeOffset);
                 // One Euler, not three sequential axis rotations.
                 playerCam.rotation = car.transform.rotation
                     * Quaternion.Euler(_pitch, _yaw, 0f);
@@ -167,7 +167,7 @@ namespace Yesla.Driving
                     _announced = true;
                     Core.Log.Msg(
                         $"[FirstPerson] camera at the {(seat.isDriverSeat ? "driver" : "passenger")} "
-                        + $"seat eyes {playerCam.position:F2}, seat {parked.position:F2}, "
+                        + $"seat eyes {playerCam.position:F2}, seat {seatTransform.position:F2}, "
                         + $"car {car.transform.position:F2}.");
                 }
             }

@@ -175,11 +175,11 @@ namespace Yesla.Driving
                 string name = key.ToString().ToLowerInvariant();
                 // Letters are resolved by what they type on the current layout, so the hint names
                 // the key that actually types the letter.
-                var layout = Keyboard.current?.FindKeyOnCurrentKeyboardLayout(name);
+                var control = Keyboard.current?.FindKeyOnCurrentKeyboardLayout(name);
 
-                if (layout != null)
+                if (control != null)
                 {
-                    return "<Keyboard>/" + layout.name;
+                    return "<Keyboard>/" + control.name;
                 }
                 Core.Log.Warning(
                     $"[KeyHint] no key on the current keyboard layout types '{name}' - the hint uses the US position.");

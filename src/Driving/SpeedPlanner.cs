@@ -199,7 +199,7 @@ namespace Yesla.Driving
             // -5 clears only bit 2, the Ignore Raycast layer.
             int mask = agent != null && agent.sensor_FM != null ? (int)agent.sensor_FM.checkMask : -5; // every layer bar Ignore Raycast
             Transform self = car.transform;
-            Transform hers = car.HumanoidColliderContainer != null ? car.HumanoidColliderContainer.transform : null; // the colliders of those riding in her
+            Transform riders = car.HumanoidColliderContainer != null ? car.HumanoidColliderContainer.transform : null; // the colliders of those riding in her
             Vector3 fwd = self.forward;
             Vector3 settle = self.position - Samples[0]; settle.y = 0f; // her offset from the spline, faded out over JoinMetres
 
@@ -209,10 +209,10 @@ namespace Yesla.Driving
                 // Each leg is shifted sideways by her present offset from the spline, blending
                 // into the requested shift, so the probe follows where she will actually drive.
                 Vector3 start = Samples[i] + Join(settle, i, Left(i) * shift) + Vector3.up * ProbeHeight;
-                Vector3 end = Samples[i + 2] + Join(settle, i + 2, Left(i + 2) * shift) + Vector3.up * ProbeHeight - start;
-                float length = end.magnitude;
+                Vector3 leg = Samples[i + 2] + Join(settle, i + 2, Left(i + 2) * shift) + Vector3.up * ProbeHeight - start;
+                float length = leg.magnitude;
                 if (length < 0.01f) continue;
-                var hits = Physics.SphereCastAll(start, ProbeRadius, end / length, length, mask, QueryTriggerInteraction.Collide);
+                var hits = Physics.SphereCastAll(start, ProbeRadius, leg / length, length, mask, QueryTriggerInteraction.Collide);
                 for (int k = 0; k < hits.Length; k++)
                 {
                     RaycastHit raw = hits[k];
@@ -220,10 +220,10 @@ namespace Yesla.Driving
                     if (hit == null) continue;
                     Transform there = hit.transform;
                     if (there.IsChildOf(self)) continue;                 // her own colliders
-                    if (hers != null && there.IsChildOf(hers)) continue; // the bodies riding in her
+                    if (riders != null && there.IsChildOf(riders)) continue; // the bodies riding in her
                     // Unity reports a zero distance and a zero point for colliders the sweep
                     // already overlaps at its start.
-                    bool own = raw.distance <= 0f && raw.point == Vector3.zero; // the sweep began inside this collider
+                    bool inside = raw.distance <= 0f && raw.point == Vector3.zero; // the sweep began inside this collider
                     float leave = p.StopGap;
                     // a vehicle obstacle counts unless it is a light she ignores or a one-sided one faced from behind; anything else must be solid, and not ground she is driving over
                     VehicleObstacle o = hit.GetComponentInParent<VehicleObstacle>();
@@ -235,10 +235,10 @@ namespace Yesla.Driving
                         if ((o.type == VehicleObstacle.EObstacleType.TrafficLight && p.IgnoreTrafficLights) || (!o.twoSided && Vector3.Angle(-o.transform.forward, fwd) > 90f)) continue;
                         leave = StopLineGap;
                     }
-                    else if (hit.isTrigger || (hit.attachedRigidbody == null && (own || raw.normal.y > 0.7f))) continue;
-                    float mine = i * Step + (own ? 0f : raw.distance);    // a cast that begins inside a collider reports no distance, so it counts from the leg's start
-                    if (mine >= at) continue;
-                    at = mine; gap = leave; blocker = hit;
+                    else if (hit.isTrigger || (hit.attachedRigidbody == null && (inside || raw.normal.y > 0.7f))) continue;
+                    float ahead = i * Step + (inside ? 0f : raw.distance);    // a cast that begins inside a collider reports no distance, so it counts from the leg's start
+                    if (ahead >= at) continue;
+                    at = ahead; gap = leave; blocker = hit;
                     stopLine = o != null;
                     Rigidbody rb = hit.attachedRigidbody;                  // what it is doing along her road
                     // Only the part of its motion along her heading counts, and never below zero.
@@ -302,12 +302,12 @@ namespace Yesla.Driving
         }
 
         // blends her offset from the spline into the lateral shift over the first JoinMetres of road
-        private static Vector3 Join(Vector3 off, int k, Vector3 settle)
+        private static Vector3 Join(Vector3 off, int k, Vector3 shift)
         {
             // The blend is 0 at sample 0 and reaches 1 at JoinMetres. With Step 2 and JoinMetres 8
             // it is full from sample 4 onward.
             float f = Mathf.Min(1f, k * Step / JoinMetres);
-            return off * (1f - f) + settle * f;
+            return off * (1f - f) + shift * f;
         }
 
         // the unit vector to the left of the leg starting at sample k, in the horizontal plane
@@ -333,7 +333,7 @@ namespace Yesla.Driving
             // A floor of 3 m/s keeps arrival times finite and short when she is standing or
             // crawling.
             float headway = Mathf.Max(v, 3f);
-            float half2 = CrossGap * CrossGap;
+            float gapSqr = CrossGap * CrossGap;
             for (int j = 0; j < all.Count; j++)
             {
                 LandVehicle them = all[j];
@@ -350,12 +350,12 @@ namespace Yesla.Driving
                 {
                     // Her arrival time assumes her present speed holds. Their position assumes
                     // their velocity holds.
-                    float ttR = k * Step / headway;                  // how long she needs to reach this much road
-                    if (ttR > CrossSeconds) break;                  // past that the crossing is too far off to judge
-                    Vector3 theyAt = theirPos + velocity * ttR;
+                    float reachIn = k * Step / headway;                  // how long she needs to reach this much road
+                    if (reachIn > CrossSeconds) break;                  // past that the crossing is too far off to judge
+                    Vector3 theyAt = theirPos + velocity * reachIn;
                     theyAt.y = 0f;
                     Vector3 diff = theyAt - Samples[k]; diff.y = 0f;
-                    if (diff.sqrMagnitude > half2) continue;
+                    if (diff.sqrMagnitude > gapSqr) continue;
                     if (k * Step < at) { at = k * Step; what = "crossing " + them.VehicleName; }
                     // Only the first sample a vehicle's projection reaches is kept, so each
                     // vehicle adds at most one meeting point.
