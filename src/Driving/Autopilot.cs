@@ -427,7 +427,7 @@ internal static class ClientNavigate
 {
     private static bool Prefix(
         VehicleAgent __instance,
-        UnityEngine.Vector3 location,
+        Vector3 location,
         NavigationSettings settings,
         VehicleAgent.NavigationCallback callback)
     {
@@ -464,8 +464,8 @@ internal static class ClientNavigate
     /// </summary>
     private static void Run(
         VehicleAgent agent,
-        Il2CppScheduleOne.Vehicles.LandVehicle vehicle,
-        UnityEngine.Vector3 location,
+        LandVehicle vehicle,
+        Vector3 location,
         NavigationSettings settings,
         VehicleAgent.NavigationCallback callback)
     {
@@ -481,7 +481,7 @@ internal static class ClientNavigate
             agent.StopReversing();
         }
         agent.path = null;
-        agent.timeOnLastNavigationCall = UnityEngine.Time.timeSinceLevelLoad;
+        agent.timeOnLastNavigationCall = Time.timeSinceLevelLoad;
         // A null settings object is replaced with defaults so the field reads below are safe.
         settings ??= new NavigationSettings();
 

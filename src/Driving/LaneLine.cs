@@ -124,7 +124,7 @@ namespace Yesla.Driving
                 // The tangent point sits at most 45% along either leg, so neighbouring corners
                 // never overlap. For example, a 90 degree turn with legs of 20 m gives min(6, 9,
                 // 9) = 6 m, radius 6. With a 10 m leg it gives 4.5 m, radius 4.5.
-                float distance = Mathf.Min(new float[] { TurnRadius * half, MaxShare * lenA, MaxShare * lenB });
+                float distance = Mathf.Min(TurnRadius * half, MaxShare * lenA, MaxShare * lenB);
                 float radius = distance / half;
 
                 Vector3 t1 = corner - inDir * distance;

@@ -71,8 +71,7 @@ namespace Yesla.Driving
                 Vector3 inbound = b - a; inbound.y = 0f;
                 Vector3 outbound = c - b; outbound.y = 0f;
                 if (inbound.sqrMagnitude < 0.01f || outbound.sqrMagnitude < 0.01f) continue;
-                float turn = 0f;        // the angle between the two, straight on being zero
-                turn = Vector3.Angle(inbound, outbound) * Mathf.Deg2Rad;
+                float turn = Vector3.Angle(inbound, outbound) * Mathf.Deg2Rad; // the angle between the two, straight on being zero
                 // Turns under about 1.1° are treated as straight, which keeps r finite.
                 if (turn < 0.02f) continue;
                 // The radius is the mean leg length divided by the turn in radians. Two 4 m legs
@@ -254,7 +253,7 @@ namespace Yesla.Driving
         }
 
         // for each crosswalk the path clips within range, where the clip begins and ends, in metres ahead
-        private static readonly List<UnityEngine.Vector2> Walks = new List<UnityEngine.Vector2>();
+        private static readonly List<Vector2> Walks = new List<Vector2>();
 
 
         private static void FindWalks(float range)
