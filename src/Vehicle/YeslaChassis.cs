@@ -11,7 +11,7 @@ using Yesla.Visual;
 
 using static Yesla.Core;
 
-using VehicleObject = Il2CppScheduleOne.Vehicles.LandVehicle;
+using LandVehicle = Il2CppScheduleOne.Vehicles.LandVehicle;
 
 namespace Yesla.Vehicle
 {
@@ -56,7 +56,7 @@ namespace Yesla.Vehicle
         /// A problem here leaves the car as it was - vanilla seats, nothing
         /// moving - never a car that would not drive.
         /// </summary>
-        internal static void Register(VehicleObject prefab)
+        internal static void Register(LandVehicle prefab)
         {
             // Without a prefab there is nothing to fit, so nothing is registered and the sounds
             // are not pushed either.

@@ -6,8 +6,6 @@ using MelonLoader;
 
 using static Yesla.Core;
 
-using VehicleObject = Il2CppScheduleOne.Vehicles.LandVehicle;
-
 namespace Yesla.Vehicle
 {
     /// <summary>

@@ -7,7 +7,7 @@ using MelonLoader;
 
 using static Yesla.Core;
 
-using VehicleObject = Il2CppScheduleOne.Vehicles.LandVehicle;
+using LandVehicle = Il2CppScheduleOne.Vehicles.LandVehicle;
 using VehicleManager = Il2CppScheduleOne.Vehicles.VehicleManager;
 
 namespace Yesla.Vehicle
@@ -40,8 +40,8 @@ namespace Yesla.Vehicle
         private static GameObject _prefab;
 
         /// <summary>The built Yesla prefab's vehicle, or null before it is built.</summary>
-        internal static VehicleObject Prefab =>
-            _prefab != null ? _prefab.GetComponent<VehicleObject>() : null;
+        internal static LandVehicle Prefab =>
+            _prefab != null ? _prefab.GetComponent<LandVehicle>() : null;
 
         /// <summary>
         /// Adds the Yesla Model 3 to <paramref name="manager"/>'s prefab list
@@ -63,7 +63,7 @@ namespace Yesla.Vehicle
                 return;
             }
 
-            VehicleObject lv = _prefab.GetComponent<VehicleObject>();
+            LandVehicle lv = _prefab.GetComponent<LandVehicle>();
 
             // FishNet first: a vehicle whose prefab FishNet does not know
             // cannot be spawned in co-op.
@@ -97,7 +97,7 @@ namespace Yesla.Vehicle
         private static bool Build(VehicleManager manager)
         {
             // The donor is taken from whichever manager first reaches the build.
-            VehicleObject prefab = manager.GetVehiclePrefab(DonorCode);
+            LandVehicle prefab = manager.GetVehiclePrefab(DonorCode);
             if (prefab == null)
             {
                 Log.Error($"[VehicleType] donor '{DonorCode}' not found - the Yesla Model 3 is not registered.");
@@ -132,7 +132,7 @@ namespace Yesla.Vehicle
             // The template outlives scene loads, so every later manager reuses this one build.
             UnityEngine.Object.DontDestroyOnLoad(clone);
 
-            VehicleObject lv = clone.GetComponent<VehicleObject>();
+            LandVehicle lv = clone.GetComponent<LandVehicle>();
             lv.vehicleCode = Code;
             lv.vehicleName = Name;
             lv.vehiclePrice = Price;
@@ -182,7 +182,7 @@ namespace Yesla.Vehicle
         /// <summary>
         /// Replaces the donor's motor torque curve with <see cref="MotorCurve"/>.
         /// </summary>
-        private static void ElectricDrive(VehicleObject lv)
+        private static void ElectricDrive(LandVehicle lv)
         {
             // Torque goes from 560 at speed 0 down to 0 at 135; 50, 80, 100 and 120 give 540, 470,
             // 380 and 250.
