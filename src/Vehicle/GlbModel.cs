@@ -4,7 +4,6 @@ using System.IO;
 using MelonLoader;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Yesla;
 
 namespace Yesla.Vehicle;
 

@@ -9,7 +9,6 @@ using Il2CppScheduleOne.Weather;
 using UnityEngine;
 using Yesla.Phone;
 using Yesla.Visual;
-using Yesla.Vehicle;
 
 namespace Yesla.Vehicle
 {

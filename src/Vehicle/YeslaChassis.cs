@@ -6,7 +6,6 @@ using UnityEngine;
 using Chassis.Api;
 using MelonLoader;
 
-using Yesla.Vehicle;
 using Yesla.Visual;
 
 using static Yesla.Core;
