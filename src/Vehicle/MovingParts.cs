@@ -26,8 +26,8 @@ namespace Yesla.Vehicle
 
         private sealed class Car
         {
-            internal LandVehicle V = null!;
-            internal VehicleLights? L;
+            internal LandVehicle Vehicle = null!;
+            internal VehicleLights? Lights;
             internal readonly List<Caliper> Calipers = new List<Caliper>();
             internal Transform? Steering, WiperL, WiperR, Bonnet, Boot;
             internal float SteerDir = 1f, WipeLDir = 1f, WipeRDir = 1f, BonnetDir = 1f, BootDir = 1f;
@@ -41,8 +41,8 @@ namespace Yesla.Vehicle
 
         private sealed class Caliper
         {
-            internal Transform T = null!;
-            internal Wheel W = null!;
+            internal Transform Transform = null!;
+            internal Wheel Wheel = null!;
             internal bool Front;
         }
 
@@ -90,8 +90,8 @@ namespace Yesla.Vehicle
         {
             // A car that has never had a lid set reads as closed. The frunk is checked only for
             // "frunk", and any other name reads the trunk.
-            if (car == null || !LidState.TryGetValue(Fleet.NetId(car), out var o)) return false;
-            return which == "frunk" ? o.Frunk : o.Trunk;
+            if (car == null || !LidState.TryGetValue(Fleet.NetId(car), out var lids)) return false;
+            return which == "frunk" ? lids.Frunk : lids.Trunk;
         }
 
         private sealed class Lids
@@ -102,8 +102,8 @@ namespace Yesla.Vehicle
         private static Lids LidsOf(int carId)
         {
             // This creates the entry on first use, so callers always get a Lids object for the id.
-            if (!LidState.TryGetValue(carId, out var o)) LidState[carId] = o = new Lids();
-            return o;
+            if (!LidState.TryGetValue(carId, out var lids)) LidState[carId] = lids = new Lids();
+            return lids;
         }
 
         internal static void LateTick()
@@ -159,7 +159,7 @@ namespace Yesla.Vehicle
             // The cache is keyed by the native pointer, and null entries are kept on purpose. The
             // cache is only emptied by Reset, so a car's pivots and calipers are found once.
             if (Cars.TryGetValue(v.Pointer, out var c)) return c;
-            c = new Car { V = v, L = v.GetComponent<VehicleLights>() };
+            c = new Car { Vehicle = v, Lights = v.GetComponent<VehicleLights>() };
 
             var model = VizScene.FindDeep(v.transform, "YeslaModel");
             if (model == null)
@@ -181,7 +181,7 @@ namespace Yesla.Vehicle
                 var cal = w.transform.Find(CaliperName);
                 // A wheel counts as front when its local z is positive, meaning it sits ahead of
                 // its parent's origin. Only front wheels feed the steering wheel angle.
-                if (cal != null) c.Calipers.Add(new Caliper { T = cal, W = w, Front = w.transform.localPosition.z > 0f });
+                if (cal != null) c.Calipers.Add(new Caliper { Transform = cal, Wheel = w, Front = w.transform.localPosition.z > 0f });
             }
 
             c.SteerDir = TopRight(c.Steering, "Steering");
@@ -212,17 +212,17 @@ namespace Yesla.Vehicle
         private static void Steer(Car c)
         {
             float angle = 0f;
-            foreach (var ca in c.Calipers)
+            foreach (var caliper in c.Calipers)
             {
-                if (ca.W == null || ca.W.wheelCollider == null || ca.W.wheelModel == null) continue;
-                float s = ca.W.wheelCollider.steerAngle;
+                if (caliper.Wheel == null || caliper.Wheel.wheelCollider == null || caliper.Wheel.wheelModel == null) continue;
+                float steer = caliper.Wheel.wheelCollider.steerAngle;
                 // The steering wheel follows whichever front wheel is turned furthest, with its
                 // sign kept. This covers cars whose two front wheels steer to different angles.
-                if (ca.Front && Mathf.Abs(s) > Mathf.Abs(angle)) angle = s;
-                ca.T.position = ca.W.wheelModel.position;
+                if (caliper.Front && Mathf.Abs(steer) > Mathf.Abs(angle)) angle = steer;
+                caliper.Transform.position = caliper.Wheel.wheelModel.position;
                 // The caliper takes the car's rotation plus the steer angle, but not the wheel's
                 // spin, so it turns with the wheel without rolling with it.
-                ca.T.rotation = c.V.transform.rotation * Quaternion.Euler(0f, s, 0f);
+                caliper.Transform.rotation = c.Vehicle.transform.rotation * Quaternion.Euler(0f, steer, 0f);
             }
 
             // The Unity bool check also skips a pivot whose object has been destroyed.
@@ -247,14 +247,14 @@ namespace Yesla.Vehicle
             if (now >= c.NextRain)
             {
                 c.NextRain = now + RainPollSeconds;
-                float rain = RainAt(c.V);
+                float rain = RainAt(c.Vehicle);
                 // A moving car counts as occupied even when it is empty. The 2 km/h margin keeps
                 // the wipers from switching on while a parked car drifts slightly.
-                bool occupied = c.V.IsOccupied || Mathf.Abs(c.V.Speed_Kmh) > OnAboveKmh;
-                bool raining = rain > 0f && !c.V.IsUnderCover;
+                bool occupied = c.Vehicle.IsOccupied || Mathf.Abs(c.Vehicle.Speed_Kmh) > OnAboveKmh;
+                bool raining = rain > 0f && !c.Vehicle.IsUnderCover;
                 bool on = raining && occupied;
                 if (on != c.Wiping)
-                    Core.Log.Msg($"[Parts] {c.V.VehicleName} #{Fleet.NetId(c.V)} wipers {(on ? $"on (rain {rain:F2})" : $"off ({(!raining ? (c.V.IsUnderCover ? "under cover" : "no rain") : "car is off")})")}.");
+                    Core.Log.Msg($"[Parts] {c.Vehicle.VehicleName} #{Fleet.NetId(c.Vehicle)} wipers {(on ? $"on (rain {rain:F2})" : $"off ({(!raining ? (c.Vehicle.IsUnderCover ? "under cover" : "no rain") : "car is off")})")}.");
                 c.Wiping = on;
                 c.Rain = rain;
             }
@@ -317,21 +317,21 @@ namespace Yesla.Vehicle
         /// </summary>
         private static void MoveLids(Car c, float dt)
         {
-            LidState.TryGetValue(Fleet.NetId(c.V), out var o);
-            bool stored = c.V.Storage != null && c.V.Storage.IsOpened;
-            bool frontStorage = o != null && o.StorageFront;
+            LidState.TryGetValue(Fleet.NetId(c.Vehicle), out var lids);
+            bool stored = c.Vehicle.Storage != null && c.Vehicle.Storage.IsOpened;
+            bool frontStorage = lids != null && lids.StorageFront;
             // Either source can hold a lid open. While the storage is open, the phone cannot close
             // the lid on the storage side.
-            bool frunk = (o != null && o.Frunk) || (stored && frontStorage);
-            bool trunk = (o != null && o.Trunk) || (stored && !frontStorage);
+            bool frunk = (lids != null && lids.Frunk) || (stored && frontStorage);
+            bool trunk = (lids != null && lids.Trunk) || (stored && !frontStorage);
 
             // LidSeconds is floored at 0.05 so a zero or negative setting cannot divide by zero or
             // reverse the motion. The value is the full open or close time in seconds.
             float rate = dt / Mathf.Max(0.05f, LidSeconds);
             c.BonnetT = Mathf.MoveTowards(c.BonnetT, frunk ? 1f : 0f, rate);
             c.BootT = Mathf.MoveTowards(c.BootT, trunk ? 1f : 0f, rate);
-            if (frunk != c.LoggedBonnet) { c.LoggedBonnet = frunk; Core.Log.Msg($"[Parts] {c.V.VehicleName} #{Fleet.NetId(c.V)} bonnet {(frunk ? "opens" : "closes")}."); }
-            if (trunk != c.LoggedBoot) { c.LoggedBoot = trunk; Core.Log.Msg($"[Parts] {c.V.VehicleName} #{Fleet.NetId(c.V)} boot {(trunk ? "opens" : "closes")}."); }
+            if (frunk != c.LoggedBonnet) { c.LoggedBonnet = frunk; Core.Log.Msg($"[Parts] {c.Vehicle.VehicleName} #{Fleet.NetId(c.Vehicle)} bonnet {(frunk ? "opens" : "closes")}."); }
+            if (trunk != c.LoggedBoot) { c.LoggedBoot = trunk; Core.Log.Msg($"[Parts] {c.Vehicle.VehicleName} #{Fleet.NetId(c.Vehicle)} boot {(trunk ? "opens" : "closes")}."); }
 
             Pose(c.Bonnet, "Bonnet", BonnetOpen * Ease(c.BonnetT) * c.BonnetDir);
             Pose(c.Boot, "Boot", BootOpen * Ease(c.BootT) * c.BootDir);
@@ -356,15 +356,15 @@ namespace Yesla.Vehicle
         /// </summary>
         private static void Tail(Car c)
         {
-            var l = c.L;
-            if (l == null || YeslaBody.TailMat == null || l.brakeLightMeshes == null || l.brakeLightMeshes.Length == 0) return;
-            bool on = l.HeadlightsOn && !c.V.BrakesApplied;
-            if (on != c.LoggedTail) { c.LoggedTail = on; Core.Log.Msg($"[Parts] {c.V.VehicleName} #{Fleet.NetId(c.V)} tail lamps {(on ? "on" : "off")}."); }
+            var lights = c.Lights;
+            if (lights == null || YeslaBody.TailMat == null || lights.brakeLightMeshes == null || lights.brakeLightMeshes.Length == 0) return;
+            bool on = lights.HeadlightsOn && !c.Vehicle.BrakesApplied;
+            if (on != c.LoggedTail) { c.LoggedTail = on; Core.Log.Msg($"[Parts] {c.Vehicle.VehicleName} #{Fleet.NetId(c.Vehicle)} tail lamps {(on ? "on" : "off")}."); }
             // A null material means the brakes are applied with the tail lamps off. The brake
             // lights are then left untouched.
-            var mat = on ? YeslaBody.TailMat : (c.V.BrakesApplied ? null : l.brakeLightMat_Off);
+            var mat = on ? YeslaBody.TailMat : (c.Vehicle.BrakesApplied ? null : lights.brakeLightMat_Off);
             if (mat == null) return;
-            var meshes = l.brakeLightMeshes;
+            var meshes = lights.brakeLightMeshes;
             for (int i = 0; i < meshes.Length; i++)
                 if (meshes[i] != null && meshes[i].sharedMaterial != mat)
                     if (on || meshes[i].sharedMaterial == YeslaBody.TailMat)
@@ -377,12 +377,12 @@ namespace Yesla.Vehicle
         private static void ReverseLight(Car c)
         {
             Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Light>? lights =
-                c.L != null ? c.L.reverseLightSources : null;
+                c.Lights != null ? c.Lights.reverseLightSources : null;
             if (lights == null || lights.Length == 0 || lights[0] == null) return;
             bool on = lights[0]!.enabled;
             if (on == c.LoggedReverse) return;
             c.LoggedReverse = on;
-            Core.Log.Msg($"[Parts] {c.V.VehicleName} #{Fleet.NetId(c.V)} reverse light {(on ? "on" : "off")}.");
+            Core.Log.Msg($"[Parts] {c.Vehicle.VehicleName} #{Fleet.NetId(c.Vehicle)} reverse light {(on ? "on" : "off")}.");
         }
 
         // --- Figuring out the hinge axes -------------------------------------
@@ -434,8 +434,8 @@ namespace Yesla.Vehicle
             var c = For(v);
             if (c == null) return $"{v.VehicleName} has no Yesla model";
             var sb = new StringBuilder();
-            foreach (var ca in c.Calipers)
-                sb.Append(ca.W.name).Append(" steer ").Append(ca.W.wheelCollider != null ? ca.W.wheelCollider.steerAngle.ToString("F1") : "-").Append("; ");
+            foreach (var caliper in c.Calipers)
+                sb.Append(caliper.Wheel.name).Append(" steer ").Append(caliper.Wheel.wheelCollider != null ? caliper.Wheel.wheelCollider.steerAngle.ToString("F1") : "-").Append("; ");
             string Rot(Transform? t) => t ? t.localEulerAngles.ToString("F0") : "-";
             sb.Append("wheel ").Append(Rot(c.Steering)).Append(" dir ").Append(c.SteerDir).Append(" | wipers ").Append(c.Wiping ? "on" : "off").Append(" L ").Append(Rot(c.WiperL)).Append(" R ").Append(Rot(c.WiperR))
               .Append(" | bonnet ").Append(c.BonnetT.ToString("F2")).Append(' ').Append(Rot(c.Bonnet)).Append(" boot ").Append(c.BootT.ToString("F2")).Append(' ').Append(Rot(c.Boot))
