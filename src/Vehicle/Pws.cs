@@ -70,7 +70,7 @@ namespace Yesla.Vehicle
                 volume = ForwardVolume * Mathf.Clamp01((ForwardLimit - speed) / FadeBand);
                 // Pitch goes from 0.8 at rest towards 1.1 at the limit; at 16 km/h it is 0.8 + 0.3
                 // * 0.5 = 0.95.
-                pitch = 0.8f + ReverseVolume * speed / ForwardLimit;
+                pitch = 0.8f + 0.3f * speed / ForwardLimit;
             }
             else
             {
