@@ -64,7 +64,7 @@ internal static partial class YeslaBody
             Core.Log.Error("[Body] the donor body has no LODGroup - keeping the donor look.");
             return false;
         }
-        var donor = HideRenderers(lod.transform);
+        var donorOff = HideRenderers(lod.transform);
         var layer = lod.gameObject.layer;
 
         // The model's base sits one wheel radius below the wheel's rest centre, so the tyres touch
@@ -235,7 +235,7 @@ internal static partial class YeslaBody
         FitBounds(lv, layout, wheelY);
         HideExhaust(lod.transform);
         AddFrunk(car, layout);
-        Core.Log.Msg($"[Body] Yesla body on: {donor} donor renderer(s) off, " +
+        Core.Log.Msg($"[Body] Yesla body on: {donorOff} donor renderer(s) off, " +
             $"LODs {renderers[0].Count}/{renderers[1].Count}/{renderers[2].Count}" +
             $" part(s), {moving} moving part(s), {paint.Count} paint, " +
             $"lights {head.Count} head / {brake.Count} brake / {reverse.Count} reverse, " +
@@ -366,10 +366,10 @@ internal static partial class YeslaBody
         {
             var mf = renderer != null ? renderer.GetComponent<MeshFilter>() : null;
             if (mf == null || mf.sharedMesh == null) continue;
-            var toShape = t.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
+            var toCar = t.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
             foreach (var v in mf.sharedMesh.vertices)
             {
-                var p = toShape.MultiplyPoint3x4(v);
+                var p = toCar.MultiplyPoint3x4(v);
                 var side = p.x < 0f ? 0 : 1;
                 if (!found[side]) sides[side] = new Bounds(p, Vector3.zero);
                 else sides[side].Encapsulate(p);
@@ -401,26 +401,26 @@ internal static partial class YeslaBody
     {
         var t = car.transform;
         var found = false;
-        var z = new Bounds();
+        var lampBounds = new Bounds();
         foreach (var renderer in reverse)
         {
             var mf = renderer != null ? renderer.GetComponent<MeshFilter>() : null;
             if (mf == null || mf.sharedMesh == null) continue;
             /// The lamp vertices in the car's own space.
-            var toShape = t.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
+            var toCar = t.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
             foreach (var v in mf.sharedMesh.vertices)
             {
-                var p = toShape.MultiplyPoint3x4(v);
+                var p = toCar.MultiplyPoint3x4(v);
                 if (!found)
                 {
                     // The first vertex seeds the box. A default Bounds would include the origin
-                    // and pull z.min toward zero.
-                    z = new Bounds(p, Vector3.zero);
+                    // and pull lampBounds.min toward zero.
+                    lampBounds = new Bounds(p, Vector3.zero);
                     found = true;
                 }
                 else
                 {
-                    z.Encapsulate(p);
+                    lampBounds.Encapsulate(p);
                 }
             }
         }
@@ -432,7 +432,7 @@ internal static partial class YeslaBody
         var go = new GameObject("YeslaReverseLight");
         go.transform.SetParent(t, false);
         /// Facing backwards, tilted down.
-        go.transform.localPosition = new Vector3(0f, z.center.y, z.min.z - 0.05f);
+        go.transform.localPosition = new Vector3(0f, lampBounds.center.y, lampBounds.min.z - 0.05f);
         // Yaw 180 points the spot backwards, and the positive pitch tilts it down toward the
         // ground.
         go.transform.localRotation = Quaternion.Euler(ReverseLightTilt, 180f, 0f);
@@ -641,14 +641,14 @@ internal static partial class YeslaBody
     /// </summary>
     private static void AddFrunk(GameObject car, YeslaLayout layout)
     {
-        var donor = car.GetComponentsInChildren<StorageEntityInteractable>(true);
-        if (donor.Length == 0)
+        var accessPoints = car.GetComponentsInChildren<StorageEntityInteractable>(true);
+        if (accessPoints.Length == 0)
         {
             Core.Log.Warning("[Body] the donor has no storage access point - the Yesla has no frunk.");
             return;
         }
         // Only the first storage access point is copied.
-        var trunk = donor[0].transform;
+        var trunk = accessPoints[0].transform;
         var carT = car.transform;
         var carSpace = carT.InverseTransformPoint(trunk.position);
         /// The trunk's distance from the rear of the body marks the spot at the nose.
