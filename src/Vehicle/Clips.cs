@@ -109,13 +109,13 @@ internal static class Clips
     {
         // If a child with this name already has a source, it is returned as is. The position and
         // distances of later calls are then ignored. A child without a source gets one added.
-        var old = car.transform.Find(name);
-        if (old != null)
+        var existing = car.transform.Find(name);
+        if (existing != null)
         {
-            var found = old.GetComponent<UnityEngine.AudioSource>();
+            var found = existing.GetComponent<UnityEngine.AudioSource>();
             if (found != null) return found;
         }
-        var go = old != null ? old.gameObject : new UnityEngine.GameObject(name);
+        var go = existing != null ? existing.gameObject : new UnityEngine.GameObject(name);
         go.transform.SetParent(car.transform, false);
         go.transform.localPosition = local;
         var s = go.AddComponent<UnityEngine.AudioSource>();

@@ -30,8 +30,8 @@ internal static class DealerListing
     {
         try
         {
-            var direct = __instance.TryCast<DialogueHandler_VehicleSalesman>();
-            if (direct == null || existingChoices == null) return;
+            var salesman = __instance.TryCast<DialogueHandler_VehicleSalesman>();
+            if (salesman == null || existingChoices == null) return;
             int anchor = -1;
             for (int i = 0; i < existingChoices.Count; i++)
             {
@@ -48,10 +48,10 @@ internal static class DealerListing
 
             // This runs before the link check, so the listing is added even when the choice is
             // not.
-            EnsureListing(direct.Salesman);
+            EnsureListing(salesman.Salesman);
 
-            var selected = existingChoices[anchor];
-            NodeLinkData link = DialogueHandler.ActiveDialogue != null ? DialogueHandler.ActiveDialogue.GetLink(selected.Guid) : null;
+            var cheetah = existingChoices[anchor];
+            NodeLinkData link = DialogueHandler.ActiveDialogue != null ? DialogueHandler.ActiveDialogue.GetLink(cheetah.Guid) : null;
             if (link == null)
             {
                 // Logged once, however often this dialogue opens.
@@ -65,12 +65,12 @@ internal static class DealerListing
                 Guid = ChoiceGuid,
                 ChoiceLabel = VehicleCode,
                 ChoiceText = "The Yesla Model 3 (<PRICE>)",
-                ShowWorldspaceDialogue = selected.ShowWorldspaceDialogue,
+                ShowWorldspaceDialogue = cheetah.ShowWorldspaceDialogue,
             };
             existingChoices.Insert(anchor + 1, newChoice);
             // The temporary link reuses the Cheetah's source and target nodes, so picking the
             // Yesla leads to the same next node.
-            direct.CreateTempLink(link.BaseDialogueOrBranchNodeGuid, ChoiceGuid, link.TargetNodeGuid);
+            salesman.CreateTempLink(link.BaseDialogueOrBranchNodeGuid, ChoiceGuid, link.TargetNodeGuid);
             Core.Log.Msg("[Dealer] Yesla Model 3 offered on '" + dialogueLabel + "' after the Cheetah, linked to node " + link.TargetNodeGuid + ".");
         }
         catch (Exception e)

@@ -193,21 +193,21 @@ internal static class Fleet
         {
             var car = all[i];
             if (car == null || !car.IsPlayerOwned || !YeslaApp.IsYesla(car)) continue;
-            var p = ChassisApi.OwnerOf(car);
+            var owner = ChassisApi.OwnerOf(car);
             // Cars without a Chassis owner get no record.
-            if (p.Length == 0) continue;
+            if (owner.Length == 0) continue;
             var guid = car.GUID.ToString();
             var locked = ChassisApi.IsLocked(car);
             if (!ByGuid.TryGetValue(guid, out var r))
             {
-                ByGuid[guid] = r = NewRec(guid, p);
+                ByGuid[guid] = r = NewRec(guid, owner);
                 r.Locked = locked;
-                Core.Log.Msg("[Fleet] " + car.VehicleName + " " + Short(car) + " gets a Yesla record, owner " + p + ".");
+                Core.Log.Msg("[Fleet] " + car.VehicleName + " " + Short(car) + " gets a Yesla record, owner " + owner + ".");
                 changed = true;
             }
-            else if (r.Owner != p || r.Locked != locked)
+            else if (r.Owner != owner || r.Locked != locked)
             {
-                r.Owner = p;
+                r.Owner = owner;
                 r.Locked = locked;
                 changed = true;
             }

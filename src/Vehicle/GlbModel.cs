@@ -227,16 +227,16 @@ internal sealed class GlbModel
 
                 // The 2x2 size is replaced once LoadImage decodes the real image. Passing false
                 // keeps the texture readable, and the mip chain is generated on load.
-                Texture2D tex2 = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true);
-                if (!ImageConversion.LoadImage(tex2, data, false))
+                Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true);
+                if (!ImageConversion.LoadImage(texture, data, false))
                 { Core.Log.Error("[Model] texture " + i + " (" + ((string)img["name"] ?? "unnamed") + ") is not a PNG Unity can decode."); list.Add(null); continue; }
-                tex2.name = "Yesla_" + ((string)img["name"] ?? ("texture" + i));
-                tex2.hideFlags |= HideFlags.DontUnloadUnusedAsset;
+                texture.name = "Yesla_" + ((string)img["name"] ?? ("texture" + i));
+                texture.hideFlags |= HideFlags.DontUnloadUnusedAsset;
 
                 JObject sampler = samplers != null && tex["sampler"] != null ? (JObject)samplers[(int)tex["sampler"]] : null;
-                tex2.filterMode = FilterFor(sampler);
-                tex2.wrapMode = WrapFor(sampler?["wrapS"]);
-                list.Add(tex2);
+                texture.filterMode = FilterFor(sampler);
+                texture.wrapMode = WrapFor(sampler?["wrapS"]);
+                list.Add(texture);
             }
             catch (Exception e) { Core.Log.Error("[Model] reading texture " + i + " failed: " + e); list.Add(null); }
         }

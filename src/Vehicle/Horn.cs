@@ -24,7 +24,7 @@ internal static class Horn
         try
         {
             // A loaded "horn" clip takes precedence over the built-in synthesized tone.
-            AudioClip c = Clips.Get("horn"); SourceOn(car).PlayOneShot(c != null ? c : Clip(), 0.8f * Clips.Volume());
+            AudioClip clip = Clips.Get("horn"); SourceOn(car).PlayOneShot(clip != null ? clip : Clip(), 0.8f * Clips.Volume());
             Core.Log.Msg("[Horn] honked " + car.VehicleName + " #" + Fleet.NetId(car) + " at " + car.transform.position.ToString("F0") + ".");
         }
         catch (System.Exception e) { Core.Log.Error("[Horn] could not play the horn: " + e); }
@@ -87,7 +87,7 @@ internal static class Horn
         if (_clip != null) return _clip;
         // 0.55 s at 44100 Hz gives 24255 samples.
         int lenSamples = Mathf.RoundToInt(0.55f * Rate);
-        var arr = new float[lenSamples];
+        var data = new float[lenSamples];
         float tau = 2f * Mathf.PI;
         for (int i = 0; i < lenSamples; i++)
         {
@@ -95,15 +95,15 @@ internal static class Horn
             // The envelope ramps in over the first 0.02 s and out over the last 0.06 s. In the
             // middle both factors clamp to 1.
             float env = Mathf.Clamp01(t / 0.02f) * Mathf.Clamp01((0.55f - t) / 0.06f);
-            float src = 0f;
+            float wave = 0f;
             foreach (float f0 in new[] { 415f, 494f })
-                for (int n = 1; n <= 7; n += 2) src += Mathf.Sin(tau * f0 * n * t) / n;
+                for (int n = 1; n <= 7; n += 2) wave += Mathf.Sin(tau * f0 * n * t) / n;
             // The scale of 0.22 keeps the summed tones within range: each tone peaks near 1.68
             // (the sum 1+1/3+1/5+1/7), so the pair can reach about 3.4 before scaling.
-            arr[i] = 0.22f * env * src;
+            data[i] = 0.22f * env * wave;
         }
         _clip = AudioClip.Create("YeslaHorn", lenSamples, 1, Rate, false);
-        _clip.SetData(arr, 0);
+        _clip.SetData(data, 0);
         _clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
         return _clip;
     }

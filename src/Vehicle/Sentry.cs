@@ -138,8 +138,8 @@ namespace Yesla.Vehicle
                     return;
                 // Relative velocity, so a moving car hitting this one counts the same as this one
                 // being pushed into something.
-                float v = collision.relativeVelocity.magnitude;
-                if (v < HitSpeed)
+                float speed = collision.relativeVelocity.magnitude;
+                if (speed < HitSpeed)
                     return;
 
                 int id = Fleet.NetId(__instance);
@@ -148,7 +148,7 @@ namespace Yesla.Vehicle
                     Watches[id] = w = new Watch();
 
                 string other = collision.collider != null ? collision.collider.name : "something";
-                Alert(__instance, id, w, rec.Owner, "hit", other + " at " + v.ToString("F1") + " m/s");
+                Alert(__instance, id, w, rec.Owner, "hit", other + " at " + speed.ToString("F1") + " m/s");
             }
             catch (Exception ex)
             {
