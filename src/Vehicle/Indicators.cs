@@ -22,7 +22,7 @@ internal static class Indicators
     // One full blink, in seconds.
     private const float Period = 0.66f;
     private const float TurnAngle = 40f;
-    private const float Sample = 5f;
+    private const float SampleSpacing = 5f;
 
     // Seconds of road to look down, and the distance band it is clamped to.
     private const float WarnSeconds = 4f;
@@ -127,22 +127,22 @@ internal static class Indicators
         var previous = Samples[0];
         // Samples are taken three spacings past the look distance so the last heading compared
         // still has points beyond it.
-        for (var i = nearest + 1; i < path.Count && Samples.Count * Sample < look + Sample * 3; i++)
+        for (var i = nearest + 1; i < path.Count && Samples.Count * SampleSpacing < look + SampleSpacing * 3; i++)
         {
             var corner = path[i];
             var gap = Flat(corner - previous).magnitude;
-            var s = Sample - carried;
-            for (; s <= gap; s += Sample)
+            var s = SampleSpacing - carried;
+            for (; s <= gap; s += SampleSpacing)
                 Samples.Add(Vector3.Lerp(previous, corner, s / gap));
             // Distance already walked past the last sample on this stretch, carried over so
             // spacing stays even across corners.
-            carried = gap - (s - Sample);
+            carried = gap - (s - SampleSpacing);
             previous = corner;
         }
 
         // Headings are compared across a gap of one sample, i.e. over about 15 m of road, so a
         // bend split across several short corners still adds up to one turn.
-        for (var i = 1; i + 2 < Samples.Count && i * Sample <= look; i++)
+        for (var i = 1; i + 2 < Samples.Count && i * SampleSpacing <= look; i++)
         {
             var turn = Vector3.SignedAngle(
                 Flat(Samples[i] - Samples[i - 1]),
