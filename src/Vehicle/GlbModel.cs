@@ -281,7 +281,7 @@ internal sealed class GlbModel
         for (int i = 0; i < count; i++)
         {
             int p = start + i * stride;
-            // glTF UVs run top-to-bottom from 0; Unity\u2019s run bottom-to-top - flip V.
+            // glTF UVs run top-to-bottom from 0; Unity's run bottom-to-top - flip V.
             v[i] = new Vector2(BitConverter.ToSingle(bin, p), 1f - BitConverter.ToSingle(bin, p + 4));
         }
         return v;
@@ -335,7 +335,7 @@ internal sealed class GlbModel
     }
 
     // PBR from yesla.glb (base colour, metallic, roughness, base colour texture)
-    // onto URP/Lit so it renders under the game\u2019s URP pipeline.
+    // onto URP/Lit so it renders under the game's URP pipeline.
     private static Material BuildMaterial(JObject m, string name, List<Texture2D> textures, out bool textured)
     {
         Shader shader = Shader.Find("Universal Render Pipeline/Lit");
