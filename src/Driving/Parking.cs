@@ -1189,7 +1189,7 @@ internal static class Parking
 					StagePath.Add(leadIn);
 				}
 				StagePath.Add(lineStart);
-				int steps = Mathf.CeilToInt(swing * 57.29578f / 10f);
+				int steps = Mathf.CeilToInt(swing * Mathf.Rad2Deg / 10f);
 				for (int k = 1; k <= steps; k++)
 				{
 					float a = swing * k / steps;
@@ -1214,7 +1214,7 @@ internal static class Parking
 				// Checks the car's outline along the rest of the reverse arc up to 60 degrees. The
 				// leg from the stop point back into the aisle has to be clear as well as the
 				// forward swing.
-				for (float deg = swing * 57.29578f; deg < OutlineUpTo && clear; deg += 10f)
+				for (float deg = swing * Mathf.Rad2Deg; deg < OutlineUpTo && clear; deg += 10f)
 				{
 					float a = deg * Mathf.Deg2Rad;
 					Vector3 axle = pivot + (heading * Mathf.Cos(a) - aisle * Mathf.Sin(a)) * radius;
@@ -1230,7 +1230,7 @@ internal static class Parking
 					continue;
 				}
 				ReversePath.Clear();
-				float back = swing * 57.29578f;
+				float back = swing * Mathf.Rad2Deg;
 				// Samples the reverse arc every 10 degrees from the swing angle to 90 degrees. The
 				// last step is clamped so that the 90 degree pose is always included before the
 				// spot centre.
@@ -1249,7 +1249,7 @@ internal static class Parking
 				_stage = stop;
 				_aisle = aisle;
 				_stageFacing = stopFacing;
-				_swing = swing * 57.29578f;
+				_swing = swing * Mathf.Rad2Deg;
 				_arc = radius;
 				if (firstHit != null && !quiet)
 				{
@@ -1427,7 +1427,7 @@ internal static class Parking
 						Dir = dir,
 						Steer = steer,
 						Len = len,
-						Turn = ((steer == 0f) ? 0f : (len / _lockRadius * 57.29578f))
+						Turn = ((steer == 0f) ? 0f : (len / _lockRadius * Mathf.Rad2Deg))
 					});
 				}
 			}
@@ -1609,7 +1609,7 @@ internal static class Parking
 		{
 			// Uses midpoint integration: the car moves along the heading halfway through each
 			// step's yaw, which keeps the simulated arc on the circle.
-			float yaw = m.Dir * m.Steer * step / radius * 57.29578f;
+			float yaw = m.Dir * m.Steer * step / radius * Mathf.Rad2Deg;
 			Vector3 mid = Quaternion.AngleAxis(yaw * 0.5f, Vector3.up) * fwd;
 			rear += mid * (m.Dir * step);
 			fwd = (Quaternion.AngleAxis(yaw, Vector3.up) * fwd).normalized;
@@ -2260,7 +2260,7 @@ internal static class Parking
 		float curvature = 2f * across / distSq;
 		// Pure pursuit: curvature = 2·across/d², which becomes a wheel angle through the 2.9 m
 		// wheelbase.
-		return dir * Mathf.Atan(curvature * Wheelbase) * 57.29578f;
+		return dir * Mathf.Atan(curvature * Wheelbase) * Mathf.Rad2Deg;
 	}
 
 	private static Vector3 AimPoint(Vector3 pos)
